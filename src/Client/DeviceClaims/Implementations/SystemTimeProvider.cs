@@ -1,0 +1,11 @@
+using System;
+
+namespace Shared.Client.DeviceClaims.Implementations;
+
+/// <summary>
+/// Default clock for TimingMonitor. Any other ITimeProvider can replace it.
+/// </summary>
+public class SystemTimeProvider : ITimeProvider
+{
+    public DateTime UtcNow => DateTime.UtcNow;
+}
