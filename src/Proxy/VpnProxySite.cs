@@ -286,9 +286,9 @@ namespace Shared.Proxy
             }
         }
 
-        public void CloseTunnel(bool sendStatus = true)
+        public void CloseTunnel(bool deploymentWillEnd = true)
         {
-            if (sendStatus)
+            if (deploymentWillEnd)
             {
                 // Down is reported even when no tunnel is open.
                 oc.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);

@@ -1,3 +1,4 @@
+using OperatingSystem = System.OperatingSystem;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;

@@ -200,7 +200,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
         {
             try
             {
-                var dnsSuffixes = _systemInformationProvider.GetFilteredDnsSuffixes();
+                var dnsSuffixes = _systemInformationProvider.GetDnsSuffixes();
                 return dnsSuffixes.ContainsMatchingDnsSuffix(trustedDnsSuffix, logWhatYouFind);
             }
             catch (Exception ex)

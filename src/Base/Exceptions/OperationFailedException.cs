@@ -1,0 +1,6 @@
+namespace Shared.Base.Exceptions;
+
+public class OperationFailedException : System.Exception
+{
+
+}

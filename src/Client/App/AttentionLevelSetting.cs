@@ -1,0 +1,6 @@
+namespace Shared.Client.App;
+
+public enum AttentionLevelSetting
+{
+    None
+}

@@ -1,0 +1,14 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class SetSystemInformationContract
+{
+    public BrowserInformation Browser { get; set; }
+
+    public string DeviceId { get; set; }
+
+    public string Host { get; set; }
+
+    public string Locale { get; set; }
+
+    public string Os { get; set; }
+}

@@ -1,0 +1,16 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming;
+
+public class EmpowerIncomingContractLogic
+{
+    public object ContractResponse(IContractLogic contractLogic) => throw new NotImplementedException();
+
+    public void Logout() => throw new NotImplementedException();
+
+    public Task SuspendAsync() => throw new NotImplementedException();
+
+    public void Resume() => throw new NotImplementedException();
+
+    public void Shutdown() => throw new NotImplementedException();
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.App;
+
+public enum ShowOrHide
+{
+    None
+}

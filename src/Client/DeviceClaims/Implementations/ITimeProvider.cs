@@ -1,0 +1,6 @@
+namespace Shared.Client.DeviceClaims.Implementations;
+
+public interface ITimeProvider
+{
+    System.DateTime UtcNow { get; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ClientApps;
+
+public class ClientAppSource
+{
+
+}

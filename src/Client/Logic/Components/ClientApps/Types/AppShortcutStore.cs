@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ClientApps.Types;
+
+public class AppShortcutStore
+{
+
+}

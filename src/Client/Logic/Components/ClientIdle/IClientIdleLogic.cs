@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.Session;
+
+namespace Shared.Client.Logic.Components.ClientIdle;
+
+public interface IClientIdleLogic
+{
+    Task ProcessAsync(Time currentTime, List<ISessionLogic> sessionLogics);
+}

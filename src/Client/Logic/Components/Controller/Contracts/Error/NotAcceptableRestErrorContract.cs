@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Controller.Contracts.Error;
+
+public class NotAcceptableRestErrorContract
+{
+    public static NotAcceptableRestErrorContract FromBody(string body) => throw new NotImplementedException();
+}

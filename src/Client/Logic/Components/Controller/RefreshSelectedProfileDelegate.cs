@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.Controller;
+
+public delegate void RefreshSelectedProfileDelegate();

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Login.Handler;
+
+public interface ILoginHandler
+{
+
+}

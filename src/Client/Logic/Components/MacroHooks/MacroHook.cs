@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Components.MacroHooks;
+
+public class MacroHook
+{
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Session;
+
+public enum ConnectionStatus
+{
+    Idle
+}

@@ -1,0 +1,48 @@
+using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.Components.Session;
+
+public interface ISessionLogic : System.IDisposable
+{
+    Profile Profile { get; }
+
+    System.DateTimeOffset UnavailableAt { get; }
+
+    ConnectionStatus ConnectionStatus { get; }
+
+    bool IsSuspended { get; }
+
+    IActionCenter ActionCenter { get; }
+
+    ControllerDefinedClientSettings ClientSettings { get; }
+
+    string HelpUrl { get; }
+
+    SessionDetailsHandler SessionDetailsHandler { get; }
+
+    Task ProcessAsync(Time currentTime);
+
+    Task SuspendAsync();
+
+    void Resume();
+
+    bool IsLicenseExpiredErrorMessage();
+
+    void ClearLoginErrorMessage();
+
+    void ResetAllSitesDownTimeStamp();
+
+    void Logout(bool removeCredentials, ErrorMessage errorMessage);
+
+    void PortalBannerShown();
+
+    Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration);
+
+    void AbortPendingUserActions(System.Type userActionType);
+
+    void LogExtraInfo(string systemTempDir);
+}

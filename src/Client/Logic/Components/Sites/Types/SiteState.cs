@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Sites.Types;
+
+public enum SiteState
+{
+    Disconnected
+}

@@ -1,0 +1,19 @@
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public interface ILoginAction : IUserAction
+{
+    ErrorMessage ErrorMessage { get; set; }
+
+    ErrorMessage LogoutErrorMessage { get; set; }
+
+    bool GoToLogin { get; }
+
+    bool Authenticating { get; set; }
+
+    event Action OnUserInput;
+
+    event Action OnCancel;
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.UserAction.Interfaces;
+
+public interface IRemedyConsumer
+{
+
+}

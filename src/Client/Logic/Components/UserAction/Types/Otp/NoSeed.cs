@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
+
+public class NoSeed : IOtpSeed
+{
+    public NoSeed(string inputType) { }
+}

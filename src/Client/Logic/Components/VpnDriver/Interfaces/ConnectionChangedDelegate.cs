@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.VpnDriver.Interfaces;
+
+public delegate void ConnectionChangedDelegate(bool connected);

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.VpnDriver.Interfaces;
+
+public interface IVpnDriverControlChannelCommunication
+{
+
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Exceptions;
+
+public class InvalidClaimsTokenException : System.Exception
+{
+
+}

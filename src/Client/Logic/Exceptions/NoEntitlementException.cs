@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Exceptions;
+
+public class NoEntitlementException : System.Exception
+{
+
+}

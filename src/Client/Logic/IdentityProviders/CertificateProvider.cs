@@ -1,0 +1,8 @@
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.IdentityProviders;
+
+public class CertificateProvider : IdentityProvider
+{
+    public SecureCertificate SecureCertificate { get; }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Client.Logic.IdentityProviders;
+
+public class SamlProvider : IdentityProvider
+{
+    public string Token { get; }
+
+    public string RedirectUrl { get; set; }
+
+    public string Username { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Provider.Interfaces;
+
+public enum CertificationForceUpdate
+{
+    NoUpdate,
+    NextCaCert,
+    VpnCert
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Provider.Interfaces;
+
+public interface IVpnCertificateFetcher
+{
+    string SignVpnCertificate(string publicKey);
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Provider;
+
+public class SiteStatusProvider
+{
+    public bool Suspended { get; }
+}

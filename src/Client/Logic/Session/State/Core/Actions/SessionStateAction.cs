@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Session.State.Core.Actions;
+
+public class SessionStateAction
+{
+}

@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Session.State.Core;
+
+public class SessionState
+{
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Types;
+
+public class ConfiguringCollectiveIdentifier
+{
+
+}

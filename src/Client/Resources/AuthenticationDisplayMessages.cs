@@ -1,0 +1,6 @@
+namespace Shared.Client.Resources;
+
+public class AuthenticationDisplayMessages
+{
+    public string AuthenticationFailed { get; }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Tokens.Contracts;
+
+public class AuthTokenContract
+{
+    public string ClaimsToken { get; set; }
+
+    public string UntrustedClaimsToken { get; set; }
+}

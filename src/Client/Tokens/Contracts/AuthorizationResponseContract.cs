@@ -1,0 +1,6 @@
+namespace Shared.Client.Tokens.Contracts;
+
+public class AuthorizationResponseContract
+{
+
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Tokens;
+
+public enum VpnProtocol
+{
+    None
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Types.RsaKey;
+
+public class RsaKeyPair
+{
+    public string PublicKey { get; }
+}

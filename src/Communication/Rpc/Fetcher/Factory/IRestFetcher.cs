@@ -1,0 +1,12 @@
+namespace Shared.Communication.Rpc.Fetcher.Factory;
+
+public interface IRestFetcher : System.IDisposable
+{
+    void Connect();
+
+    void ResetConnection();
+
+    TOut Fetch<TOut, TIn>(string location, TIn data, AuthorizationHeader header, int extraTimeout) where TOut : new();
+
+    void Upload(string location, string filePath, AuthorizationHeader header);
+}

@@ -1,0 +1,6 @@
+namespace Shared.Cryptography;
+
+public static class CertificateStringExtensions
+{
+    public static string GetSha256ThumbprintLower(this string certificate) => throw new NotImplementedException();
+}

@@ -1,0 +1,6 @@
+namespace Shared.Cryptography;
+
+public class SecureBytes
+{
+    public SecureBytes Clone() => throw new NotImplementedException();
+}

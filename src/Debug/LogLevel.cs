@@ -1,0 +1,12 @@
+namespace Shared.Debug;
+
+public enum LogLevel
+{
+    Dump,
+    Trace,
+    Debug,
+    Info,
+    Warn,
+    Error,
+    Fatal
+}

@@ -1,0 +1,6 @@
+namespace Shared.Debug;
+
+public enum OperatingSystem
+{
+    Windows
+}

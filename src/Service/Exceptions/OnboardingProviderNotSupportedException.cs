@@ -1,0 +1,6 @@
+namespace Shared.Service.Exceptions;
+
+public class OnboardingProviderNotSupportedException : System.Exception
+{
+    public OnboardingProviderNotSupportedException(string message) { }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Service.Exceptions;
+
+public class ProviderNotSupportedException : System.Exception
+{
+    public ProviderNotSupportedException(string message) { }
+}

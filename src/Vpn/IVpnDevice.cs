@@ -1,0 +1,6 @@
+namespace Shared.Vpn;
+
+public interface IVpnDevice
+{
+
+}

@@ -1,0 +1,12 @@
+namespace Shared.Vpn;
+
+public enum VpnErrorCode
+{
+    None,
+    BadClientCertificate,
+    BadServerCertificate,
+    BadCACertificate,
+    ServerNameError,
+    CrlMissing,
+    CrlCertRevoked
+}
