@@ -2,5 +2,10 @@ namespace Shared.Debug;
 
 public enum OperatingSystem
 {
-    Windows
+    Windows,
+    Linux,
+    MacOs,
+    Android,
+    Ios,
+    Unknown
 }

@@ -1,8 +1,35 @@
+using System.Runtime.InteropServices;
+
 namespace Shared.Debug;
 
 public static class PlatformInformation
 {
-    public static OperatingSystem DetectOs() => throw new NotImplementedException();
+    public static OperatingSystem DetectOs()
+    {
+        if (System.OperatingSystem.IsWindows())
+        {
+            return OperatingSystem.Windows;
+        }
+        if (System.OperatingSystem.IsAndroid())
+        {
+            return OperatingSystem.Android;
+        }
+        if (System.OperatingSystem.IsIOS())
+        {
+            return OperatingSystem.Ios;
+        }
+        if (System.OperatingSystem.IsMacOS())
+        {
+            return OperatingSystem.MacOs;
+        }
+        return System.OperatingSystem.IsLinux() ? OperatingSystem.Linux : OperatingSystem.Unknown;
+    }
 
-    public static string PrintOs() => throw new NotImplementedException();
+    /// <summary>
+    /// The OS name and version, e.g. "Linux 6.1.0".
+    /// </summary>
+    public static string PrintOs()
+    {
+        return $"{DetectOs()} {Environment.OSVersion.Version} ({RuntimeInformation.OSArchitecture})";
+    }
 }

@@ -2,5 +2,11 @@ namespace Shared.Extensions;
 
 public static class ExceptionExtensions
 {
-    public static string GetMessage(this System.Exception exception) => throw new NotImplementedException();
+    /// <summary>
+    /// The message of the exception followed by those of its inner exceptions.
+    /// </summary>
+    public static string GetMessage(this Exception exception)
+    {
+        return exception.InnerException == null ? exception.Message : $"{exception.Message} ({exception.InnerException.GetMessage()})";
+    }
 }

@@ -2,5 +2,11 @@ namespace Shared.Extensions;
 
 public static class LogExtensions
 {
-    public static string CreateCallerLog(this string caller, string message) => throw new NotImplementedException();
+    /// <summary>
+    /// Prefixes a log message with the name of the part that logs it.
+    /// </summary>
+    public static string CreateCallerLog(this string caller, string message)
+    {
+        return $"[{caller}] {message}";
+    }
 }

@@ -1,6 +1,3 @@
 namespace Shared.Base.Exceptions;
 
-public class OperationFailedException : System.Exception
-{
-
-}
+public class OperationFailedException(string message) : Exception(message);

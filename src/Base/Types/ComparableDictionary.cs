@@ -1,8 +1,22 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Shared.Base.Types;
 
-public class ComparableDictionary
+/// <summary>
+/// A claim value dictionary that equals another with the same keys and equal values.
+/// </summary>
+public class ComparableDictionary : Dictionary<string, object>
 {
-    public ComparableDictionary(Dictionary<string, object> values) { }
+    public ComparableDictionary(Dictionary<string, object> values) : base(values)
+    {
+    }
+
+    public override bool Equals(object obj)
+    {
+        return obj is ComparableDictionary other && Count == other.Count
+            && this.All(pair => other.TryGetValue(pair.Key, out var value) && Equals(pair.Value, value));
+    }
+
+    public override int GetHashCode() => Count;
 }

@@ -1,5 +1,9 @@
 namespace Shared.Base.Types;
 
+/// <summary>
+/// Tells when a retry is due. Inactive (the default, a reset timer) has always timed out, Normal
+/// times out once the timeout has passed since the last restart, ForceNeverTimeout never does.
+/// </summary>
 public class RetryTimer
 {
     public enum Behavior
@@ -9,17 +13,52 @@ public class RetryTimer
         ForceNeverTimeout
     }
 
-    public RetryTimer(TimePassed timeout, Behavior behavior) { }
+    private Time _startTime;
+    private TimePassed _buffer;
+
+    public RetryTimer(TimePassed timeout, Behavior behavior)
+    {
+        Timeout = timeout;
+        TimeoutBehavior = behavior;
+    }
 
     public Behavior TimeoutBehavior { get; set; }
 
-    public bool HasTimedOut(Time currentTime) => throw new NotImplementedException();
+    protected TimePassed Timeout { get; set; }
 
-    public void RestartTimer(Time currentTime) => throw new NotImplementedException();
+    public bool HasTimedOut(Time currentTime)
+    {
+        return TimeoutBehavior switch
+        {
+            Behavior.Inactive => true,
+            Behavior.Normal => currentTime - _startTime >= Timeout + _buffer,
+            _ => false
+        };
+    }
 
-    public void RestartTimer(Time currentTime, Behavior behavior) => throw new NotImplementedException();
+    public void RestartTimer(Time currentTime)
+    {
+        RestartTimer(currentTime, Behavior.Normal);
+    }
 
-    public void Reset() => throw new NotImplementedException();
+    public virtual void RestartTimer(Time currentTime, Behavior behavior)
+    {
+        _startTime = currentTime;
+        _buffer = 0;
+        TimeoutBehavior = behavior;
+    }
 
-    public void AddTimeoutBuffer(TimePassed buffer) => throw new NotImplementedException();
+    public virtual void Reset()
+    {
+        _buffer = 0;
+        TimeoutBehavior = Behavior.Inactive;
+    }
+
+    /// <summary>
+    /// Delays the next time-out by the given time.
+    /// </summary>
+    public void AddTimeoutBuffer(TimePassed buffer)
+    {
+        _buffer += buffer;
+    }
 }

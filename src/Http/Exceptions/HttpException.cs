@@ -1,8 +1,11 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpException : System.Exception
+/// <summary>
+/// A non-success HTTP answer, with its status code and body.
+/// </summary>
+public class HttpException(int statusCode, string body) : Exception($"HTTP {statusCode}: {body}")
 {
-    public int StatusCode { get; }
+    public int StatusCode { get; } = statusCode;
 
-    public string Body { get; }
+    public string Body { get; } = body;
 }

@@ -1,6 +1,3 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpInternalServerError : HttpException
-{
-
-}
+public class HttpInternalServerError(string body) : HttpException(500, body);

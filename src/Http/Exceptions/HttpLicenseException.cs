@@ -1,6 +1,3 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpLicenseException : HttpException
-{
-
-}
+public class HttpLicenseException(string body) : HttpException(402, body);

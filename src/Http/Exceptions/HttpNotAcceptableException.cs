@@ -1,6 +1,3 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpNotAcceptableException : HttpException
-{
-
-}
+public class HttpNotAcceptableException(string body) : HttpException(406, body);

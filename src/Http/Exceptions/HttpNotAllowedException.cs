@@ -1,6 +1,3 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpNotAllowedException : HttpException
-{
-
-}
+public class HttpNotAllowedException(string body) : HttpException(405, body);

@@ -1,6 +1,3 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpNotFoundException : HttpException
-{
-
-}
+public class HttpNotFoundException(string body) : HttpException(404, body);

@@ -1,6 +1,3 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpPreconditionFailedException : HttpException
-{
-
-}
+public class HttpPreconditionFailedException(string body) : HttpException(412, body);

@@ -1,6 +1,3 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpSeeOtherException : HttpException
-{
-
-}
+public class HttpSeeOtherException(string body) : HttpException(303, body);

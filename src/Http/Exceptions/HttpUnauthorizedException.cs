@@ -1,6 +1,3 @@
 namespace Shared.Http.Exceptions;
 
-public class HttpUnauthorizedException : HttpException
-{
-
-}
+public class HttpUnauthorizedException(string body) : HttpException(401, body);

@@ -1,6 +1,3 @@
 namespace Shared.Service.Exceptions;
 
-public class OnboardingProviderNotSupportedException : System.Exception
-{
-    public OnboardingProviderNotSupportedException(string message) { }
-}
+public class OnboardingProviderNotSupportedException(string message) : Exception(message);

@@ -1,6 +1,3 @@
 namespace Shared.Service.Exceptions;
 
-public class ProviderNotSupportedException : System.Exception
-{
-    public ProviderNotSupportedException(string message) { }
-}
+public class ProviderNotSupportedException(string message) : Exception(message);

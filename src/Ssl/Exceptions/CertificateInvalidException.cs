@@ -1,8 +1,10 @@
 namespace Shared.Ssl.Exceptions;
 
-public class CertificateInvalidException : System.Exception
+/// <summary>
+/// A server certificate that did not pass validation; InvalidCa when it does not chain to the pinned CA.
+/// </summary>
+public class CertificateInvalidException(bool invalidCa)
+    : Exception(invalidCa ? "The server certificate is not issued by the pinned CA." : "The server certificate is invalid.")
 {
-    public CertificateInvalidException(bool invalidCa) { }
-
-    public bool InvalidCa { get; }
+    public bool InvalidCa { get; } = invalidCa;
 }

@@ -1,6 +1,3 @@
 namespace Shared.Client.Logic.Exceptions;
 
-public class ApiVersionIncompatibleException : System.Exception
-{
-    public ApiVersionIncompatibleException(string message, System.Exception innerException) { }
-}
+public class ApiVersionIncompatibleException(string message, Exception innerException) : Exception(message, innerException);

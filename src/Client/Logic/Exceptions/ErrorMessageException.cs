@@ -2,11 +2,19 @@ using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Exceptions;
 
-public class ErrorMessageException : System.Exception
+/// <summary>
+/// A failure whose message is shown to the user.
+/// </summary>
+public class ErrorMessageException : Exception
 {
-    public ErrorMessageException(string message) { }
+    public ErrorMessageException(string message) : this(message, 0)
+    {
+    }
 
-    public ErrorMessageException(string message, int code) { }
+    public ErrorMessageException(string message, int code) : base(message)
+    {
+        ErrorMessage = new ErrorMessage(message, code);
+    }
 
     public ErrorMessage ErrorMessage { get; }
 }

@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Exceptions;
 
-public class IOErrorMessageException : ErrorMessageException
-{
-    public IOErrorMessageException(string message) : base(message) { }
-}
+/// <summary>
+/// A user-facing failure caused by the network or an unreachable controller.
+/// </summary>
+public class IOErrorMessageException(string message) : ErrorMessageException(message);

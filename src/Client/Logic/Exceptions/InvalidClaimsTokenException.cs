@@ -1,6 +1,3 @@
 namespace Shared.Client.Logic.Exceptions;
 
-public class InvalidClaimsTokenException : System.Exception
-{
-
-}
+public class InvalidClaimsTokenException(string message = "The claims token was rejected.") : Exception(message);

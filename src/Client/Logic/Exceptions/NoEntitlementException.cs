@@ -1,6 +1,3 @@
 namespace Shared.Client.Logic.Exceptions;
 
-public class NoEntitlementException : System.Exception
-{
-
-}
+public class NoEntitlementException(string message = "No entitlement token was issued.") : Exception(message);

@@ -1,7 +1,14 @@
 namespace Shared.Client.Logic.Exceptions;
 
-public class OnBoardingOtpException : System.Exception
+/// <summary>
+/// The controller asks for a one-time password to on-board the user.
+/// </summary>
+public class OnBoardingOtpException : Exception
 {
+    public OnBoardingOtpException() : base("On-boarding with a one-time password is required.")
+    {
+    }
+
     public string OtpMessage { get; set; }
 
     public string Username { get; set; }

@@ -1,6 +1,3 @@
 namespace Shared.Client.Logic.Components.ControlChannel;
 
-public class InvalidDeviceClaimsException : System.Exception
-{
-
-}
+public class InvalidDeviceClaimsException(string message) : Exception(message);

@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.ControlChannel;
 
-public class NewClaimsTokenRequiredException : System.Exception
+public class NewClaimsTokenRequiredException(string message, string tokenId) : Exception(message)
 {
-    public string TokenId { get; }
+    public string TokenId { get; } = tokenId;
 }

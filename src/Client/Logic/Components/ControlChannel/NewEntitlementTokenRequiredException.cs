@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.ControlChannel;
 
-public class NewEntitlementTokenRequiredException : System.Exception
+public class NewEntitlementTokenRequiredException(string message, string tokenId) : Exception(message)
 {
-    public string TokenId { get; }
+    public string TokenId { get; } = tokenId;
 }

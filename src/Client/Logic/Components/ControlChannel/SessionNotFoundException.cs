@@ -1,6 +1,3 @@
 namespace Shared.Client.Logic.Components.ControlChannel;
 
-public class SessionNotFoundException : System.Exception
-{
-
-}
+public class SessionNotFoundException(string message) : Exception(message);

@@ -1,8 +1,10 @@
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
+using Shared.Client.Logic.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller.Exceptions;
 
-public class ControllerApiVersionIncompatibleException : Shared.Client.Logic.Exceptions.ApiVersionIncompatibleException
+public class ControllerApiVersionIncompatibleException(string message, Exception innerException, NotAcceptableRestErrorContract errorContract)
+    : ApiVersionIncompatibleException(message, innerException)
 {
-    public ControllerApiVersionIncompatibleException(string message, System.Exception innerException, NotAcceptableRestErrorContract errorContract) : base(message, innerException) { }
+    public NotAcceptableRestErrorContract ErrorContract { get; } = errorContract;
 }
