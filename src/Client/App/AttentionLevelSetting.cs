@@ -1,6 +1,11 @@
 namespace Shared.Client.App;
 
+/// <summary>
+/// How strongly the UI draws attention to the client's state.
+/// </summary>
 public enum AttentionLevelSetting
 {
-    None
+    Normal,
+    Low,
+    High
 }

@@ -1,10 +1,19 @@
 namespace Shared.Client.DeviceClaims;
 
-public class Os
+/// <summary>
+/// Operating system details reported in device claims and logs.
+/// </summary>
+public class Os(string name, string family, string version, string type, string architecture, string machineName)
 {
-    public Os(string name, string family, string version, string type, string architecture, string machineName) { }
+    public string Name { get; } = name;
 
-    public string Name { get; }
+    public string Family { get; } = family;
 
-    public string Version { get; }
+    public string Version { get; } = version;
+
+    public string Type { get; } = type;
+
+    public string Architecture { get; } = architecture;
+
+    public string MachineName { get; } = machineName;
 }

@@ -1,6 +1,13 @@
 namespace Shared.Client.App.Interfaces;
 
+/// <summary>
+/// Platform services around the UI: cookie clean-up and pausing the client.
+/// </summary>
 public interface IPlatformTools
 {
+    void ClearCookies();
 
+    bool ShouldIBeRunning { get; }
+
+    bool Pause { set; }
 }

@@ -2,5 +2,6 @@ namespace Shared.Client.Logic.Components.Session;
 
 public static class ConnectionStatusExtensions
 {
-    public static bool IsLoggedIn(this ConnectionStatus status) => throw new NotImplementedException();
+    public static bool IsLoggedIn(this ConnectionStatus status) =>
+        status is ConnectionStatus.LoggedIn or ConnectionStatus.Connected;
 }

@@ -1,3 +1,4 @@
+using System.Threading;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.Logic.Components.Profiles;
@@ -45,4 +46,9 @@ public interface ISessionLogic : System.IDisposable
     void AbortPendingUserActions(System.Type userActionType);
 
     void LogExtraInfo(string systemTempDir);
+
+    /// <summary>
+    /// Whether the profile's controller answers now; used to choose within a profile group.
+    /// </summary>
+    Task<bool> IsAvailableAsync(CancellationToken cancellationToken);
 }

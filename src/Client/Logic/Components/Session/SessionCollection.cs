@@ -1,39 +1,116 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Profiles;
 
 namespace Shared.Client.Logic.Components.Session;
 
-public class SessionCollection
+/// <summary>
+/// The sessions (one per profile), the current one and the queued changes that
+/// SessionCollectionLogic applies. Queues may be filled from any thread; the list and the current
+/// session are changed by the processing loop.
+/// </summary>
+public class SessionCollection(Setup.Setup setup, ISettingsManager settingsManager)
 {
-    public List<ISessionLogic> SessionLogics { get; }
+    private readonly ConcurrentQueue<ISessionLogic> _removals = new();
+    private readonly ConcurrentQueue<Profile> _additions = new();
+    private readonly ConcurrentQueue<Profile> _selections = new();
+    private ISessionLogic _currentSessionLogic;
 
-    public ISessionLogic CurrentSessionLogic { get; set; }
+    public List<ISessionLogic> SessionLogics { get; } = [];
 
-    public IEnumerable<Profile> Profiles { get; }
+    /// <summary>
+    /// Setting a different session raises OnSessionChanging with the new one while the old one is
+    /// still current.
+    /// </summary>
+    public ISessionLogic CurrentSessionLogic
+    {
+        get => _currentSessionLogic;
+        set
+        {
+            if (ReferenceEquals(_currentSessionLogic, value))
+            {
+                return;
+            }
 
-    public Profile SelectedProfile { get; }
+            OnSessionChanging?.Invoke(value);
+            _currentSessionLogic = value;
+        }
+    }
+
+    public IEnumerable<Profile> Profiles => setup.Profiles;
+
+    public Profile SelectedProfile => CurrentSessionLogic?.Profile;
 
     public event Action<ISessionLogic> OnSessionChanging;
 
     public event Action OnStartProfileSwitch;
 
-    public bool HasQueuedSessionSelections() => throw new NotImplementedException();
+    public bool HasQueuedSessionSelections() => !_selections.IsEmpty;
 
-    public bool TryGetSessionLogics(Profile profile, out List<ISessionLogic> sessionLogics) => throw new NotImplementedException();
+    /// <summary>
+    /// The sessions a selection of the profile chooses from: every session of its group, or its own.
+    /// </summary>
+    public bool TryGetSessionLogics(Profile profile, out List<ISessionLogic> sessionLogics)
+    {
+        sessionLogics = profile.Grouping is null
+            ? SessionLogics.Where(s => s.Profile.ExtractedId == profile.ExtractedId).ToList()
+            : SessionLogics.Where(s => string.Equals(s.Profile.Grouping?.Name, profile.Grouping.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+        return sessionLogics.Count > 0;
+    }
 
-    public bool TryGetSessionLogic(Profile profile, out ISessionLogic sessionLogic) => throw new NotImplementedException();
+    public bool TryGetSessionLogic(Profile profile, out ISessionLogic sessionLogic)
+    {
+        sessionLogic = SessionLogics.FirstOrDefault(s => s.Profile.ExtractedId == profile.ExtractedId);
+        return sessionLogic is not null;
+    }
 
-    public bool TryDequeueSessionRemoval(out ISessionLogic sessionLogic) => throw new NotImplementedException();
+    public void QueueSessionRemoval(ISessionLogic sessionLogic) => _removals.Enqueue(sessionLogic);
 
-    public bool TryDequeueSessionAddition(out Profile profile) => throw new NotImplementedException();
+    public void QueueSessionAddition(Profile profile) => _additions.Enqueue(profile);
 
-    public bool TryDequeueSessionSelection(out Profile profile) => throw new NotImplementedException();
+    /// <summary>
+    /// A null profile (nothing left to select) is ignored.
+    /// </summary>
+    public void QueueSessionSelection(Profile profile)
+    {
+        if (profile is null)
+        {
+            return;
+        }
 
-    public Profile GetFirstPrioritizedProfile() => throw new NotImplementedException();
+        _selections.Enqueue(profile);
+        OnStartProfileSwitch?.Invoke();
+    }
 
-    public Profile GetFirstPrioritizedProfile(Profile excludedProfile) => throw new NotImplementedException();
+    public bool TryDequeueSessionRemoval(out ISessionLogic sessionLogic) => _removals.TryDequeue(out sessionLogic);
 
-    public void QueueSessionSelection(Profile profile) => throw new NotImplementedException();
+    public bool TryDequeueSessionAddition(out Profile profile) => _additions.TryDequeue(out profile);
 
-    public void ClearSessions() => throw new NotImplementedException();
+    public bool TryDequeueSessionSelection(out Profile profile) => _selections.TryDequeue(out profile);
+
+    public Profile GetFirstPrioritizedProfile() => GetFirstPrioritizedProfile(null);
+
+    /// <summary>
+    /// The profile selected last (kept in the settings) when it still exists, otherwise the first
+    /// profile; the excluded profile (compared by reference) is never returned.
+    /// </summary>
+    public Profile GetFirstPrioritizedProfile(Profile excludedProfile)
+    {
+        var candidates = setup.Profiles.Where(p => !ReferenceEquals(p, excludedProfile)).ToList();
+        var selectedId = settingsManager.Profile;
+        return candidates.FirstOrDefault(p => p.ExtractedId == selectedId) ?? candidates.FirstOrDefault();
+    }
+
+    public void ClearSessions()
+    {
+        CurrentSessionLogic = null;
+        foreach (var sessionLogic in SessionLogics)
+        {
+            sessionLogic.Dispose();
+        }
+
+        SessionLogics.Clear();
+    }
 }

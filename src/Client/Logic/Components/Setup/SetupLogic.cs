@@ -1,19 +1,137 @@
+using System.Collections.Generic;
+using System.Linq;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.Types;
+using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Setup;
 
-public class SetupLogic
+/// <summary>
+/// Owns the profile list: adds profiles from URLs, selects and removes them and keeps them on disk.
+/// Session changes are only queued on the SessionCollection; SessionCollectionLogic applies them on
+/// its next pass.
+/// </summary>
+public class SetupLogic(Setup setup, SessionCollection sessionCollection)
 {
     public event Action OnSetupUpdated;
 
-    public Task ReloadProfilesForWebAsync() => throw new NotImplementedException();
+    public IReadOnlyList<Profile> Profiles => setup.Profiles;
 
-    public Task SetProfileAsync(string profileId) => throw new NotImplementedException();
+    public Profile SelectedProfile => sessionCollection.SelectedProfile;
 
-    public Task RemoveProfileAsync(Profile profile) => throw new NotImplementedException();
+    public Profile FindProfile(string profileId) => setup.Find(profileId);
 
+    /// <summary>
+    /// Loads the stored profiles and queues a session for each.
+    /// </summary>
+    public Task LoadAsync()
+    {
+        setup.Load();
+        foreach (var profile in setup.Profiles)
+        {
+            sessionCollection.QueueSessionAddition(profile);
+        }
+
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Adds (or updates) the profile of a profile URL and selects it. A URL that does not parse
+    /// throws an ErrorMessageException with the reason.
+    /// </summary>
+    public Profile AddProfileFromUrl(string url)
+    {
+        if (!Profile.TryParse(url, out var profile, out var error))
+        {
+            throw new ErrorMessageException(error);
+        }
+
+        var existing = setup.Find(profile.ExtractedId);
+        if (existing is not null && existing.Url == url)
+        {
+            Log.Info($"{profile.ToLogString()} is already known; selecting it.");
+            sessionCollection.QueueSessionSelection(existing);
+            return existing;
+        }
+
+        var replaced = setup.AddOrReplace(profile);
+        setup.Save();
+        if (replaced is not null && sessionCollection.TryGetSessionLogic(replaced, out var oldSession))
+        {
+            Log.Info($"{profile.ToLogString()} changed; its session is recreated.");
+            sessionCollection.QueueSessionRemoval(oldSession);
+        }
+
+        Log.Info($"Added {profile.ToLogString()}.");
+        sessionCollection.QueueSessionAddition(profile);
+        sessionCollection.QueueSessionSelection(profile);
+        OnSetupUpdated?.Invoke();
+        return profile;
+    }
+
+    public Task SetProfileAsync(string profileId)
+    {
+        var profile = setup.Find(profileId);
+        if (profile is null)
+        {
+            Log.Warn($"No profile with id '{profileId}' to select.");
+            return Task.CompletedTask;
+        }
+
+        sessionCollection.QueueSessionSelection(profile);
+        return Task.CompletedTask;
+    }
+
+    public Task RemoveProfileAsync(Profile profile)
+    {
+        if (!setup.Remove(profile.ExtractedId))
+        {
+            Log.Warn($"{profile.ToLogString()} is not in the setup.");
+            return Task.CompletedTask;
+        }
+
+        setup.Save();
+        Log.Info($"Removed {profile.ToLogString()}.");
+        if (sessionCollection.TryGetSessionLogic(profile, out var session))
+        {
+            sessionCollection.QueueSessionRemoval(session);
+        }
+
+        OnSetupUpdated?.Invoke();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Reads the profiles again from disk (they may have been written by another instance) and queues
+    /// the sessions of removed and added profiles.
+    /// </summary>
+    public Task ReloadProfilesForWebAsync()
+    {
+        var before = setup.Profiles;
+        setup.Load();
+        var after = setup.Profiles;
+
+        foreach (var removed in before.Where(b => after.All(a => a.Url != b.Url)))
+        {
+            if (sessionCollection.TryGetSessionLogic(removed, out var session))
+            {
+                sessionCollection.QueueSessionRemoval(session);
+            }
+        }
+
+        foreach (var added in after.Where(a => before.All(b => b.Url != a.Url)))
+        {
+            sessionCollection.QueueSessionAddition(added);
+        }
+
+        OnSetupUpdated?.Invoke();
+        return Task.CompletedTask;
+    }
+
+    // Profile configurations pushed by the controller are part 5's.
     public bool HandleProfileConfiguration(ProfileSettingsContract profileSettings, ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, bool applyProfilesDirectly) => throw new NotImplementedException();
 
     public Task ApplyProfileConfigurationsFromDiskAsync() => throw new NotImplementedException();

@@ -19,7 +19,19 @@ public interface IActionCenter
 
     IUserAction GetUserActionFromId(string id);
 
+    /// <summary>
+    /// Adds the action to the pending ones (or keeps its place when already pending) and tells the UI.
+    /// </summary>
     void RequestNewInput(IUserAction action);
 
-    void RemoveRequest(IUserAction action, bool flag);
+    /// <summary>
+    /// Removes the action; notify false removes it without telling the UI.
+    /// </summary>
+    void RemoveRequest(IUserAction action, bool notify);
+
+    void SendWeblink(string url);
+
+    void SendSamlLink(string url, Guid? liveAppInstance);
+
+    void SendCurrentState();
 }

@@ -5,8 +5,6 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public interface ILoginAction : IUserAction
 {
-    ErrorMessage ErrorMessage { get; set; }
-
     ErrorMessage LogoutErrorMessage { get; set; }
 
     bool GoToLogin { get; }
@@ -16,4 +14,12 @@ public interface ILoginAction : IUserAction
     event Action OnUserInput;
 
     event Action OnCancel;
+
+    void Submit();
+
+    void SubmitWithProcessing();
+
+    void Cancel();
+
+    void RemoveErrorMessage();
 }
