@@ -1,10 +1,87 @@
+using System.IO;
+using Shared.Client.App;
+using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Implementations;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.ClientIdle;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.Logic.Factory;
 
+/// <summary>
+/// Creates and connects the long-lived objects of the client over one data folder (settings,
+/// secure storage, profiles, sessions, status provider) and the business logic that runs them.
+/// </summary>
 public class LogicFactory
 {
+    public LogicFactory(string dataFolder, ClientType clientType, string cryptoKey = null, bool isService = false)
+    {
+        DataFolder = dataFolder;
+        Directory.CreateDirectory(dataFolder);
+        SettingsManager = new SettingsManager(dataFolder, isService);
+        SecureStorage = new SecureStorage(dataFolder);
+        SystemInformationProvider = clientType == ClientType.Web
+            ? new WebSystemInformationProvider(Path.Combine(dataFolder, "logs"))
+            : new NullSystemInformationProvider();
+        OsInformation = SystemInformationProvider.OsInformation;
+
+        var setup = new Setup(Path.Combine(dataFolder, "profiles.json"));
+        AppSettings = new AppSettings(setup)
+        {
+            ClientType = clientType,
+            AutoStart = SettingsManager.AutoStart,
+            AutoSaml = SettingsManager.AutoSaml,
+            KeepCredentials = SettingsManager.KeepCredentials,
+            PinCaching = SettingsManager.PinCaching,
+            NoIntroMessage = SettingsManager.NoIntroMessage,
+            CryptoKey = cryptoKey,
+            LastProfileSwitch = new SwitchingProfileInformation
+            {
+                SwitchingStatus = ProfileSwitching.Done,
+                Timestamp = DateTimeOffset.Now
+            }
+        };
+
+        SessionCollection = new SessionCollection(setup, SettingsManager);
+        SetupLogic = new SetupLogic(setup, SessionCollection);
+        LogPackageHandler = new LogPackageHandler();
+        StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, SettingsManager, SecureStorage,
+            SystemInformationProvider, AppSettings, SessionCollection);
+        ClientIdleLogic = new ClientIdleLogic();
+        var sessionLogicFactory = new SessionLogicFactory(AppSettings, SecureStorage, SystemInformationProvider,
+            () => StatusProvider.ShouldAutoLogin);
+        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection, ClientIdleLogic);
+        StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
+        // Part 4: the VPN driver (ProxyVpnDriver with NullProxyAutoConfig) is created here.
+    }
+
+    public string DataFolder { get; }
+
     public Os OsInformation { get; }
 
-    public BusinessLogic CreateBusinessLogic(bool waitForReady) => throw new NotImplementedException();
+    public ISettingsManager SettingsManager { get; }
+
+    public ISecureStorage SecureStorage { get; }
+
+    public ISystemInformationProvider SystemInformationProvider { get; }
+
+    public AppSettings AppSettings { get; }
+
+    public SessionCollection SessionCollection { get; }
+
+    public SetupLogic SetupLogic { get; }
+
+    public LogPackageHandler LogPackageHandler { get; }
+
+    public StatusProvider StatusProvider { get; }
+
+    public ClientIdleLogic ClientIdleLogic { get; }
+
+    public SessionCollectionLogic SessionCollectionLogic { get; }
+
+    public BusinessLogic CreateBusinessLogic(bool waitForReady) =>
+        new(waitForReady, SetupLogic, SessionCollectionLogic, StatusProvider);
 }

@@ -51,4 +51,9 @@ public interface ISessionLogic : System.IDisposable
     /// Whether the profile's controller answers now; used to choose within a profile group.
     /// </summary>
     Task<bool> IsAvailableAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// How long the signed-in session may go without user activity (from the controller), or null.
+    /// </summary>
+    TimeSpan? InactivityTimeout { get; }
 }

@@ -1,3 +1,4 @@
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.IdentityProviders;
@@ -5,13 +6,28 @@ using Shared.Client.Logic.IdentityProviders.Handler;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
-public class UserActionLifeCycleLogic
+/// <summary>
+/// Turns consumables (message of the day, password warning, MFA and token renewal, gateway
+/// remedies) into user actions of the session's action center and completes them when the UI
+/// answers. The consumables are part 5's; this part removes requests on logout.
+/// </summary>
+public class UserActionLifeCycleLogic(ActionCenter actionCenter)
 {
+    public ActionCenter ActionCenter { get; } = actionCenter;
+
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => throw new NotImplementedException();
 
     public void TokenRenewalResult(ErrorMessage errorMessage) => throw new NotImplementedException();
 
     public Task ConsumeAsync(IConsumable consumable) => throw new NotImplementedException();
 
-    public void RemoveRequests(System.Type userActionType) => throw new NotImplementedException();
+    public Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration) => throw new NotImplementedException();
+
+    /// <summary>
+    /// Removes every pending action of the type (or a subtype).
+    /// </summary>
+    public void RemoveRequests(Type userActionType)
+    {
+        ActionCenter.RemoveRequests(userActionType);
+    }
 }

@@ -4,6 +4,8 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
 using Shared.Cryptography;
 using Shared.Debug;
 
@@ -91,7 +93,7 @@ public class ConnectCredentialsLoginHandler(
 
         try
         {
-            ApplyCredentials(username, password.Clone());
+            ApplyCredentials(username, password);
             await LoginAsync();
             if (action.RememberMe)
             {
@@ -138,7 +140,11 @@ public class ConnectCredentialsLoginHandler(
 
     private void ApplyCredentials(string username, SecureBytes password)
     {
-        // TODO(merge part 2): set the username and password on the credentials identity provider.
-        throw new ErrorMessageException("Credentials sign-in needs the controller part.");
+        if (LoginData.IdentityProvider is not CredentialsProvider credentialsProvider)
+        {
+            throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
+        }
+
+        credentialsProvider.SetCredentials(username, password);
     }
 }
