@@ -2,9 +2,10 @@ using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower;
 
-public class EmpowerRpcServiceHandshake
+/// <summary>
+/// Base of the UI's JSON-RPC target: what every UI connection is served from.
+/// </summary>
+public class EmpowerRpcServiceHandshake(StatusProvider statusProvider)
 {
-    public EmpowerRpcServiceHandshake(StatusProvider statusProvider) { }
-
-    public StatusProvider StatusProvider { get; }
+    public StatusProvider StatusProvider { get; } = statusProvider;
 }

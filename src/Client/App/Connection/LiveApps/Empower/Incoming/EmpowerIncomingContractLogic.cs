@@ -1,16 +1,57 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Exceptions;
+using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 
-public class EmpowerIncomingContractLogic
+/// <summary>
+/// Runs the UI's requests. Every request counts as user activity (onActivity).
+/// </summary>
+public class EmpowerIncomingContractLogic(StatusProvider statusProvider, Action onActivity = null)
 {
-    public object ContractResponse(IContractLogic contractLogic) => throw new NotImplementedException();
+    /// <summary>
+    /// The contract logic's value as a successful ContractResult, or its ErrorMessageException as a
+    /// failed one.
+    /// </summary>
+    public object ContractResponse(IContractLogic contractLogic)
+    {
+        onActivity?.Invoke();
+        try
+        {
+            var value = contractLogic.Execute(statusProvider);
+            return value as ContractResult ?? ContractResult.Ok(value);
+        }
+        catch (ErrorMessageException e)
+        {
+            Log.Info($"{contractLogic.GetType().Name} refused: {e.ErrorMessage}");
+            return ContractResult.Failed(e.ErrorMessage);
+        }
+    }
 
-    public void Logout() => throw new NotImplementedException();
+    /// <summary>
+    /// Signs out; remembered credentials stay for the next sign-in.
+    /// </summary>
+    public void Logout()
+    {
+        onActivity?.Invoke();
+        statusProvider.Logout(false);
+    }
 
-    public Task SuspendAsync() => throw new NotImplementedException();
+    public Task SuspendAsync()
+    {
+        onActivity?.Invoke();
+        return statusProvider.SuspendAsync();
+    }
 
-    public void Resume() => throw new NotImplementedException();
+    public void Resume()
+    {
+        onActivity?.Invoke();
+        statusProvider.Resume();
+    }
 
-    public void Shutdown() => throw new NotImplementedException();
+    public void Shutdown()
+    {
+        statusProvider.Shutdown();
+    }
 }

@@ -1,8 +1,60 @@
+using System.Collections.Generic;
+using System.Linq;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Types;
+
 namespace Shared.Client.App.Connection.LiveApps.Empower.View;
 
 /// <summary>
-/// The state the UI shows, sent with the currentState notification.
+/// The state the UI shows, sent with the currentState notification: the current session's status,
+/// error and pending actions, the profiles, the settings and the controller's client settings.
 /// </summary>
 public class CurrentStateView
 {
+    public string ConnectionStatus { get; init; }
+
+    public bool Suspended { get; init; }
+
+    public ErrorMessage Error { get; init; }
+
+    public List<ProfileView> Profiles { get; init; }
+
+    public string SelectedProfile { get; init; }
+
+    public bool ProfileSelectionOngoing { get; init; }
+
+    public bool IsFallback { get; init; }
+
+    public string ProfileSwitch { get; init; }
+
+    public List<Dictionary<string, object>> Actions { get; init; }
+
+    public SettingsView Settings { get; init; }
+
+    public ControllerDefinedClientSettings ClientSettings { get; init; }
+
+    public bool PortalBannerShown { get; init; }
+
+    public string HelpUrl { get; init; }
+
+    public static CurrentStateView Create(StatusProvider statusProvider)
+    {
+        var status = statusProvider.ConnectionStatus.ToString();
+        return new CurrentStateView
+        {
+            ConnectionStatus = char.ToLowerInvariant(status[0]) + status[1..],
+            Suspended = statusProvider.Suspended,
+            Error = statusProvider.SessionDetailsHandler.SessionDetails.ErrorMessage,
+            Profiles = statusProvider.SetupLogic.Profiles.Select(p => new ProfileView(p)).ToList(),
+            SelectedProfile = statusProvider.SetupLogic.SelectedProfile?.ExtractedId,
+            ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
+            IsFallback = statusProvider.IsSessionFallback(),
+            ProfileSwitch = statusProvider.AppSettings.LastProfileSwitch?.SwitchingStatus.ToString(),
+            Actions = statusProvider.GetPendingConsumerActions().Select(ActionView.Create).ToList(),
+            Settings = new SettingsView(statusProvider.AppSettings),
+            ClientSettings = statusProvider.ClientSettings,
+            PortalBannerShown = statusProvider.SessionDetailsHandler.SessionDetails.PortalBannerShown,
+            HelpUrl = statusProvider.HelpUrl
+        };
+    }
 }

@@ -1,7 +1,16 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
+/// <summary>
+/// Stops choosing within a profile group; the previous profile stays.
+/// </summary>
 public class AbortProfileSelectionContractLogic(EmptyContract contract) : ContractLogic<EmptyContract>(contract)
 {
+    public override object Execute(StatusProvider statusProvider)
+    {
+        statusProvider.AbortProfileSelection();
+        return null;
+    }
 }

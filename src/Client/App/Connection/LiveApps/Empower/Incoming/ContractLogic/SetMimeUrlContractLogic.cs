@@ -1,7 +1,30 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Exceptions;
+using Shared.Utility.Url;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
+/// <summary>
+/// An evsatix:// URL from the UI (typed in, or opened from the browser). A profile URL adds the
+/// profile and selects it; with AutoLogin the session may then sign in by itself. Returns the
+/// profile's id.
+/// </summary>
 public class SetMimeUrlContractLogic(UrlContract contract) : ContractLogic<UrlContract>(contract)
 {
+    public override object Execute(StatusProvider statusProvider)
+    {
+        if (!EvsatixUrlValidator.IsSafeUrl(Contract.Url))
+        {
+            throw new ErrorMessageException("The address is not a valid profile URL.");
+        }
+
+        var profile = statusProvider.SetupLogic.AddProfileFromUrl(Contract.Url);
+        if (Contract.AutoLogin)
+        {
+            statusProvider.ShouldAutoLogin = true;
+        }
+
+        return new { Profile = profile.ExtractedId };
+    }
 }

@@ -1,7 +1,13 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 public class SetPinCachingContractLogic(SetPinCachingContract contract) : ContractLogic<SetPinCachingContract>(contract)
 {
+    public override object Execute(StatusProvider statusProvider)
+    {
+        statusProvider.SetPinCaching(Contract.PinCaching);
+        return null;
+    }
 }
