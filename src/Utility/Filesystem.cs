@@ -253,7 +253,7 @@ public static class Filesystem
 
         foreach (var di in dirInfo.GetDirectories())
         {
-            didRemove = didRemove && RemoveFolder(di.FullName);
+            didRemove = didRemove && RemoveFilesInFolder(di, logFileErrors);
             try
             {
                 di.Delete();

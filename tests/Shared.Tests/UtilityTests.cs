@@ -93,6 +93,8 @@ public class UtilityTests : IDisposable
 
         Assert.Equal("new", File.ReadAllText(Path.Combine(target, "a.txt")));
         Assert.Equal("b", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
+        Assert.True(Filesystem.RemoveFolder(source));
+        Assert.False(Directory.Exists(source));
     }
 
     [Fact]
