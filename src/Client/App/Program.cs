@@ -66,15 +66,16 @@ public static class Program
         var listenerFactory = new UiServiceListenerFactory(settings.UiPort, statusProvider, incomingContractLogic,
             settings.ClientType == ClientType.Web);
 
-        using var app = new App(logicFactory, listenerFactory);
-        using var stopSignals = RegisterStopSignals(statusProvider.Shutdown);
-        using var stopChecks = new CancellationTokenSource();
-        var listenerChecks = CheckListenerAsync(app, stopChecks.Token);
+        using (var app = new App(logicFactory, listenerFactory))
+        using (RegisterStopSignals(statusProvider.Shutdown))
+        using (var stopChecks = new CancellationTokenSource())
+        {
+            var listenerChecks = CheckListenerAsync(app, stopChecks.Token);
+            await app.RunUntilExit();
+            stopChecks.Cancel();
+            await listenerChecks;
+        }
 
-        await app.RunUntilExit();
-
-        stopChecks.Cancel();
-        await listenerChecks;
         Log.Info("Client stopped.");
         return 0;
     }

@@ -61,6 +61,7 @@ public class SessionLogic : ISessionLogic
     private ErrorMessage _logoutErrorMessage;
     private (bool RemoveCredentials, ErrorMessage ErrorMessage)? _requestedLogout;
     private bool _autoLoginBlocked;
+    private bool _autoLoginTried;
     private bool _sitesDeployed;
     private bool _disposed;
 
@@ -234,6 +235,7 @@ public class SessionLogic : ISessionLogic
         {
             SetStatus(ConnectionStatus.WaitingForLogin);
             var allowAutoLogin = _shouldAutoLogin() && !_autoLoginBlocked;
+            _autoLoginTried = allowAutoLogin;
             var (done, result) = await AutoLoginAsync(allowAutoLogin);
             if (done)
             {
@@ -249,6 +251,13 @@ public class SessionLogic : ISessionLogic
 
         if (!_loginTask.IsCompleted)
         {
+            // The UI may allow automatic sign-in (ready) after the round started: start it again.
+            if (!_autoLoginTried && _loginState == LoginState.Login && _shouldAutoLogin() && !_autoLoginBlocked &&
+                ConnectionStatus == ConnectionStatus.WaitingForLogin)
+            {
+                StartLoginRound(LoginHandlerFactory.Create(this, Profile.IdentityProvider));
+            }
+
             return;
         }
 

@@ -25,7 +25,7 @@ public class CurrentStateView
 
     public bool IsFallback { get; init; }
 
-    public string ProfileSwitch { get; init; }
+    public ProfileSwitching? ProfileSwitch { get; init; }
 
     public List<Dictionary<string, object>> Actions { get; init; }
 
@@ -49,7 +49,7 @@ public class CurrentStateView
             SelectedProfile = statusProvider.SetupLogic.SelectedProfile?.ExtractedId,
             ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
             IsFallback = statusProvider.IsSessionFallback(),
-            ProfileSwitch = statusProvider.AppSettings.LastProfileSwitch?.SwitchingStatus.ToString(),
+            ProfileSwitch = statusProvider.AppSettings.LastProfileSwitch?.SwitchingStatus,
             Actions = statusProvider.GetPendingConsumerActions().Select(ActionView.Create).ToList(),
             Settings = new SettingsView(statusProvider.AppSettings),
             ClientSettings = statusProvider.ClientSettings,
