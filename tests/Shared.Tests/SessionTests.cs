@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
+
+namespace Shared.Tests;
+
+public class SessionTests
+{
+    /// <summary>
+    /// A profile URL as the controller prints it.
+    /// </summary>
+    public static string ProfileUrl(string host, string name, string provider = "local", object grouping = null,
+        string caFingerprint = null)
+    {
+        var json = JsonSerializer.Serialize(new
+        {
+            name,
+            caFingerprint = caFingerprint ?? new string('a', 64),
+            nextCaFingerprint = (string)null,
+            identityProvider = provider,
+            grouping
+        });
+        return $"evsatix://{host}/{Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_')}";
+    }
+
+    [Fact]
+    public void ProfileUrlGivesProfile()
+    {
+        var profile = Profile.Parse(ProfileUrl("Controller.Example:8443", "Office", "ldap", new { name = "eu", weight = 2 }));
+
+        Assert.Equal(("controller.example:8443/Office", "Office", "ldap"), (profile.ExtractedId, profile.Name, profile.IdentityProviderName));
+        Assert.Equal(("eu", 2), (profile.Grouping.Name, profile.Grouping.Weight));
+        Assert.Equal(new string('a', 64), profile.CaFingerprint);
+    }
+
+    [Theory]
+    [InlineData("https://controller.example/abc")]
+    [InlineData("evsatix://controller.example/not-base64-json")]
+    [InlineData("evsatix://controller.example/a/b")]
+    [InlineData("evsatix://user@controller.example/abc")]
+    public void BadProfileUrlIsRefused(string url)
+    {
+        Assert.False(Profile.TryParse(url, out _, out var error));
+        Assert.NotNull(error);
+    }
+
+    [Fact]
+    public void ProfileWithoutValidFingerprintIsRefused()
+    {
+        Assert.False(Profile.TryParse(ProfileUrl("c.example", "P", caFingerprint: "abc"), out _, out var error));
+        Assert.Contains("fingerprint", error);
+    }
+
+    [Fact]
+    public void WeightDecidesTheDrawAndFallbackIsNeverDrawnWithWeightedProfiles()
+    {
+        var heavy = FakeSession.Create("heavy", 3);
+        var light = FakeSession.Create("light", 1);
+        var fallback = FakeSession.Create("fallback", 0);
+        var sessions = new List<ISessionLogic> { heavy, light, fallback };
+        var random = new Random(7);
+
+        var draws = Enumerable.Range(0, 4000).Select(_ => sessions.SelectSessionLogicOnWeight(random)).ToList();
+
+        Assert.DoesNotContain(fallback, draws);
+        Assert.InRange(draws.Count(s => s == heavy) / (double)draws.Count, 0.7, 0.8);
+        Assert.Same(fallback, new List<ISessionLogic> { fallback }.SelectSessionLogicOnWeight(random));
+    }
+
+    [Fact]
+    public async Task FallbackIsChosenOnlyWhenNoWeightedProfileIsReachable()
+    {
+        var weighted = FakeSession.Create("weighted", 5, available: false);
+        var fallback = FakeSession.Create("fallback", 0);
+        var sessions = new List<ISessionLogic> { fallback, weighted };
+
+        Assert.Same(fallback, await sessions.SelectSessionLogicAsync(DateTimeOffset.UtcNow, CancellationToken.None));
+
+        ((FakeSession)(object)weighted).Available = true;
+        Assert.Same(weighted, await sessions.SelectSessionLogicAsync(DateTimeOffset.UtcNow, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task SignedInProfileOfTheGroupStaysAndAbortStopsTheChoice()
+    {
+        var weighted = FakeSession.Create("weighted", 5);
+        var signedIn = FakeSession.Create("fallback", 0, status: ConnectionStatus.LoggedIn);
+
+        Assert.Same(signedIn, await new List<ISessionLogic> { weighted, signedIn }.SelectSessionLogicAsync(DateTimeOffset.UtcNow, CancellationToken.None));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new List<ISessionLogic> { weighted, FakeSession.Create("other", 1) }
+            .SelectSessionLogicAsync(DateTimeOffset.UtcNow, new CancellationToken(true)));
+    }
+
+    /// <summary>
+    /// An ISessionLogic with a grouped profile, a status and a reachability; other members are not used.
+    /// </summary>
+    public class FakeSession : DispatchProxy
+    {
+        public Profile Profile;
+        public ConnectionStatus Status;
+        public bool Available;
+
+        public static ISessionLogic Create(string name, int weight, bool available = true, ConnectionStatus status = ConnectionStatus.Idle)
+        {
+            var session = DispatchProxy.Create<ISessionLogic, FakeSession>();
+            var fake = (FakeSession)(object)session;
+            fake.Profile = Profile.Parse(ProfileUrl($"{name}.example", name, grouping: new { name = "group", weight }));
+            fake.Available = available;
+            fake.Status = status;
+            return session;
+        }
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args) => targetMethod.Name switch
+        {
+            "get_Profile" => Profile,
+            "get_ConnectionStatus" => Status,
+            "get_UnavailableAt" => DateTimeOffset.MaxValue,
+            nameof(ISessionLogic.IsAvailableAsync) => Task.FromResult(Available),
+            _ => throw new NotSupportedException(targetMethod.Name)
+        };
+    }
+}
