@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Cryptography;
 
 namespace Shared.Tests;
 
@@ -96,6 +100,30 @@ public class SessionTests
         Assert.Same(signedIn, await new List<ISessionLogic> { weighted, signedIn }.SelectSessionLogicAsync(DateTimeOffset.UtcNow, CancellationToken.None));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new List<ISessionLogic> { weighted, FakeSession.Create("other", 1) }
             .SelectSessionLogicAsync(DateTimeOffset.UtcNow, new CancellationToken(true)));
+    }
+
+    [Fact]
+    public void RememberedPasswordIsEncryptedWithTheCryptoKey()
+    {
+        var folder = Directory.CreateTempSubdirectory("credentials-").FullName;
+        var storage = new SecureStorage(folder);
+        var key = "key-1";
+        var credentials = new RememberedCredentials(storage, () => key);
+
+        credentials.Store("profile", "alice", new SecureBytes("secret-a"));
+
+        Assert.DoesNotContain("secret-a", storage.FetchCredentials("profile"));
+        Assert.True(credentials.TryFetch("profile", out var username, out var password));
+        Assert.Equal(("alice", "secret-a"), (username, password.ToUnsecureString()));
+        key = "key-2";
+        Assert.False(credentials.TryFetch("profile", out _, out _));
+        key = null;
+        Assert.False(credentials.Exists("profile"));
+        credentials.Store("profile", "alice", new SecureBytes("secret-a"));
+        Assert.True(credentials.Exists("profile"));
+        credentials.Remove("profile");
+        Assert.False(credentials.Exists("profile"));
+        Directory.Delete(folder, true);
     }
 
     /// <summary>

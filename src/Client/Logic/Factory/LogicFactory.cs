@@ -53,6 +53,7 @@ public class LogicFactory
         ClientIdleLogic = new ClientIdleLogic();
         var sessionLogicFactory = new SessionLogicFactory(AppSettings, SecureStorage, SystemInformationProvider,
             () => StatusProvider.ShouldAutoLogin);
+        SetupLogic.OnProfileRemoved += profile => sessionLogicFactory.RememberedCredentials.Remove(profile.ExtractedId);
         SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection, ClientIdleLogic);
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
         // Part 4: the VPN driver (ProxyVpnDriver with NullProxyAutoConfig) is created here.

@@ -20,7 +20,7 @@ public class SessionLogicFactory(
     ISystemInformationProvider systemInformationProvider,
     Func<bool> shouldAutoLogin)
 {
-    private readonly RememberedCredentials _rememberedCredentials = new(secureStorage, () => appSettings.CryptoKey);
+    public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
 
     public Task<ISessionLogic> CreateAsync(Profile profile)
     {
@@ -31,7 +31,7 @@ public class SessionLogicFactory(
 
         // Part 4: the sites hook (ISessionSites: deployment and gateway logic) is passed here.
         ISessionLogic sessionLogic = new SessionLogic(profile, appSettings, secureStorage, controllerApi, controllerLoginApi,
-            tokenProvider, certificateProvider, new ActionCenter(), new SiteStatusProvider(), _rememberedCredentials,
+            tokenProvider, certificateProvider, new ActionCenter(), new SiteStatusProvider(), RememberedCredentials,
             shouldAutoLogin);
         return Task.FromResult(sessionLogic);
     }

@@ -18,6 +18,11 @@ public class SetupLogic(Setup setup, SessionCollection sessionCollection)
 {
     public event Action OnSetupUpdated;
 
+    /// <summary>
+    /// Raised for a profile the user removed (not for one replaced by a newer URL).
+    /// </summary>
+    public event Action<Profile> OnProfileRemoved;
+
     public IReadOnlyList<Profile> Profiles => setup.Profiles;
 
     public Profile SelectedProfile => sessionCollection.SelectedProfile;
@@ -100,6 +105,7 @@ public class SetupLogic(Setup setup, SessionCollection sessionCollection)
             sessionCollection.QueueSessionRemoval(session);
         }
 
+        OnProfileRemoved?.Invoke(profile);
         OnSetupUpdated?.Invoke();
         return Task.CompletedTask;
     }
