@@ -9,11 +9,12 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// <summary>
 /// Turns consumables (message of the day, password warning, MFA and token renewal, gateway
 /// remedies) into user actions of the session's action center and completes them when the UI
-/// answers. The consumables are part 5's; this part removes requests on logout.
+/// answers. The consumables are part 5's; this part removes requests on logout. Without an action
+/// center (a controller logic outside a session) it keeps its own.
 /// </summary>
-public class UserActionLifeCycleLogic(ActionCenter actionCenter)
+public class UserActionLifeCycleLogic(ActionCenter actionCenter = null)
 {
-    public ActionCenter ActionCenter { get; } = actionCenter;
+    public ActionCenter ActionCenter { get; } = actionCenter ?? new ActionCenter();
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => throw new NotImplementedException();
 
