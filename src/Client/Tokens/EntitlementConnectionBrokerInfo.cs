@@ -2,7 +2,7 @@ namespace Shared.Client.Tokens;
 
 public class EntitlementConnectionBrokerInfo
 {
-    public string Name { get; }
+    public string Name { get; init; }
 
-    public string Host { get; }
+    public string Host { get; init; }
 }

@@ -2,25 +2,28 @@ using System.Collections.Generic;
 
 namespace Shared.Client.Tokens;
 
+/// <summary>
+/// The "site" object of an entitlement token payload.
+/// </summary>
 public class EntitlementSiteInfo
 {
-    public string Id { get; }
+    public string Id { get; init; }
 
-    public string Name { get; }
+    public string Name { get; init; }
 
-    public int ApiVersion { get; }
+    public int ApiVersion { get; init; }
 
-    public List<EntitlementGatewayInfo> Gateways { get; }
+    public List<EntitlementGatewayInfo> Gateways { get; init; } = new();
 
-    public List<EntitlementConnectionBrokerInfo> ConnectionBrokers { get; }
+    public List<EntitlementConnectionBrokerInfo> ConnectionBrokers { get; init; } = new();
 
-    public bool EntitlementBasedRouting { get; }
+    public bool EntitlementBasedRouting { get; init; }
 
-    public List<string> Routes { get; }
+    public List<string> Routes { get; init; }
 
-    public List<string> ExcludedRoutes { get; }
+    public List<string> ExcludedRoutes { get; init; }
 
-    public string SpaKey { get; }
+    public string SpaKey { get; init; }
 
-    public string SpaKeyName { get; }
+    public string SpaKeyName { get; init; }
 }

@@ -1,17 +1,62 @@
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.IdentityProviders;
 
+/// <summary>
+/// An identity provider of the controller; each kind fills the LoginContract of POST /authentication/ its own way.
+/// </summary>
 public abstract class IdentityProvider
 {
-    public string Name { get; }
+    /// <summary>
+    /// The provider as the controller reported it.
+    /// </summary>
+    public ProviderNameObject Details { get; protected set; } = new();
 
-    public bool RequireUiAction { get; }
+    public string Name => Details.Name;
 
-    public void DiscardToken(bool flag) => throw new NotImplementedException();
+    public Guid Id => Details.Id;
 
-    public LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) => throw new NotImplementedException();
+    /// <summary>
+    /// True when a new claims token needs the user (no silent re-authentication possible).
+    /// </summary>
+    public virtual bool RequireUiAction => true;
 
-    public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject providerNameObject) => throw new NotImplementedException();
+    /// <summary>
+    /// Forgets the secret used to sign in (flag: also what was entered in this session).
+    /// </summary>
+    public virtual void DiscardToken(bool flag)
+    {
+    }
+
+    public virtual LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
+    {
+        return new LoginContract
+        {
+            ProviderName = Name,
+            Device = deviceInfo
+        };
+    }
+
+    /// <summary>
+    /// The provider kind for the type the controller reports.
+    /// </summary>
+    /// <exception cref="ErrorMessageException">For a type the client does not know.</exception>
+    public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject providerNameObject)
+    {
+        IdentityProvider provider = (providerNameObject.Type ?? ProviderNameObject.TypeCredentials).ToLowerInvariant() switch
+        {
+            "credentials" or "local" or "ldap" or "radius" => new CredentialsProvider(),
+            "certificate" => new CertificateProvider(),
+            "saml" => new SamlProvider(),
+            "oidc" => new OidcProvider(),
+            _ => throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider)
+        };
+        provider.Details = providerNameObject;
+        return provider;
+    }
+
+    public override string ToString() => $"{Details.Type} '{Name}'";
 }

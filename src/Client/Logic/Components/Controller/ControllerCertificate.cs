@@ -4,5 +4,11 @@ namespace Shared.Client.Logic.Components.Controller;
 
 public static class ControllerCertificate
 {
-    public static string CreateCertificateStorageName(ControllerUrl controllerUrl, string distinguishedName) => throw new NotImplementedException();
+    /// <summary>
+    /// The secure-storage key of a user's VPN certificate on one controller.
+    /// </summary>
+    public static string CreateCertificateStorageName(ControllerUrl controllerUrl, string distinguishedName)
+    {
+        return $"{controllerUrl.Authority}|{distinguishedName}";
+    }
 }

@@ -7,8 +7,17 @@ using Shared.Client.Logic.IdentityProviders;
 
 namespace Shared.Client.Logic.Components.Login;
 
+/// <summary>
+/// What one sign-in to a controller works with and collects (consumables for the user, on-boarding OTP state).
+/// </summary>
 public class LoginData
 {
+    public LoginData(IdentityProvider identityProvider, ControllerUrl controllerUrl)
+    {
+        IdentityProvider = identityProvider;
+        ControllerUrl = controllerUrl;
+    }
+
     public IdentityProvider IdentityProvider { get; }
 
     public ControllerUrl ControllerUrl { get; }
@@ -17,7 +26,7 @@ public class LoginData
 
     public string OnBoardingOtpMessage { get; set; }
 
-    public List<IConsumable> Consumables { get; }
+    public List<IConsumable> Consumables { get; } = new();
 
     public Toggle? ForceKeepMeSignedIn { get; set; }
 }

@@ -1,10 +1,17 @@
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Spa;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Provider.Interfaces;
 
 public interface ICertificateProvider
 {
-    string CaCertificate { get; }
+    event VpnCertificateInfoUpdated OnVpnCertificateUpdated;
+
+    event CaCertificateInfoUpdated OnCaCertificateUpdated;
+
+    string CaCertificate { get; set; }
 
     string VpnCertificate { get; }
 
@@ -12,5 +19,13 @@ public interface ICertificateProvider
 
     void CleanLoginTokens();
 
-    string RetrieveCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher, Shared.Client.App.Interfaces.ISecureStorage storage, bool throwIfNotStoredInSystem);
+    string RetrieveCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher, ISecureStorage storage, bool throwIfNotStoredInSystem);
+
+    void RetrieveNextCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher);
+
+    bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ISecureStorage storage, string storageName);
+
+    void RemoveClientCertificate(ControllerUrl controllerUrl);
+
+    SpaConfig GetSpa(EntitlementToken entitlementToken);
 }

@@ -6,7 +6,7 @@ public class VerifiedDnsNamesContract
 {
     public System.DateTime Expiration { get; set; }
 
-    public List<string> Names { get; set; }
+    public List<string> Names { get; set; } = new();
 
-    public List<string> Hashes { get; set; }
+    public List<string> Hashes { get; set; } = new();
 }
