@@ -48,6 +48,11 @@ public class ControllerLoginTests(ControllerStandInFixture standIn)
         using X509Certificate2 vpn = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(client.Certificates.VpnCertificate), null);
         Assert.True(vpn.HasPrivateKey);
         Assert.Equal(standIn.Server.Ca.CertificatePem.GetSha256ThumbprintLower(), client.Storage.FetchCaCertificate("127.0.0.1", false).GetSha256ThumbprintLower());
+
+        string log = Path.Combine(client.Folder, "app.log");
+        File.WriteAllText(log, "log line");
+        client.Api.Fetcher.UploadLogs(client.Tokens.ClaimsToken, log, "upload1", "client-host");
+        Assert.Equal("log line", File.ReadAllText(Path.Combine(standIn.Folder, "uploaded-logs", "upload1-app.log")));
     }
 
     [Fact]
@@ -156,11 +161,11 @@ public class ControllerLoginTests(ControllerStandInFixture standIn)
 /// </summary>
 internal sealed class ClientStack : IDisposable
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("client-").FullName;
+    public string Folder { get; } = Directory.CreateTempSubdirectory("client-").FullName;
 
     public ClientStack()
     {
-        Storage = new SecureStorage(_folder);
+        Storage = new SecureStorage(Folder);
         Tokens = new TokenProvider();
         Certificates = new CertificateProvider(Storage, Tokens);
         Api = new ControllerApi(Storage, Tokens, Certificates, new DeviceInfo { DeviceId = "test-device", Platform = "linux" });
@@ -192,6 +197,6 @@ internal sealed class ClientStack : IDisposable
     public void Dispose()
     {
         Api.Dispose();
-        Directory.Delete(_folder, true);
+        Directory.Delete(Folder, true);
     }
 }

@@ -169,7 +169,7 @@ public class RestFetcher : IRestFetcher
     /// </summary>
     public void Upload(string location, string filePath, AuthorizationHeader header)
     {
-        (HttpMethod method, string path) = location.Contains(":/") ? ParseLocation(location) : (HttpMethod.Post, location);
+        (HttpMethod method, string path) = location.StartsWith('/') ? (HttpMethod.Post, location) : ParseLocation(location);
         using var request = new HttpRequestMessage(method, path);
         using FileStream file = File.OpenRead(filePath);
         var content = new MultipartFormDataContent();
