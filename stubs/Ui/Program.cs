@@ -24,7 +24,16 @@ if (rest.Count == 0)
 var print = new JsonSerializerOptions { WriteIndented = true };
 JsonElement? lastState = null;
 using var client = new TcpClient();
-await client.ConnectAsync("127.0.0.1", port);
+try
+{
+    await client.ConnectAsync("127.0.0.1", port);
+}
+catch (SocketException e)
+{
+    Console.Error.WriteLine($"No client on 127.0.0.1:{port}: {e.Message}");
+    return 1;
+}
+
 var stream = client.GetStream();
 using var rpc = new JsonRpc(new HeaderDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
 rpc.AddLocalRpcMethod("currentState", (JsonElement state) => { lastState = state; });
