@@ -21,6 +21,7 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Debug;
+using Shared.Ssl.Exceptions;
 
 namespace Shared.Client.Logic.Components.Session;
 
@@ -198,8 +199,10 @@ public class SessionLogic : ISessionLogic
             SessionDetailsHandler.SetErrorMessage(null);
             StartLoginRound(LoginHandlerFactory.Create(this, identityProvider));
         }
-        catch (IOErrorMessageException e)
+        catch (Exception e) when (e is IOErrorMessageException or IOException)
         {
+            // With the CA already stored, the provider lookup is the first request and its network
+            // failure arrives unmapped.
             Log.Warn($"Controller of {Profile.ToLogString()} is not reachable: {e.Message}");
             MarkUnavailable();
             SetSessionError(new ErrorMessage(DisplayMessages.ControllerConnectionError));
@@ -209,10 +212,25 @@ public class SessionLogic : ISessionLogic
             Log.Warn($"Controller of {Profile.ToLogString()} refused: {e.Message}");
             SetSessionError(e.ErrorMessage);
         }
+        catch (CertificateInvalidException e)
+        {
+            Log.Warn($"Controller of {Profile.ToLogString()} has a certificate the stored CA does not accept: {e.Message}");
+            SetSessionError(new ErrorMessage(DisplayMessages.InvalidCertificateError));
+        }
+        catch (ApiVersionIncompatibleException e)
+        {
+            Log.Error($"Controller of {Profile.ToLogString()} is not compatible: {e.Message}");
+            SetSessionError(new ErrorMessage(DisplayMessages.ApiIncompatibleError));
+        }
         catch (ArgumentException e)
         {
             Log.Error($"{Profile.ToLogString()} has no usable controller address: {e.Message}");
             SetSessionError(new ErrorMessage(DisplayMessages.NotAController));
+        }
+        catch (FormatException e)
+        {
+            Log.Error($"Controller of {Profile.ToLogString()} sent an answer that cannot be read: {e.Message}");
+            SetSessionError(new ErrorMessage(DisplayMessages.PleaseContactYourAdministrator));
         }
     }
 
