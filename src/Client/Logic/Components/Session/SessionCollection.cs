@@ -9,11 +9,12 @@ namespace Shared.Client.Logic.Components.Session;
 /// <summary>
 /// The sessions (one per profile), the current one and the queued changes that
 /// SessionCollectionLogic applies. Queues may be filled from any thread; the list and the current
-/// session are changed by the processing loop.
+/// session are read and changed by the processing loop only (a removal is queued by profile and
+/// turned into its session when dequeued).
 /// </summary>
 public class SessionCollection(Setup.Setup setup, ISettingsManager settingsManager)
 {
-    private readonly ConcurrentQueue<ISessionLogic> _removals = new();
+    private readonly ConcurrentQueue<Profile> _removals = new();
     private readonly ConcurrentQueue<Profile> _additions = new();
     private readonly ConcurrentQueue<Profile> _selections = new();
     private ISessionLogic _currentSessionLogic;
@@ -66,7 +67,7 @@ public class SessionCollection(Setup.Setup setup, ISettingsManager settingsManag
         return sessionLogic is not null;
     }
 
-    public void QueueSessionRemoval(ISessionLogic sessionLogic) => _removals.Enqueue(sessionLogic);
+    public void QueueSessionRemoval(Profile profile) => _removals.Enqueue(profile);
 
     public void QueueSessionAddition(Profile profile) => _additions.Enqueue(profile);
 
@@ -84,7 +85,19 @@ public class SessionCollection(Setup.Setup setup, ISettingsManager settingsManag
         OnStartProfileSwitch?.Invoke();
     }
 
-    public bool TryDequeueSessionRemoval(out ISessionLogic sessionLogic) => _removals.TryDequeue(out sessionLogic);
+    /// <summary>
+    /// The session of the next queued removal; removals of profiles without a session are skipped.
+    /// </summary>
+    public bool TryDequeueSessionRemoval(out ISessionLogic sessionLogic)
+    {
+        sessionLogic = null;
+        while (sessionLogic is null && _removals.TryDequeue(out var profile))
+        {
+            TryGetSessionLogic(profile, out sessionLogic);
+        }
+
+        return sessionLogic is not null;
+    }
 
     public bool TryDequeueSessionAddition(out Profile profile) => _additions.TryDequeue(out profile);
 

@@ -64,10 +64,10 @@ public class SetupLogic(Setup setup, SessionCollection sessionCollection)
 
         var replaced = setup.AddOrReplace(profile);
         setup.Save();
-        if (replaced is not null && sessionCollection.TryGetSessionLogic(replaced, out var oldSession))
+        if (replaced is not null)
         {
             Log.Info($"{profile.ToLogString()} changed; its session is recreated.");
-            sessionCollection.QueueSessionRemoval(oldSession);
+            sessionCollection.QueueSessionRemoval(replaced);
         }
 
         Log.Info($"Added {profile.ToLogString()}.");
@@ -100,11 +100,7 @@ public class SetupLogic(Setup setup, SessionCollection sessionCollection)
 
         setup.Save();
         Log.Info($"Removed {profile.ToLogString()}.");
-        if (sessionCollection.TryGetSessionLogic(profile, out var session))
-        {
-            sessionCollection.QueueSessionRemoval(session);
-        }
-
+        sessionCollection.QueueSessionRemoval(profile);
         OnProfileRemoved?.Invoke(profile);
         OnSetupUpdated?.Invoke();
         return Task.CompletedTask;
@@ -122,10 +118,7 @@ public class SetupLogic(Setup setup, SessionCollection sessionCollection)
 
         foreach (var removed in before.Where(b => after.All(a => a.Url != b.Url)))
         {
-            if (sessionCollection.TryGetSessionLogic(removed, out var session))
-            {
-                sessionCollection.QueueSessionRemoval(session);
-            }
+            sessionCollection.QueueSessionRemoval(removed);
         }
 
         foreach (var added in after.Where(a => before.All(b => b.Url != a.Url)))

@@ -25,6 +25,11 @@ public class CurrentStateView
 
     public bool IsFallback { get; init; }
 
+    /// <summary>
+    /// On a fallback profile: since when the group's preferred profiles are unavailable.
+    /// </summary>
+    public DateTimeOffset? UnavailableSince { get; init; }
+
     public ProfileSwitching? ProfileSwitch { get; init; }
 
     public List<Dictionary<string, object>> Actions { get; init; }
@@ -40,6 +45,8 @@ public class CurrentStateView
     public static CurrentStateView Create(StatusProvider statusProvider)
     {
         var status = statusProvider.ConnectionStatus.ToString();
+        var isFallback = statusProvider.IsSessionFallback();
+        var unavailableSince = isFallback ? statusProvider.GetFirstUnavailableAtAtInGroup() : DateTimeOffset.MaxValue;
         return new CurrentStateView
         {
             ConnectionStatus = char.ToLowerInvariant(status[0]) + status[1..],
@@ -48,7 +55,8 @@ public class CurrentStateView
             Profiles = statusProvider.SetupLogic.Profiles.Select(p => new ProfileView(p)).ToList(),
             SelectedProfile = statusProvider.SetupLogic.SelectedProfile?.ExtractedId,
             ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
-            IsFallback = statusProvider.IsSessionFallback(),
+            IsFallback = isFallback,
+            UnavailableSince = unavailableSince == DateTimeOffset.MaxValue ? null : unavailableSince,
             ProfileSwitch = statusProvider.AppSettings.LastProfileSwitch?.SwitchingStatus,
             Actions = statusProvider.GetPendingConsumerActions().Select(ActionView.Create).ToList(),
             Settings = new SettingsView(statusProvider.AppSettings),
