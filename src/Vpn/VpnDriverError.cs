@@ -1,8 +1,13 @@
 namespace Shared.Vpn;
 
-public struct VpnDriverError
+/// <summary>
+/// The error the TLS shim reports when opening a tunnel.
+/// </summary>
+public readonly struct VpnDriverError(VpnErrorCode vpnErrorCode, string message)
 {
-    public VpnErrorCode VpnErrorCode { get; }
+    public VpnErrorCode VpnErrorCode { get; } = vpnErrorCode;
 
-    public string ToLogString() => throw new NotImplementedException();
+    public string Message { get; } = message;
+
+    public string ToLogString() => string.IsNullOrEmpty(Message) ? VpnErrorCode.ToString() : $"{VpnErrorCode}: {Message}";
 }
