@@ -1,10 +1,13 @@
 namespace Shared.Proxy;
 
+/// <summary>
+/// One proxy server of the operating system's settings.
+/// </summary>
 public class OsProxyServer
 {
-    public bool IsEnabled { get; }
+    public bool IsEnabled { get; init; }
 
-    public string Server { get; }
+    public string Server { get; init; } = "";
 
-    public int Port { get; }
+    public int Port { get; init; }
 }
