@@ -54,6 +54,11 @@ public sealed class GatewayServer : IDisposable
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     /// <summary>
+    /// The tunnels open now.
+    /// </summary>
+    public int TunnelCount => _connections.Count;
+
+    /// <summary>
     /// Raised for each accepted login: site name and user.
     /// </summary>
     public event Action<string, string> OnLogin;

@@ -78,9 +78,12 @@ public class SiteStatusMonitor : IDisposable
         }
     }
 
+    /// <summary>
+    /// The statuses a driver reports while undeploying (every site down) are not kept.
+    /// </summary>
     private void HandleSiteStatusChanged(SiteStatuses sites, string ip4, string ip6)
     {
-        var copy = sites.Copy();
+        var copy = _driver.Connected ? sites.Copy() : new SiteStatuses();
         lock (_lock)
         {
             _sites = copy;
