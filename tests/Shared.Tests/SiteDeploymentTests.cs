@@ -17,6 +17,8 @@ using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Tokens;
 using Shared.Proxy;
 
 namespace Shared.Tests;
@@ -39,7 +41,9 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
         var deployed = deployment.Deploy(SiteConfig.Create(client.Tokens.AuthorizationData.Tokens, client.Certificates.GetSpa,
             client.Tokens.AuthenticationData.DnsServers, client.Tokens.AuthenticationData.DnsSearchDomains,
             client.Certificates.VpnCertificate, client.Certificates.CaCertificate));
-        var factory = new GatewayLogicFactory(deployment.Communication, client.Tokens, new FakeDeviceClaims(), new NotSuspended(), null, null);
+        var deviceClaims = new DeviceClaimsTokenConsumer();
+        deviceClaims.Update(new DeviceClaimsToken(new Dictionary<string, object> { ["os"] = "tests" }));
+        var factory = new GatewayLogicFactory(deployment.Communication, client.Tokens, deviceClaims, new NotSuspended(), null, null);
         var logics = client.Tokens.AuthorizationData.Tokens
             .SelectMany(token => token.SiteInfo.Gateways.Select(gateway => factory.CreateGatewayLogic(token.SiteInfo.Name, gateway.Name,
                 token.SiteInfo.Name, ClientAppSource.FromApplicationVersion())))
