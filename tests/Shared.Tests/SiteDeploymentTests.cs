@@ -13,7 +13,6 @@ using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Gateway.Factory;
-using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
@@ -38,21 +37,17 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
         standIn.Gateway.OnLogin += recordLogin;
         using var deployment = new Deployment();
 
-        var deployed = deployment.Deploy(SiteConfig.Create(client.Tokens.AuthorizationData.Tokens, client.Certificates.GetSpa,
-            client.Tokens.AuthenticationData.DnsServers, client.Tokens.AuthenticationData.DnsSearchDomains,
-            client.Certificates.VpnCertificate, client.Certificates.CaCertificate));
         var deviceClaims = new DeviceClaimsTokenConsumer();
         deviceClaims.Update(new DeviceClaimsToken(new Dictionary<string, object> { ["os"] = "tests" }));
         var factory = new GatewayLogicFactory(deployment.Communication, client.Tokens, deviceClaims, new NotSuspended(), null, null);
-        var logics = client.Tokens.AuthorizationData.Tokens
-            .SelectMany(token => token.SiteInfo.Gateways.Select(gateway => factory.CreateGatewayLogic(token.SiteInfo.Name, gateway.Name,
-                token.SiteInfo.Name, ClientAppSource.FromApplicationVersion())))
-            .ToList();
-        deployment.Logics.AddRange(logics);
+        using var sites = new SiteConnectionLogic(deployment.Driver, deployment.Monitor, client.Tokens, client.Certificates, factory,
+            ClientAppSource.FromApplicationVersion());
+        deployment.Pass = () => sites.Process(Time.Now);
 
-        deployment.WaitUntil(() => logins.Count == 2 && logics.All(l => l.IsConnected) && deployment.Monitor.AllSitesUp);
+        sites.Deploy();
+
+        deployment.WaitUntil(() => logins.Count == 2 && sites.AllGatewaysConnected && deployment.Monitor.AllSitesUp && deployment.Tables.DnsServers.Count > 0);
         Assert.Equal(new[] { "Site A/alice", "Site B/alice" }, logins.Order());
-        await deployed;
         var tables = deployment.Tables;
         Assert.Equal(new[] { "10.10.0.0/16", "10.20.0.0/16" }, tables.Routes.Select(r => $"{r.Address}/{r.Prefix}").Order());
         Assert.Equal(new[] { "10.10.0.53" }, tables.DnsServers);
@@ -70,7 +65,7 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
         standIn.Gateway.OnLogin += recordLogin;
         deployment.WaitUntil(() => logins.Count == 4 && deployment.Monitor.AllSitesUp);
 
-        deployment.Driver.UnDeploy();
+        sites.UnDeploy();
         deployment.WaitUntil(() => standIn.Gateway.TunnelCount == 0);
         Assert.Empty(deployment.Monitor.Sites.Statuses);
     }
@@ -106,8 +101,7 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
     }
 
     /// <summary>
-    /// A proxy VPN driver with its control channel transport, site monitor and the gateway logics processed while
-    /// waiting.
+    /// A proxy VPN driver with its control channel transport and site monitor; Pass runs while waiting.
     /// </summary>
     private sealed class Deployment : IDisposable
     {
@@ -125,7 +119,7 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
 
         public SiteStatusMonitor Monitor { get; }
 
-        public List<IGatewayLogic> Logics { get; } = new();
+        public Action Pass { get; set; }
 
         /// <summary>
         /// The proxy engine's tables (the driver keeps its device and the device its proxy handle to themselves).
@@ -151,18 +145,13 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
             while (!condition())
             {
                 Assert.True(DateTime.UtcNow < deadline, "timed out");
-                foreach (var logic in Logics)
-                {
-                    logic.Process(Time.Now);
-                }
-
+                Pass?.Invoke();
                 Thread.Sleep(100);
             }
         }
 
         public void Dispose()
         {
-            Logics.ForEach(logic => logic.Dispose());
             Monitor.Dispose();
             Communication.Dispose();
             Driver.Dispose();
