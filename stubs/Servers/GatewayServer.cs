@@ -36,6 +36,7 @@ public sealed class GatewayServer : IDisposable
     private readonly TcpListener _listener;
     private readonly CancellationTokenSource _stop = new();
     private readonly ConcurrentDictionary<TcpClient, byte> _connections = new();
+    private int _pongs;
 
     /// <summary>
     /// Listens on 127.0.0.1 at the settings' port; port 0 picks a free one and writes it back to the settings (the
@@ -56,6 +57,11 @@ public sealed class GatewayServer : IDisposable
     /// The tunnels open now.
     /// </summary>
     public int TunnelCount => _connections.Count;
+
+    /// <summary>
+    /// The PONGs the clients answered to this gateway's PINGs.
+    /// </summary>
+    public int PongCount => _pongs;
 
     /// <summary>
     /// Raised for each accepted login: site name and user.
@@ -148,6 +154,7 @@ public sealed class GatewayServer : IDisposable
             switch (header[1])
             {
                 case Pong:
+                    Interlocked.Increment(ref _pongs);
                     Log($"PONG from '{tunnel.ClientSubject}'");
                     break;
                 case JsonRpc when body.Length > 1:
