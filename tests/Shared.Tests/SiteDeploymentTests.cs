@@ -42,11 +42,10 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
         var factory = new GatewayLogicFactory(deployment.Communication, client.Tokens, deviceClaims, new NotSuspended(), null, null);
         using var sites = new SiteConnectionLogic(deployment.Driver, deployment.Monitor, client.Tokens, client.Certificates, factory,
             ClientAppSource.FromApplicationVersion());
-        deployment.Pass = () => sites.Process(Time.Now);
+        var up = false;
+        deployment.Pass = () => up = sites.ProcessAsync(Time.Now).Result;
 
-        sites.Deploy();
-
-        deployment.WaitUntil(() => logins.Count == 2 && standIn.Gateway.PongCount == 2 && sites.AllGatewaysConnected &&
+        deployment.WaitUntil(() => logins.Count == 2 && standIn.Gateway.PongCount == 2 && sites.AllGatewaysConnected && up &&
                                    deployment.Monitor.AllSitesUp && deployment.Tables.DnsServers.Count > 0);
         Assert.Equal(new[] { "Site A/alice", "Site B/alice" }, logins.Order());
         var tables = deployment.Tables;
@@ -60,13 +59,14 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
         }
 
         standIn.Gateway.Dispose();
-        deployment.WaitUntil(() => deployment.Monitor.UnreachableSites.Count == 2);
+        deployment.WaitUntil(() => deployment.Monitor.UnreachableSites.Count == 2 && !up);
 
         standIn.RestartGateway();
         standIn.Gateway.OnLogin += recordLogin;
         deployment.WaitUntil(() => logins.Count == 4 && deployment.Monitor.AllSitesUp);
 
-        sites.UnDeploy();
+        deployment.Pass = null;
+        await sites.UndeployAsync();
         deployment.WaitUntil(() => standIn.Gateway.TunnelCount == 0);
         Assert.Empty(deployment.Monitor.Sites.Statuses);
     }

@@ -3,6 +3,7 @@ using System.Linq;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -46,39 +47,22 @@ public class SiteConnectionLogic : IDisposable
 
     public SiteStatusMonitor SiteStatusMonitor { get; }
 
-    public bool IsDeployed => _deployed;
-
     /// <summary>
     /// True once every entitled gateway is logged in.
     /// </summary>
     public bool AllGatewaysConnected => _gatewayLogics.Count > 0 && _gatewayLogics.Values.All(logic => logic.IsConnected);
 
     /// <summary>
-    /// Deploys the entitled sites (after login, and on resume); the work happens in the next passes.
+    /// One pass while signed in and not suspended: deploys the sites when they are not (first pass, after an undeploy)
+    /// or when the entitlement tokens changed, tells the gateways which sites are unreachable and processes them.
+    /// True while the sites are deployed and at least one of them is up.
     /// </summary>
-    public void Deploy()
-    {
-        _deployed = true;
-        _redeploy = true;
-    }
-
-    /// <summary>
-    /// Drops the gateway logics and undeploys the driver, which closes every tunnel (logout, suspend).
-    /// </summary>
-    public void UnDeploy()
-    {
-        _deployed = false;
-        _redeploy = false;
-        DisposeGatewayLogics(_gatewayLogics.Keys.ToList());
-        _reportedUnreachableSites = new();
-        _driver.UnDeploy();
-    }
-
-    public void Process(Time currentTime)
+    public Task<bool> ProcessAsync(Time currentTime)
     {
         if (!_deployed)
         {
-            return;
+            _deployed = true;
+            _redeploy = true;
         }
 
         if (_redeploy && _deployment.IsCompleted)
@@ -101,6 +85,23 @@ public class SiteConnectionLogic : IDisposable
         {
             logic.Process(currentTime);
         }
+
+        var up = _deployment.IsCompleted && SiteStatusMonitor.Sites.Statuses.Values.Any(status => status.SiteState == SiteState.Connected);
+        return Task.FromResult(up);
+    }
+
+    /// <summary>
+    /// Drops the gateway logics and undeploys the driver, which closes every tunnel (logout, suspend). The next pass
+    /// deploys again.
+    /// </summary>
+    public Task UndeployAsync()
+    {
+        _deployed = false;
+        _redeploy = false;
+        DisposeGatewayLogics(_gatewayLogics.Keys.ToList());
+        _reportedUnreachableSites = new();
+        _driver.UnDeploy();
+        return Task.CompletedTask;
     }
 
     public void Dispose()
