@@ -17,6 +17,10 @@ public static class DisplayMessages
 
     public static string InvalidIdentityProvider => "The identity provider of this profile was not found on the controller.";
 
+    public static string InvalidOtp => "The one-time password is not valid.";
+
+    public static string InvalidPassword => "The password is not valid.";
+
     public static string LicenseError => "The controller has no valid license.";
 
     public static string LoginFailed => "Sign in failed.";

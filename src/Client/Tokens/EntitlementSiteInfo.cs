@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Shared.Client.Logic.Components.ClientApps.Types;
 
 namespace Shared.Client.Tokens;
 
@@ -26,4 +27,6 @@ public class EntitlementSiteInfo
     public string SpaKey { get; init; }
 
     public string SpaKeyName { get; init; }
+
+    public List<AppShortcut> Apps { get; init; }
 }

@@ -1,34 +1,339 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Exceptions.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Resources;
+using Shared.Cryptography;
+using Shared.Debug;
+using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
 /// <summary>
-/// Turns consumables (message of the day, password warning, MFA and token renewal, gateway
-/// remedies) into user actions of the session's action center and completes them when the UI
-/// answers. The consumables are part 5's; this part removes requests on logout. Without an action
-/// center (a controller logic outside a session) it keeps its own.
+/// Turns consumables (message of the day, password warning, MFA and token renewal) and the remedies gateways ask for
+/// into user actions of the session's action center, and does what the UI's answer asks (at the controller when it
+/// earns a new claims token). An action with the id of a pending one replaces it; a remedy already pending is not
+/// asked again. The remedies of one gateway share a group id.
 /// </summary>
-public class UserActionLifeCycleLogic(ActionCenter actionCenter = null)
+public class UserActionLifeCycleLogic : IRemedyConsumer
 {
-    public ActionCenter ActionCenter { get; } = actionCenter ?? new ActionCenter();
+    private const string RenewalGroup = "renewal";
 
-    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => throw new NotImplementedException();
+    private readonly ControllerApi _controllerApi;
+    private readonly ITokenProvider _tokenProvider;
+    private readonly Func<IdentityProvider> _identityProvider;
+    private readonly Func<IdentityProvider, ProviderHandler> _createProviderHandler;
+    private readonly ConcurrentDictionary<string, string> _reasons = new();
 
-    public void TokenRenewalResult(ErrorMessage errorMessage) => throw new NotImplementedException();
+    /// <param name="identityProvider">The session's identity provider (renewal, enter password).</param>
+    /// <param name="createProviderHandler">The renewal handler of an external identity provider.</param>
+    public UserActionLifeCycleLogic(ActionCenter actionCenter = null, ControllerApi controllerApi = null, ITokenProvider tokenProvider = null,
+        Func<IdentityProvider> identityProvider = null, Func<IdentityProvider, ProviderHandler> createProviderHandler = null)
+    {
+        ActionCenter = actionCenter ?? new ActionCenter();
+        _controllerApi = controllerApi;
+        _tokenProvider = tokenProvider;
+        _identityProvider = identityProvider ?? (() => null);
+        _createProviderHandler = createProviderHandler;
+        ActionCenter.AppShortcutStore.Source = () => _tokenProvider?.AuthorizationData;
+    }
 
-    public Task ConsumeAsync(IConsumable consumable) => throw new NotImplementedException();
+    public ActionCenter ActionCenter { get; }
 
-    public Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration) => throw new NotImplementedException();
+    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => _createProviderHandler?.Invoke(identityProvider);
 
     /// <summary>
-    /// Removes every pending action of the type (or a subtype).
+    /// The renewal by the user ended: its prompts go, or show the error.
+    /// </summary>
+    public void TokenRenewalResult(ErrorMessage errorMessage)
+    {
+        foreach (var action in ActionCenter.GetPendingConsumerActions().OfType<UserPromptAction>().Where(a => a.GroupId == RenewalGroup))
+        {
+            action.ErrorMessage = errorMessage;
+            if (errorMessage == null)
+            {
+                ActionCenter.RemoveRequest(action, true);
+            }
+            else
+            {
+                ActionCenter.RequestNewInput(action);
+            }
+        }
+    }
+
+    public async Task ConsumeAsync(IConsumable consumable)
+    {
+        switch (consumable)
+        {
+            case MotdConsumable motd:
+                Show(new MessageOfTheDayAction(motd.Collective, motd.MessageOfTheDay), Done);
+                break;
+            case PasswordWarningConsumable warning:
+                Show(new PasswordExpirationAction(warning.Message, warning.Expires), Done);
+                break;
+            case RenewalMfaConsumable mfa:
+                await ShowRenewalMfaAsync(mfa);
+                break;
+            case TokenRenewalConsumable renewal:
+                ShowTokenRenewal(renewal);
+                break;
+            default:
+                Log.Warn($"Nothing to show for {consumable?.GetType().Name}.");
+                break;
+        }
+    }
+
+    public Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration)
+    {
+        Show(new ProfileConfigurationUpdateAction("Your administrator has changed your profiles. Apply the change now?", applyProfileConfiguration),
+            action => Answer(action, DisplayMessages.InternalError, () => action.Apply().GetAwaiter().GetResult()));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Removes every pending action of the type (or a subtype); all of them (logout) also forgets the reasons given.
     /// </summary>
     public void RemoveRequests(Type userActionType)
     {
         ActionCenter.RemoveRequests(userActionType);
+        if (userActionType == typeof(Ui.Interfaces.IUserAction))
+        {
+            _reasons.Clear();
+        }
+    }
+
+    /// <summary>
+    /// One remedy or a list of them. Asking for the seed of an OTP goes to the controller, so it runs in the background.
+    /// </summary>
+    public void ConsumeRemedy(string siteId, string gatewayName, JsonNode remedy)
+    {
+        var group = Ui.ProviderActions.UserAction.Base64UrlEncode($"{siteId}/{gatewayName}");
+        foreach (var node in remedy is JsonArray list ? list.ToList() : [remedy])
+        {
+            RemedyProperties properties;
+            try
+            {
+                properties = RemedyProperties.Parse(node);
+            }
+            catch (JsonException e)
+            {
+                Log.Warn($"Gateway '{gatewayName}' sent a remedy that cannot be read: {e.Message}");
+                continue;
+            }
+
+            var id = Ui.ProviderActions.UserAction.Base64UrlEncode(properties.LookupKey);
+            if (ActionCenter.GetUserActionFromId(id) != null)
+            {
+                continue;
+            }
+
+            Log.Info($"Gateway '{gatewayName}' of site '{siteId}' asks for {properties}.");
+            _ = Task.Run(() =>
+            {
+                try
+                {
+                    ShowRemedy(properties, id, group);
+                }
+                catch (Exception e)
+                {
+                    Log.Error($"The remedy {properties.Type} of '{gatewayName}' cannot be asked: {e.Message}");
+                }
+            });
+        }
+    }
+
+    /// <summary>
+    /// The reasons the user gave, for the gateways' next login: {"reasons": {claimSuffix: reason}}; null without any.
+    /// </summary>
+    public JsonObject GetRemedyAnswers(string siteId, string gatewayName) => _reasons.IsEmpty
+        ? null
+        : new JsonObject { ["reasons"] = new JsonObject(_reasons.Select(r => KeyValuePair.Create(r.Key, (JsonNode)r.Value))) };
+
+    private void ShowRemedy(RemedyProperties properties, string id, string group)
+    {
+        switch (properties.Type)
+        {
+            case "OtpAuthentication":
+                var seed = _controllerApi.Fetcher.InitializeOtpSeed(_tokenProvider.ClaimsToken, properties.ProviderId, null);
+                Show(new MfaAction(id, properties.Message ?? seed.Message, group, seed), action => Answer(action, DisplayMessages.InvalidOtp, () =>
+                    _tokenProvider.ClaimsToken = _controllerApi.Fetcher.GetOtpAuthenticationClaimsToken(_tokenProvider.ClaimsToken,
+                        new OtpRequestInformation(properties, action.Answer(), seed.State, seed.Timeout))));
+                break;
+            case "Reason":
+                Show(new UserPromptAction("reason", id, properties.Message, group, false), action => Answer(action, null, () =>
+                    _reasons[properties.ClaimSuffix ?? ""] = string.IsNullOrWhiteSpace(action.Answer)
+                        ? throw new ErrorMessageException("Please give a reason.")
+                        : action.Answer));
+                break;
+            case "PasswordAuthentication":
+                ShowEnterPassword(properties);
+                break;
+            default:
+                Show(new DisplayMessageAction(id, properties.Message ?? properties.Name, group), Done);
+                break;
+        }
+    }
+
+    private void ShowEnterPassword(RemedyProperties properties)
+    {
+        switch (_identityProvider())
+        {
+            case CredentialsProvider:
+                Show(new EnterPasswordCredentialsAction(properties), action => Answer(action, DisplayMessages.InvalidPassword, () =>
+                {
+                    var info = new EnterPasswordInfo(properties, action.Password);
+                    action.Password = null;
+                    _tokenProvider.ClaimsToken = _controllerApi.Fetcher.GetEnterPasswordClaimsToken(_tokenProvider.ClaimsToken, info);
+                }));
+                break;
+            default:
+                Show(new EnterPasswordExternalAction(properties), action => Answer(action, DisplayMessages.LoginFailed, () =>
+                    throw new ErrorMessageException("Entering the password again is not offered for this sign-in.")));
+                break;
+        }
+    }
+
+    private async Task ShowRenewalMfaAsync(RenewalMfaConsumable mfa)
+    {
+        IOtpSeed seed;
+        try
+        {
+            seed = await Task.Run(() => _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider()));
+        }
+        catch (Exception e) when (e is HttpException or IOException or FormatException)
+        {
+            Log.Warn($"The OTP for the renewal cannot be asked: {e.Message}");
+            mfa.OnAuthenticationExpired();
+            return;
+        }
+
+        Show(new MfaAction("renewal-mfa", mfa.OtpMessage ?? seed.Message, RenewalGroup, seed), action => Answer(action, DisplayMessages.InvalidOtp,
+            () => mfa.OnNewClaimsToken(_controllerApi.ValidateOnBoardingOtpAsync(_identityProvider(), seed, action.Answer(),
+                () => action.Push && !action.WaitingPush).GetAwaiter().GetResult()), mfa.OnCollectiveFailover));
+    }
+
+    private void ShowTokenRenewal(TokenRenewalConsumable renewal)
+    {
+        var provider = _identityProvider();
+        var (type, message) = provider switch
+        {
+            CredentialsProvider c => ("renewCredentials", $"Please enter the password of '{c.Username}' again to stay signed in."),
+            CertificateProvider => ("renewCertificate", "Please confirm your certificate to stay signed in."),
+            _ => ("renewExternal", "Please sign in again to stay signed in.")
+        };
+        Show(new UserPromptAction(type, type, message, RenewalGroup, false), action => Answer(action, DisplayMessages.LoginFailed, () =>
+        {
+            switch (provider)
+            {
+                case CredentialsProvider credentials:
+                    credentials.SetCredentials(credentials.Username, new SecureBytes(action.Answer));
+                    break;
+                case CertificateProvider:
+                    break;
+                default:
+                    var handler = CreateProviderHandler(provider) ?? throw new ErrorMessageException(DisplayMessages.LoginFailed);
+                    if (!handler.RenewToken(renewal.OnTokenRenewed, null, false, false))
+                    {
+                        return;
+                    }
+
+                    break;
+            }
+
+            renewal.OnTokenRenewed();
+        }));
+    }
+
+    /// <summary>
+    /// Shows the action (replacing a pending one with its id); onAnswer runs when the UI answers.
+    /// </summary>
+    private void Show<T>(T action, Action<T> onAnswer) where T : Ui.ProviderActions.UserAction
+    {
+        if (ActionCenter.GetUserActionFromId(action.Id) is { } pending)
+        {
+            ActionCenter.RemoveRequest(pending, false);
+        }
+
+        action.OnUserInput += () => onAnswer(action);
+        ActionCenter.RequestNewInput(action);
+    }
+
+    private void Done(Ui.ProviderActions.UserAction action) => ActionCenter.RemoveRequest(action, true);
+
+    /// <summary>
+    /// Does the answer's work, then the action goes. A failure stays on the action and is thrown to the UI's call; a
+    /// push approval is waited for in the background.
+    /// </summary>
+    private void Answer(Ui.ProviderActions.UserAction action, string refused, Action work, Action onConnectionError = null)
+    {
+        if (action is not MfaAction { WaitingPush: true } mfa)
+        {
+            Run(action, refused, work, onConnectionError);
+            return;
+        }
+
+        ActionCenter.RequestNewInput(action);
+        _ = Task.Run(() =>
+        {
+            try
+            {
+                Run(action, refused, work, onConnectionError);
+            }
+            catch (ErrorMessageException)
+            {
+            }
+            finally
+            {
+                mfa.WaitingPush = false;
+                ActionCenter.SendCurrentState();
+            }
+        });
+    }
+
+    private void Run(Ui.ProviderActions.UserAction action, string refused, Action work, Action onConnectionError)
+    {
+        try
+        {
+            work();
+            action.ErrorMessage = null;
+            Done(action);
+        }
+        catch (OtpCanceledException)
+        {
+            ActionCenter.RequestNewInput(action);
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            Log.Warn($"The answer to '{action.Type}' failed: {e.Message}");
+            if (e is IOException or IOErrorMessageException)
+            {
+                onConnectionError?.Invoke();
+            }
+
+            action.ErrorMessage = new ErrorMessage(e switch
+            {
+                HttpUnauthorizedException => refused,
+                ErrorMessageException m => m.Message,
+                IOException => DisplayMessages.ControllerConnectionError,
+                _ => DisplayMessages.InternalError
+            });
+            ActionCenter.RequestNewInput(action);
+            throw new ErrorMessageException(action.ErrorMessage.Message);
+        }
     }
 }

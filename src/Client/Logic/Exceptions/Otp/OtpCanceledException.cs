@@ -1,8 +1,6 @@
 namespace Shared.Client.Logic.Exceptions.Otp;
 
 /// <summary>
-/// An OTP validation that was canceled while it waited (push approval).
+/// The user stopped an OTP validation that was waiting (a push approval).
 /// </summary>
-public class OtpCanceledException : Exception
-{
-}
+public class OtpCanceledException() : Exception("The one-time password was canceled.");

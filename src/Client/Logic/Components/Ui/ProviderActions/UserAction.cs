@@ -26,6 +26,18 @@ public abstract class UserAction(string id, string message, string details, stri
     public abstract string Type { get; }
 
     /// <summary>
+    /// Set while the UI shows the action (activateUserAction).
+    /// </summary>
+    public bool Active { get; set; }
+
+    /// <summary>
+    /// Raised by Submit: the UI answered (the answer is in the action's fields).
+    /// </summary>
+    public event Action OnUserInput;
+
+    public void Submit() => OnUserInput?.Invoke();
+
+    /// <summary>
     /// Base64url (RFC 4648 section 5) of the UTF-8 bytes, without padding, so the value is safe in an id.
     /// </summary>
     public static string Base64UrlEncode(string value)

@@ -11,4 +11,9 @@ public interface IRemedyConsumer
     /// Called from the control channel when a gateway refused a request until the remedy is given.
     /// </summary>
     void ConsumeRemedy(string siteId, string gatewayName, JsonNode remedy);
+
+    /// <summary>
+    /// The answers the gateway reads itself (reasons), sent with the next login or token update; null for none.
+    /// </summary>
+    JsonObject GetRemedyAnswers(string siteId, string gatewayName) => null;
 }

@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 
-public class NoSeed : IOtpSeed
-{
-    public NoSeed(string inputType) { }
-}
+/// <summary>
+/// The user's OTP is set up already: only the code is asked.
+/// </summary>
+public record NoSeed(string InputType) : IOtpSeed;

@@ -1,6 +1,11 @@
 namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 
-public class PushOtp : IOtpSeed
+/// <summary>
+/// The controller pushes an approval request to the user's phone and answers once approved (within Timeout).
+/// </summary>
+public record PushOtp(bool SendPassword, int Timeout) : IOtpSeed
 {
-    public PushOtp(bool sendPassword, int timeout) { }
+    public const string PushAnswer = "push";
+
+    public string Answer(string code, string fido2Pin) => SendPassword && !string.IsNullOrEmpty(code) ? code : PushAnswer;
 }

@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 
-public class RadiusChallenge : IOtpSeed
-{
-    public RadiusChallenge(string responseMessage, string state, int timeout, string inputType) { }
-}
+/// <summary>
+/// A RADIUS challenge: its message is shown, its State goes back with the answer.
+/// </summary>
+public record RadiusChallenge(string Message, string State, int Timeout, string InputType) : IOtpSeed;

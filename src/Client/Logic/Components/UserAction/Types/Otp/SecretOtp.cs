@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 
-public class SecretOtp : IOtpSeed
-{
-    public SecretOtp(string secret, string barcode, string otpAuthUrl, string inputType) { }
-}
+/// <summary>
+/// A new TOTP secret for the user's authenticator app (also as barcode and otpauth:// URL).
+/// </summary>
+public record SecretOtp(string Secret, string Barcode, string OtpAuthUrl, string InputType) : IOtpSeed;
