@@ -1,7 +1,15 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
+/// <summary>
+/// Renews the sign-in with the password.
+/// </summary>
 public class RespondRenewCredentialsContractLogic(RespondCredentialsContract contract) : ContractLogic<RespondCredentialsContract>(contract)
 {
+    public override object Execute(StatusProvider statusProvider)
+    {
+        return Answer(statusProvider, Contract.Id, "renewCredentials", Contract.Password);
+    }
 }
