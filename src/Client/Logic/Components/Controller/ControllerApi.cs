@@ -9,8 +9,10 @@ using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Exceptions.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Debug;
@@ -152,11 +154,18 @@ public class ControllerApi : IControllerApi, IVpnCertificateFetcher, IDisposable
         {
             if (isCanceled?.Invoke() == true)
             {
-                throw new OperationCanceledException("On-boarding OTP was canceled.");
+                throw new OtpCanceledException();
             }
 
-            AuthenticationData data = Fetcher.OnBoardWithOtp(identityProvider, null, _deviceInfo, otp, null, OnBoardingOtpExtraTimeoutSeconds);
-            return KeepAuthentication(data);
+            try
+            {
+                int timeout = OnBoardingOtpExtraTimeoutSeconds + (onBoardingOtpSeed?.Timeout ?? 0);
+                return KeepAuthentication(Fetcher.OnBoardWithOtp(identityProvider, null, _deviceInfo, otp, onBoardingOtpSeed?.State, timeout));
+            }
+            catch (HttpUnauthorizedException)
+            {
+                throw new ErrorMessageException(DisplayMessages.InvalidOtp);
+            }
         });
     }
 

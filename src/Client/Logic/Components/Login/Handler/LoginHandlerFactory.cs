@@ -22,8 +22,14 @@ public static class LoginHandlerFactory
     }
 
     /// <summary>
-    /// The handler that asks for the on-boarding OTP over the same login data (part 5), or null
-    /// when there is none.
+    /// The handler that asks for the on-boarding OTP over the same login data, or null when the
+    /// sign-in left no OTP seed.
     /// </summary>
-    public static ILoginHandler CreateOnBoardingOtp(SessionLogic session) => null;
+    public static ILoginHandler CreateOnBoardingOtp(SessionLogic session)
+    {
+        var context = session.CurrentLoginHandlerContext;
+        return context.LoginData?.OnBoardingOtpSeed is null
+            ? null
+            : new ConnectOnBoardingOtpLoginHandler(context.ActionCenter, context.AppSettings, context.LoginData, context.ControllerLoginApi);
+    }
 }
