@@ -28,6 +28,8 @@ public sealed class ControllerServer : IAsyncDisposable
     private readonly string _dataFolder;
     private readonly ConcurrentDictionary<string, bool> _revokedSessions = new();
     private readonly ConcurrentDictionary<string, string> _onBoardingCookies = new();
+    private readonly ConcurrentDictionary<string, string[]> _remedies = new();
+    private readonly OtpVerifier _otp;
     private WebApplication _app;
 
     public ControllerServer(ControllerSettings settings, GatewaySettings gateway, string dataFolder)
@@ -37,6 +39,7 @@ public sealed class ControllerServer : IAsyncDisposable
         _dataFolder = dataFolder;
         Ca = new CertificateAuthority(dataFolder);
         Jwt = new JwtIssuer(dataFolder);
+        _otp = new OtpVerifier(settings);
     }
 
     public CertificateAuthority Ca { get; }
@@ -116,21 +119,21 @@ public sealed class ControllerServer : IAsyncDisposable
             return Json(new { });
         }));
         app.MapPost("/authentication/on-boarding/otp/initialize/", async (HttpRequest request) => InitializeOnBoardingOtp(await Read<LoginContract>(request)));
-        app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) => OnBoardWithOtp(await Read<LoginContract>(request)));
+        app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) => await OnBoardWithOtpAsync(await Read<LoginContract>(request)));
         app.MapGet("/authentication/otp/initialize/", (HttpRequest request) => WithSession(request, InitializeOtp));
         app.MapPost("/authentication/otp/initialize/", (HttpRequest request) => WithSession(request, InitializeOtp));
         app.MapPost("/authentication/otp/", async (HttpRequest request) =>
         {
             var otp = await Read<RadiusOtpContract>(request);
-            return WithSession(request, session => Totp.Check(session.User.OtpSecret, otp?.Otp)
-                ? Json(new AuthenticationResponseContract { ClaimsToken = IssueClaimsToken(session.User, session.Provider, session.SessionId) })
-                : Error(401, "The one-time password is not valid."));
+            return Session(request) is not { } session ? Error(401, "A valid claims token is required.")
+                : await _otp.CheckAsync(session.User, otp?.Otp) ? Remedied(session, otp!.ClaimSuffix)
+                : Error(401, "The one-time password is not valid.");
         });
         app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
         {
             var contract = await Read<EnterPasswordContract>(request);
             return WithSession(request, session => contract?.Password == session.User.Password
-                ? Json(new AuthenticationResponseContract { ClaimsToken = IssueClaimsToken(session.User, session.Provider, session.SessionId) })
+                ? Remedied(session, contract.ClaimSuffix)
                 : Error(401, "The password is not valid."));
         });
         app.MapGet("/authorization/", (HttpRequest request) => WithSession(request, Authorize));
@@ -223,7 +226,10 @@ public sealed class ControllerServer : IAsyncDisposable
             ClaimsToken = IssueClaimsToken(user, provider, Guid.NewGuid().ToString()),
             OnBoardingCookie = onBoardingCookie,
             DnsServers = sites.SelectMany(s => s.DnsServers).Distinct().ToList(),
-            DnsSearchDomains = sites.SelectMany(s => s.DnsSearchDomains).Distinct().ToList()
+            DnsSearchDomains = sites.SelectMany(s => s.DnsSearchDomains).Distinct().ToList(),
+            PasswordWarning = user.PasswordExpiresInDays is { } days
+                ? new PasswordWarningContract { Message = $"Your password expires in {days} days.", Expires = DateTime.UtcNow.AddDays(days) }
+                : null
         });
     }
 
@@ -235,18 +241,10 @@ public sealed class ControllerServer : IAsyncDisposable
             return error;
         }
 
-        return string.IsNullOrEmpty(user.OtpSecret)
-            ? Error(404, "The user has no OTP secret.")
-            : Json(new OtpInitializationResponseContract
-            {
-                Type = "Secret",
-                Secret = user.OtpSecret,
-                OtpAuthUrl = $"otpauth://totp/{Uri.EscapeDataString(_settings.ProfileName)}:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}",
-                InputType = "Numeric"
-            });
+        return _otp.Seed(user, true) is { } seed ? Json(seed) : Error(404, "The user has no OTP secret.");
     }
 
-    private IResult OnBoardWithOtp(LoginContract login)
+    private async Task<IResult> OnBoardWithOtpAsync(LoginContract login)
     {
         var (user, provider, error) = CheckCredentials(login);
         if (error != null)
@@ -254,7 +252,7 @@ public sealed class ControllerServer : IAsyncDisposable
             return error;
         }
 
-        if (!Totp.Check(user.OtpSecret, login.Otp?.Otp))
+        if (!await _otp.CheckAsync(user, login.Otp?.Otp))
         {
             Console.WriteLine($"[controller] on-boarding OTP of '{user.Username}' refused");
             return Error(401, "The one-time password is not valid.");
@@ -267,9 +265,17 @@ public sealed class ControllerServer : IAsyncDisposable
 
     private IResult InitializeOtp(SessionInfo session)
     {
-        return string.IsNullOrEmpty(session.User.OtpSecret)
-            ? Error(404, "The user has no OTP secret.")
-            : Json(new OtpInitializationResponseContract { InputType = "Numeric" });
+        return _otp.Seed(session.User, false) is { } seed ? Json(seed) : Error(404, "The user has no OTP secret.");
+    }
+
+    /// <summary>
+    /// A new claims token of the session that also holds the remedy's claim suffix (the gateways look for it).
+    /// </summary>
+    private IResult Remedied(SessionInfo session, string claimSuffix)
+    {
+        _remedies.AddOrUpdate(session.SessionId, [claimSuffix ?? ""], (_, known) => [.. known, claimSuffix ?? ""]);
+        Console.WriteLine($"[controller] '{session.User.Username}' answered the remedy '{claimSuffix}'");
+        return Json(new AuthenticationResponseContract { ClaimsToken = IssueClaimsToken(session.User, session.Provider, session.SessionId) });
     }
 
     private IResult Authorize(SessionInfo session, HttpRequest request)
@@ -299,7 +305,8 @@ public sealed class ControllerServer : IAsyncDisposable
                 Name = site.Name,
                 ApiVersion = 1,
                 Gateways = [new EntitlementGatewayInfo { Name = $"{site.Name} gateway", Host = $"127.0.0.1:{_gateway.Port}", VpnProtocol = VpnProtocol.Tls, Weight = 1 }],
-                Routes = site.Routes
+                Routes = site.Routes,
+                Apps = site.Apps
             };
             tokens.Add(Jwt.Sign(new JsonObject
             {
@@ -357,7 +364,8 @@ public sealed class ControllerServer : IAsyncDisposable
             ["dn"] = DistinguishedName(user),
             ["idp"] = provider.Name,
             ["iat"] = now,
-            ["exp"] = now + _settings.ClaimsTokenLifetimeSeconds
+            ["exp"] = now + _settings.ClaimsTokenLifetimeSeconds,
+            ["remedies"] = new JsonArray(_remedies.GetValueOrDefault(sessionId, []).Select(suffix => (JsonNode)suffix).ToArray())
         });
     }
 

@@ -2,7 +2,8 @@
 // CA; it asks for the client's VPN certificate (which must chain to the same CA), sends READY and a PING after the
 // handshake, and answers the control channel JSON-RPC (login, updateTokens, unreachableSites) by checking that the
 // claims and entitlement tokens were issued by the controller stand-in (its signature, not expired, same user).
-// It logs every login with the user, the site and the device claims it received; it forwards no traffic.
+// A site may require a remedy (settings) before a login is accepted. It logs every login with the user, the site and
+// the device claims it received; it forwards no traffic.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -259,6 +260,14 @@ public sealed class GatewayServer : IDisposable
         }
 
         var site = entitlement?["site"]?["name"]?.ToString() ?? tunnel.Site;
+        if (login && _settings.Remedies.TryGetValue(site ?? "", out var remedy) && !Remedied(remedy, claims, parameters))
+        {
+            Log($"login of '{user}' to site '{site}' needs the remedy {remedy.ToJsonString()}");
+            var error = Error(ControlChannelProtocol.RemedyRequired, "A remedy is required.", null);
+            error["data"] = new JsonObject { [ControlChannelProtocol.Remedy] = remedy.DeepClone() };
+            return error;
+        }
+
         var deviceClaims = ReadDeviceClaims(parameters[ControlChannelProtocol.UntrustedClaimsToken]?.ToString());
         tunnel.User = user;
         tunnel.Site = site;
@@ -271,6 +280,22 @@ public sealed class GatewayServer : IDisposable
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// A reason comes with the login; the other remedies earn a claim suffix in the claims token.
+    /// </summary>
+    private static bool Remedied(JsonObject remedy, JsonObject claims, JsonObject parameters)
+    {
+        var suffix = remedy["claimSuffix"]?.ToString() ?? "";
+        if (remedy["type"]?.ToString() == "Reason")
+        {
+            var reason = parameters[ControlChannelProtocol.RemedyAnswers]?["reasons"]?[suffix]?.ToString();
+            Log(string.IsNullOrEmpty(reason) ? "no reason given" : $"reason given: '{reason}'");
+            return !string.IsNullOrEmpty(reason);
+        }
+
+        return claims?["remedies"] is JsonArray remedies && remedies.Any(claim => claim?.ToString() == suffix);
     }
 
     private enum TokenProblem

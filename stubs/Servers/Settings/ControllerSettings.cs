@@ -25,6 +25,11 @@ public class ControllerSettings
 
     public string MessageOfTheDay { get; set; }
 
+    /// <summary>
+    /// How long a push approval takes (the stand-in approves every push by itself).
+    /// </summary>
+    public int PushApprovalSeconds { get; set; } = 2;
+
     public string TrustedNetworkCheckDnsSuffix { get; set; }
 
     public List<IdentityProviderSettings> IdentityProviders { get; set; } = new();

@@ -1,4 +1,6 @@
 // Stand-in controller: a site it hands out entitlement tokens for.
+using Shared.Client.Logic.Components.ClientApps.Types;
+
 namespace Servers.Settings;
 
 public class SiteSettings
@@ -15,4 +17,6 @@ public class SiteSettings
     /// Users entitled to the site; empty: everyone.
     /// </summary>
     public List<string> Users { get; set; } = new();
+
+    public List<AppShortcut> Apps { get; set; }
 }

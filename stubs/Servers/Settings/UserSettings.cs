@@ -23,4 +23,14 @@ public class UserSettings
     /// The first sign-in of a device needs an OTP from OtpSecret.
     /// </summary>
     public bool OnBoardingOtp { get; set; }
+
+    /// <summary>
+    /// The second factor: "totp" (default, from OtpSecret), "push" or "fido2".
+    /// </summary>
+    public string Mfa { get; set; }
+
+    /// <summary>
+    /// When set, each sign-in warns that the password expires in this many days.
+    /// </summary>
+    public int? PasswordExpiresInDays { get; set; }
 }

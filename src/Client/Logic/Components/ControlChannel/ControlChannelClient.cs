@@ -112,7 +112,7 @@ public class ControlChannelClient : IControlChannelClient
         }
     }
 
-    private static JsonObject TokenParameters(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken)
+    private JsonObject TokenParameters(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken)
     {
         var parameters = new JsonObject();
         if (claimsToken != null)
@@ -128,6 +128,11 @@ public class ControlChannelClient : IControlChannelClient
         if (deviceClaimsToken != null)
         {
             parameters[ControlChannelProtocol.UntrustedClaimsToken] = TokenParser.CreateDeviceClaimsToken(deviceClaimsToken);
+        }
+
+        if (_remedyConsumer?.GetRemedyAnswers(_siteId, _gatewayName) is { } answers)
+        {
+            parameters[ControlChannelProtocol.RemedyAnswers] = answers;
         }
 
         return parameters;

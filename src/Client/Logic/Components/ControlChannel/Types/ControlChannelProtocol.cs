@@ -18,6 +18,7 @@ public static class ControlChannelProtocol
     public const string Sites = "sites";
     public const string TokenId = "tokenId";
     public const string Remedy = "remedy";
+    public const string RemedyAnswers = "remedyAnswers";
 
     public const int ClaimsTokenInvalid = -32001;
     public const int NewClaimsTokenRequired = -32002;
