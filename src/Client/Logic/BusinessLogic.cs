@@ -3,6 +3,7 @@ using Shared.Base.Types;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Debug;
+using Shared.Proxy;
 
 namespace Shared.Client.Logic;
 
@@ -17,13 +18,15 @@ public class BusinessLogic : IDisposable
     private readonly bool _waitForReady;
     private readonly SetupLogic _setupLogic;
     private readonly SessionCollectionLogic _sessionCollectionLogic;
+    private readonly ProxyVpnDriver _vpnDriver;
     private readonly CancellationTokenSource _shutdown = new();
     private readonly Lazy<Task> _load;
     private bool _disposed;
 
     public BusinessLogic(bool waitForReady, SetupLogic setupLogic, SessionCollectionLogic sessionCollectionLogic,
-        StatusProvider statusProvider)
+        StatusProvider statusProvider, ProxyVpnDriver vpnDriver)
     {
+        _vpnDriver = vpnDriver;
         _waitForReady = waitForReady;
         _setupLogic = setupLogic;
         _sessionCollectionLogic = sessionCollectionLogic;
@@ -40,7 +43,7 @@ public class BusinessLogic : IDisposable
     public async Task StartAsync()
     {
         await _load.Value;
-        // Part 4: the VPN driver is connected here.
+        _vpnDriver.Connect();
         Log.Info("Business logic running.");
 
         while (!_shutdown.IsCancellationRequested)
@@ -86,5 +89,6 @@ public class BusinessLogic : IDisposable
         _disposed = true;
         Shutdown();
         _sessionCollectionLogic.Dispose();
+        _vpnDriver.Dispose();
     }
 }

@@ -6,8 +6,11 @@ using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Proxy;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -51,12 +54,13 @@ public class LogicFactory
         StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, SettingsManager, SecureStorage,
             SystemInformationProvider, AppSettings, SessionCollection);
         ClientIdleLogic = new ClientIdleLogic();
+        VpnDriver = new ProxyVpnDriver(new NullProxyAutoConfig());
         var sessionLogicFactory = new SessionLogicFactory(AppSettings, SecureStorage, SystemInformationProvider,
-            () => StatusProvider.ShouldAutoLogin);
+            () => StatusProvider.ShouldAutoLogin, VpnDriver, new VpnDriverCommunicationFactory(VpnDriver),
+            new SiteStatusMonitor(VpnDriver), LogPackageHandler);
         SetupLogic.OnProfileRemoved += profile => sessionLogicFactory.RememberedCredentials.Remove(profile.ExtractedId);
         SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection, ClientIdleLogic);
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
-        // Part 4: the VPN driver (ProxyVpnDriver with NullProxyAutoConfig) is created here.
     }
 
     public string DataFolder { get; }
@@ -83,6 +87,8 @@ public class LogicFactory
 
     public SessionCollectionLogic SessionCollectionLogic { get; }
 
+    public ProxyVpnDriver VpnDriver { get; }
+
     public BusinessLogic CreateBusinessLogic(bool waitForReady) =>
-        new(waitForReady, SetupLogic, SessionCollectionLogic, StatusProvider);
+        new(waitForReady, SetupLogic, SessionCollectionLogic, StatusProvider, VpnDriver);
 }

@@ -1,11 +1,18 @@
+using Shared.Base.Stream.Interfaces;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 
 namespace Shared.Client.Logic.Factory;
@@ -18,7 +25,11 @@ public class SessionLogicFactory(
     AppSettings appSettings,
     ISecureStorage secureStorage,
     ISystemInformationProvider systemInformationProvider,
-    Func<bool> shouldAutoLogin)
+    Func<bool> shouldAutoLogin,
+    IVpnDriver vpnDriver,
+    ITextMessageCommunicationFactory vpnCommunicationFactory,
+    SiteStatusMonitor siteStatusMonitor,
+    LogPackageHandler logPackageHandler)
 {
     public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
 
@@ -29,10 +40,19 @@ public class SessionLogicFactory(
         var controllerApi = new ControllerApi(secureStorage, tokenProvider, certificateProvider, systemInformationProvider.DeviceInfo);
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
 
-        // Part 4: the sites hook (ISessionSites: deployment and gateway logic) is passed here.
+        var actionCenter = new ActionCenter();
+        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter);
+        var siteStatusProvider = new SiteStatusProvider();
+        var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, new DeviceClaimsTokenConsumer(),
+            siteStatusProvider, null, logPackageHandler);
+        var sites = new SiteConnectionLogic(vpnDriver, siteStatusMonitor, tokenProvider, certificateProvider, gatewayLogicFactory,
+            ClientAppSource.FromApplicationVersion());
+        var deviceNetworkLogic = new DeviceNetworkLogic(tokenProvider, siteStatusProvider, systemInformationProvider);
+        deviceNetworkLogic.Initialize();
+
         ISessionLogic sessionLogic = new SessionLogic(profile, appSettings, secureStorage, controllerApi, controllerLoginApi,
-            tokenProvider, certificateProvider, new ActionCenter(), new SiteStatusProvider(), RememberedCredentials,
-            shouldAutoLogin);
+            tokenProvider, certificateProvider, actionCenter, siteStatusProvider, RememberedCredentials,
+            shouldAutoLogin, userActionLifeCycleLogic, sites, deviceNetworkLogic);
         return Task.FromResult(sessionLogic);
     }
 }

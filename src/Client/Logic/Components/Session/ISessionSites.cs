@@ -1,11 +1,12 @@
+using System.Collections.Generic;
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Sites.Types;
 
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// Hook for the VPN part (part 4): deploys the entitled sites once the session is signed in and runs
-/// the gateway logic each pass. A session without one (the default until part 4 is wired in
-/// SessionLogicFactory) stays LoggedIn without sites.
+/// Deploys the entitled sites once the session is signed in and runs the gateway logic each pass.
+/// A session without one stays LoggedIn without sites.
 /// </summary>
 public interface ISessionSites : IDisposable
 {
@@ -18,4 +19,9 @@ public interface ISessionSites : IDisposable
     /// Takes the sites down (logout, suspend).
     /// </summary>
     Task UndeployAsync();
+
+    /// <summary>
+    /// Raised with the site statuses (by site name) after each change.
+    /// </summary>
+    event Action<Dictionary<string, SiteStatus>> OnSitesChanged;
 }

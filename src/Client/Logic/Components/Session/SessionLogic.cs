@@ -7,6 +7,7 @@ using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
@@ -50,6 +51,7 @@ public class SessionLogic : ISessionLogic
     private readonly RememberedCredentials _rememberedCredentials;
     private readonly Func<bool> _shouldAutoLogin;
     private readonly ISessionSites _sites;
+    private readonly IDeviceNetworkLogic _deviceNetworkLogic;
     private readonly RetryTimer _setupRetryTimer = new RetryTimerIncreasing(2, 60);
 
     private LoginState _loginState = LoginState.Setup;
@@ -78,7 +80,9 @@ public class SessionLogic : ISessionLogic
         SiteStatusProvider siteStatusProvider,
         RememberedCredentials rememberedCredentials,
         Func<bool> shouldAutoLogin,
-        ISessionSites sites = null)
+        UserActionLifeCycleLogic userActionLifeCycleLogic = null,
+        ISessionSites sites = null,
+        IDeviceNetworkLogic deviceNetworkLogic = null)
     {
         Profile = profile;
         _appSettings = appSettings;
@@ -88,11 +92,27 @@ public class SessionLogic : ISessionLogic
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
         _actionCenter = actionCenter;
-        _userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter);
+        _userActionLifeCycleLogic = userActionLifeCycleLogic ?? new UserActionLifeCycleLogic(actionCenter);
         _siteStatusProvider = siteStatusProvider;
         _rememberedCredentials = rememberedCredentials;
         _shouldAutoLogin = shouldAutoLogin;
         _sites = sites;
+        if (_sites != null)
+        {
+            _sites.OnSitesChanged += statuses =>
+            {
+                SessionDetailsHandler.SessionDetails.Sites = statuses;
+                SendCurrentState();
+            };
+        }
+
+        // A trusted network suspends the session and leaving it resumes; both happen inside a pass.
+        _deviceNetworkLogic = deviceNetworkLogic;
+        if (_deviceNetworkLogic != null)
+        {
+            _deviceNetworkLogic.OnSuspend += () => SetSuspendedAsync(true).GetAwaiter().GetResult();
+            _deviceNetworkLogic.OnResume += () => SetSuspendedAsync(false).GetAwaiter().GetResult();
+        }
         _controllerLoginApi.OnCollectiveFailoverTriggered += MarkUnavailable;
     }
 
@@ -394,12 +414,12 @@ public class SessionLogic : ISessionLogic
             return;
         }
 
+        _deviceNetworkLogic?.Process(currentTime);
         if (_sites is null || IsSuspended)
         {
             return;
         }
 
-        // Part 4: the sites of the entitlement tokens are deployed and their gateways processed here.
         var deployed = await _sites.ProcessAsync(currentTime);
         if (deployed != _sitesDeployed)
         {
@@ -426,17 +446,12 @@ public class SessionLogic : ISessionLogic
         await _gate.WaitAsync();
         try
         {
-            IsSuspended = true;
-            _siteStatusProvider.Suspended = true;
-            await UndeploySitesAsync();
-            Log.Info($"{Profile.ToLogString()} suspended.");
+            await SetSuspendedAsync(true);
         }
         finally
         {
             _gate.Release();
         }
-
-        SendCurrentState();
     }
 
     public void Resume()
@@ -444,16 +459,27 @@ public class SessionLogic : ISessionLogic
         _gate.Wait();
         try
         {
-            // The next pass deploys the sites again.
-            IsSuspended = false;
-            _siteStatusProvider.Suspended = false;
-            Log.Info($"{Profile.ToLogString()} resumed.");
+            SetSuspendedAsync(false).GetAwaiter().GetResult();
         }
         finally
         {
             _gate.Release();
         }
+    }
 
+    /// <summary>
+    /// Suspending takes the sites down; after a resume the next pass deploys them again.
+    /// </summary>
+    private async Task SetSuspendedAsync(bool suspended)
+    {
+        IsSuspended = suspended;
+        _siteStatusProvider.Suspended = suspended;
+        if (suspended)
+        {
+            await UndeploySitesAsync();
+        }
+
+        Log.Info($"{Profile.ToLogString()} {(suspended ? "suspended" : "resumed")}.");
         SendCurrentState();
     }
 
@@ -647,6 +673,7 @@ public class SessionLogic : ISessionLogic
             _disposed = true;
             _controllerLoginApi.OnCollectiveFailoverTriggered -= MarkUnavailable;
             _sites?.Dispose();
+            _deviceNetworkLogic?.Dispose();
             _controllerLogic?.Dispose();
             _loginHandler?.Dispose();
             _controllerLoginApi.Dispose();

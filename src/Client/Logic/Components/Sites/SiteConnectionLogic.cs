@@ -3,7 +3,9 @@ using System.Linq;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites.Types;
+using SiteStatuses = Shared.Client.Logic.Components.Sites.Types.Sites;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -18,7 +20,7 @@ namespace Shared.Client.Logic.Components.Sites;
 /// sites are unreachable. Deploying runs in the background, one deployment at a time, because the driver blocks until
 /// a site is connected.
 /// </summary>
-public class SiteConnectionLogic : IDisposable
+public class SiteConnectionLogic : ISessionSites
 {
     private const string DebugName = "Site connections";
 
@@ -43,7 +45,10 @@ public class SiteConnectionLogic : IDisposable
         _gatewayLogicFactory = gatewayLogicFactory;
         _clientAppSource = clientAppSource;
         _tokenProvider.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdated;
+        SiteStatusMonitor.OnSitesChanged += ForwardSitesChanged;
     }
+
+    public event Action<Dictionary<string, SiteStatus>> OnSitesChanged;
 
     public SiteStatusMonitor SiteStatusMonitor { get; }
 
@@ -107,8 +112,11 @@ public class SiteConnectionLogic : IDisposable
     public void Dispose()
     {
         _tokenProvider.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdated;
+        SiteStatusMonitor.OnSitesChanged -= ForwardSitesChanged;
         DisposeGatewayLogics(_gatewayLogics.Keys.ToList());
     }
+
+    private void ForwardSitesChanged(SiteStatuses sites) => OnSitesChanged?.Invoke(sites.Statuses);
 
     private Task HandleEntitlementTokensUpdated(AuthorizationData authorizationData)
     {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 
@@ -7,7 +8,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View;
 
 /// <summary>
 /// The state the UI shows, sent with the currentState notification: the current session's status,
-/// error and pending actions, the profiles, the settings and the controller's client settings.
+/// error, sites and pending actions, the profiles, the settings and the controller's client settings.
 /// </summary>
 public class CurrentStateView
 {
@@ -42,6 +43,8 @@ public class CurrentStateView
 
     public string HelpUrl { get; init; }
 
+    public Dictionary<string, SiteStatus> Sites { get; init; }
+
     public static CurrentStateView Create(StatusProvider statusProvider)
     {
         var status = statusProvider.ConnectionStatus.ToString();
@@ -62,7 +65,8 @@ public class CurrentStateView
             Settings = new SettingsView(statusProvider.AppSettings),
             ClientSettings = statusProvider.ClientSettings,
             PortalBannerShown = statusProvider.SessionDetailsHandler.SessionDetails.PortalBannerShown,
-            HelpUrl = statusProvider.HelpUrl
+            HelpUrl = statusProvider.HelpUrl,
+            Sites = statusProvider.SessionDetailsHandler.SessionDetails.Sites
         };
     }
 }
