@@ -41,10 +41,10 @@ public class SessionLogicFactory(
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
 
         var actionCenter = new ActionCenter();
-        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter);
+        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter, controllerApi, tokenProvider, () => profile.IdentityProvider);
         var siteStatusProvider = new SiteStatusProvider();
         var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, new DeviceClaimsTokenConsumer(),
-            siteStatusProvider, null, logPackageHandler);
+            siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
         var sites = new SiteConnectionLogic(vpnDriver, siteStatusMonitor, tokenProvider, certificateProvider, gatewayLogicFactory,
             ClientAppSource.FromApplicationVersion());
         var deviceNetworkLogic = new DeviceNetworkLogic(tokenProvider, siteStatusProvider, systemInformationProvider);
