@@ -76,16 +76,17 @@ public class ConnectOnBoardingOtpLoginHandler(IActionCenter actionCenter, AppSet
         catch (ErrorMessageException e)
         {
             Log.Info($"On-boarding OTP refused: {e.Message}");
+            action.WaitingPush = false;
             action.ErrorMessage = e.ErrorMessage;
             RequestNewInput(action);
         }
         catch (OtpCanceledException)
         {
+            action.WaitingPush = false;
             RequestNewInput(action);
         }
         finally
         {
-            action.WaitingPush = false;
             action.Otp = null;
         }
     }

@@ -12,7 +12,7 @@ public record RemedyProperties(string Type, string Message, string Name, string 
     /// <summary>
     /// The same remedy asked by several gateways (or again) has the same key.
     /// </summary>
-    public string LookupKey => $"{Type}/{ClaimSuffix}/{ProviderId}";
+    public string LookupKey => ProviderId == Guid.Empty ? $"{Type}/{ClaimSuffix}" : $"{Type}/{ClaimSuffix}/{ProviderId}";
 
     public static RemedyProperties Parse(JsonNode remedy) => Serializer.ToObject<RemedyProperties>(remedy.ToJsonString());
 }
