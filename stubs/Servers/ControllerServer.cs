@@ -326,7 +326,10 @@ public sealed class ControllerServer : IAsyncDisposable
         {
             EntitlementTokens = tokens,
             MessageOfTheDay = _settings.MessageOfTheDay,
-            TrustedNetworkCheckDnsSuffix = _settings.TrustedNetworkCheckDnsSuffix
+            TrustedNetworkCheckDnsSuffix = _settings.TrustedNetworkCheckDnsSuffix,
+            ProfileSettings = _settings.PushedProfiles is { Count: > 0 } pushed
+                ? new ProfileSettingsContract { ProfileUrls = pushed.Select(name => ProfileUrl(_settings.IdentityProviders.Find(p => p.Name == name))).ToList() }
+                : null
         });
     }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.Tokens;
 
@@ -23,4 +24,6 @@ public class AuthorizationData
     public ControllerDefinedClientSettings ClientSettings { get; }
 
     public string TrustedNetworkCheckDnsSuffix { get; }
+
+    public ProfileSettingsContract ProfileSettings { get; init; }
 }

@@ -64,7 +64,10 @@ public static class TokenParser
     public static AuthorizationData ParseAuthorizationData(AuthorizationResponseContract response)
     {
         var tokens = (response.EntitlementTokens ?? new()).Select(ParseEntitlementToken).ToList();
-        return new AuthorizationData(tokens, response.MessageOfTheDay, response.ClientSettings, response.TrustedNetworkCheckDnsSuffix);
+        return new AuthorizationData(tokens, response.MessageOfTheDay, response.ClientSettings, response.TrustedNetworkCheckDnsSuffix)
+        {
+            ProfileSettings = response.ProfileSettings
+        };
     }
 
     /// <summary>

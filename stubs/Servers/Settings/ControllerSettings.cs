@@ -30,6 +30,11 @@ public class ControllerSettings
     /// </summary>
     public int PushApprovalSeconds { get; set; } = 2;
 
+    /// <summary>
+    /// Identity providers whose profile URLs are pushed to the clients as their profile configuration.
+    /// </summary>
+    public List<string> PushedProfiles { get; set; }
+
     public string TrustedNetworkCheckDnsSuffix { get; set; }
 
     public List<IdentityProviderSettings> IdentityProviders { get; set; } = new();

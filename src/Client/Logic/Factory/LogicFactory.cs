@@ -58,6 +58,8 @@ public class LogicFactory
         var sessionLogicFactory = new SessionLogicFactory(AppSettings, SecureStorage, SystemInformationProvider,
             () => StatusProvider.ShouldAutoLogin, VpnDriver, new VpnDriverCommunicationFactory(VpnDriver),
             new SiteStatusMonitor(VpnDriver), LogPackageHandler);
+        sessionLogicFactory.OnProfileConfiguration = (settings, collective) =>
+            StatusProvider.NotifyOnProfileConfigurationsUpdatedAsync(settings, collective, false);
         SetupLogic.OnProfileRemoved += profile => sessionLogicFactory.RememberedCredentials.Remove(profile.ExtractedId);
         SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection, ClientIdleLogic);
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;

@@ -4,6 +4,7 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Login.Handler;
@@ -14,6 +15,7 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Types;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -33,6 +35,11 @@ public class SessionLogicFactory(
 {
     public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
 
+    /// <summary>
+    /// Takes the profile configuration a controller sends with the entitlements.
+    /// </summary>
+    public Func<ProfileSettingsContract, ConfiguringCollectiveIdentifier, Task> OnProfileConfiguration { get; set; }
+
     public Task<ISessionLogic> CreateAsync(Profile profile)
     {
         var tokenProvider = new TokenProvider();
@@ -40,6 +47,8 @@ public class SessionLogicFactory(
         var controllerApi = new ControllerApi(secureStorage, tokenProvider, certificateProvider, systemInformationProvider.DeviceInfo);
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
 
+        tokenProvider.OnEntitlementTokensUpdated += data =>
+            OnProfileConfiguration?.Invoke(data.ProfileSettings, new ConfiguringCollectiveIdentifier(profile.ControllerHost)) ?? Task.CompletedTask;
         var actionCenter = new ActionCenter();
         var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter, controllerApi, tokenProvider, () => profile.IdentityProvider);
         var siteStatusProvider = new SiteStatusProvider();

@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Types;
 
-public class ConfiguringCollectiveIdentifier
-{
-
-}
+/// <summary>
+/// The controller (host) that pushed a profile configuration.
+/// </summary>
+public record ConfiguringCollectiveIdentifier(string Name);

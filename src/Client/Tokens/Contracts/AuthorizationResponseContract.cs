@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.Tokens.Contracts;
 
@@ -15,4 +16,6 @@ public class AuthorizationResponseContract
     public ControllerDefinedClientSettings ClientSettings { get; set; }
 
     public string TrustedNetworkCheckDnsSuffix { get; set; }
+
+    public ProfileSettingsContract ProfileSettings { get; set; }
 }

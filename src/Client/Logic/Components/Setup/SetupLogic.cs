@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
@@ -6,6 +7,7 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.Types;
 using Shared.Debug;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Setup;
 
@@ -130,8 +132,56 @@ public class SetupLogic(Setup setup, SessionCollection sessionCollection)
         return Task.CompletedTask;
     }
 
-    // Profile configurations pushed by the controller are part 5's.
-    public bool HandleProfileConfiguration(ProfileSettingsContract profileSettings, ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, bool applyProfilesDirectly) => throw new NotImplementedException();
+    private string ProfileConfigurationPath => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(setup.FilePath))!, "profile-configuration.json");
 
-    public Task ApplyProfileConfigurationsFromDiskAsync() => throw new NotImplementedException();
+    /// <summary>
+    /// Keeps a profile configuration a controller pushed (on disk, until applied). True when it adds or changes
+    /// profiles and waits for the user to apply it; false when there is nothing to change or it was applied directly.
+    /// </summary>
+    public bool HandleProfileConfiguration(ProfileSettingsContract profileSettings, ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, bool applyProfilesDirectly)
+    {
+        if ((profileSettings.ProfileUrls ?? []).All(url => setup.Profiles.Any(profile => profile.Url == url)))
+        {
+            File.Delete(ProfileConfigurationPath);
+            return false;
+        }
+
+        Log.Info($"Profile configuration from '{configuringCollectiveIdentifier.Name}' received.");
+        File.WriteAllText(ProfileConfigurationPath, profileSettings.ToJson());
+        if (!applyProfilesDirectly)
+        {
+            return true;
+        }
+
+        ApplyProfileConfigurationsFromDiskAsync().GetAwaiter().GetResult();
+        return false;
+    }
+
+    /// <summary>
+    /// Adds (or updates) the profiles of the kept configuration, which selects the last one added; a URL that does not
+    /// parse is skipped.
+    /// </summary>
+    public Task ApplyProfileConfigurationsFromDiskAsync()
+    {
+        if (!File.Exists(ProfileConfigurationPath))
+        {
+            return Task.CompletedTask;
+        }
+
+        var profileSettings = Serializer.ToObject<ProfileSettingsContract>(File.ReadAllText(ProfileConfigurationPath));
+        File.Delete(ProfileConfigurationPath);
+        foreach (var url in (profileSettings?.ProfileUrls ?? []).Where(url => setup.Profiles.All(profile => profile.Url != url)))
+        {
+            try
+            {
+                AddProfileFromUrl(url);
+            }
+            catch (ErrorMessageException e)
+            {
+                Log.Warn($"A profile of the configuration is skipped: {e.Message}");
+            }
+        }
+
+        return Task.CompletedTask;
+    }
 }
