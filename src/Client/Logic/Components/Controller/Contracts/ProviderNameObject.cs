@@ -25,4 +25,19 @@ public class ProviderNameObject
     /// Where a SAML/OIDC sign-in starts.
     /// </summary>
     public string RedirectUrl { get; set; }
+
+    /// <summary>
+    /// OIDC: the token endpoint (authorization code and refresh token grants).
+    /// </summary>
+    public string TokenUrl { get; set; }
+
+    /// <summary>
+    /// OIDC: the client id the client signs in as.
+    /// </summary>
+    public string ClientId { get; set; }
+
+    /// <summary>
+    /// Certificate: a fresh challenge to sign for the next POST /authentication/.
+    /// </summary>
+    public string Challenge { get; set; }
 }
