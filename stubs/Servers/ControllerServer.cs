@@ -28,6 +28,7 @@ public sealed class ControllerServer : IAsyncDisposable
     private readonly string _dataFolder;
     private readonly ConcurrentDictionary<string, bool> _revokedSessions = new();
     private readonly ConcurrentDictionary<string, string> _onBoardingCookies = new();
+    private readonly ExternalSignIn _externalSignIn;
     private WebApplication _app;
 
     public ControllerServer(ControllerSettings settings, GatewaySettings gateway, string dataFolder)
@@ -37,6 +38,7 @@ public sealed class ControllerServer : IAsyncDisposable
         _dataFolder = dataFolder;
         Ca = new CertificateAuthority(dataFolder);
         Jwt = new JwtIssuer(dataFolder);
+        _externalSignIn = new ExternalSignIn(settings, Ca, Jwt);
     }
 
     public CertificateAuthority Ca { get; }
@@ -44,6 +46,11 @@ public sealed class ControllerServer : IAsyncDisposable
     public JwtIssuer Jwt { get; }
 
     public int Port { get; private set; }
+
+    /// <summary>
+    /// The plain HTTP port of the SAML and OIDC sign-in pages.
+    /// </summary>
+    public int IdpPort { get; private set; }
 
     /// <summary>
     /// The device claims last sent per user (untrustedClaimsToken payload).
@@ -56,7 +63,10 @@ public sealed class ControllerServer : IAsyncDisposable
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var serverCertificate = Ca.IssueServerCertificate(_settings.Host);
         builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.Listen(IPAddress.Loopback, _settings.Port, listen => listen.UseHttps(serverCertificate)));
+        {
+            kestrel.Listen(IPAddress.Loopback, _settings.Port, listen => listen.UseHttps(serverCertificate));
+            kestrel.Listen(IPAddress.Loopback, _settings.IdpPort);
+        });
         _app = builder.Build();
         _app.Use(async (context, next) =>
         {
@@ -64,9 +74,12 @@ public sealed class ControllerServer : IAsyncDisposable
             Console.WriteLine($"[controller] {context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
         });
         MapEndpoints(_app);
+        _externalSignIn.Map(_app);
         await _app.StartAsync();
-        string address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        Port = new Uri(address).Port;
+        var addresses = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses;
+        Port = new Uri(addresses.First(a => a.StartsWith("https:"))).Port;
+        IdpPort = _externalSignIn.IdpPort = new Uri(addresses.First(a => a.StartsWith("http:"))).Port;
+        _externalSignIn.ControllerPort = Port;
     }
 
     public async ValueTask DisposeAsync()
@@ -171,7 +184,13 @@ public sealed class ControllerServer : IAsyncDisposable
     {
         return provider == null
             ? Error(404, "No such identity provider.")
-            : Json(new ProviderNameObject { Id = provider.Id, Name = provider.Name, Type = provider.Type });
+            : Json(Describe(new ProviderNameObject { Id = provider.Id, Name = provider.Name, Type = provider.Type }, provider));
+    }
+
+    private ProviderNameObject Describe(ProviderNameObject answer, IdentityProviderSettings provider)
+    {
+        _externalSignIn.Describe(provider, answer);
+        return answer;
     }
 
     private (UserSettings user, IdentityProviderSettings provider, IResult error) CheckCredentials(LoginContract login)
@@ -184,7 +203,8 @@ public sealed class ControllerServer : IAsyncDisposable
 
         if (!string.Equals(provider.Type, ProviderNameObject.TypeCredentials, StringComparison.OrdinalIgnoreCase))
         {
-            return (null, provider, Error(401, $"Sign-in of type '{provider.Type}' is not offered by this stand-in."));
+            var (externalUser, externalError) = _externalSignIn.Check(provider, login);
+            return (externalUser, provider, externalError);
         }
 
         UserSettings user = _settings.Users.Find(u => u.Username == login.Username && (u.IdentityProvider == null || u.IdentityProvider == provider.Name));

@@ -13,6 +13,11 @@ public class ControllerSettings
     /// </summary>
     public int Port { get; set; } = 8443;
 
+    /// <summary>
+    /// Plain HTTP loopback port of the SAML and OIDC sign-in pages; 0 picks a free port.
+    /// </summary>
+    public int IdpPort { get; set; } = 8445;
+
     public string ProfileName { get; set; } = "Stand-in controller";
 
     public GroupingSettings Grouping { get; set; }

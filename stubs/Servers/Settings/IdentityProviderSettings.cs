@@ -13,4 +13,14 @@ public class IdentityProviderSettings
     /// The profile name in this provider's profile URL; default: the controller's profile name.
     /// </summary>
     public string ProfileName { get; set; }
+
+    /// <summary>
+    /// SAML/OIDC: the user the sign-in page signs in when the request names none.
+    /// </summary>
+    public string SignInUser { get; set; }
+
+    /// <summary>
+    /// OIDC: the client id of the client.
+    /// </summary>
+    public string ClientId { get; set; } = "zt-client";
 }
