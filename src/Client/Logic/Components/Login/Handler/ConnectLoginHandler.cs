@@ -1,21 +1,49 @@
 using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
 
+/// <summary>
+/// What every controller sign-in handler needs: the app settings, the login data of this attempt
+/// and the controller login API it signs in through.
+/// </summary>
 public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, ILoginAction, new()
 {
-    public ConnectLoginHandler() : base(null) { }
+    private readonly ControllerLoginApi _controllerLoginApi;
+
+    /// <summary>
+    /// Only for handlers not yet given their constructor (SAML and OIDC, part 6); such a handler has
+    /// no action center or controller to work with.
+    /// </summary>
+    protected ConnectLoginHandler() : base(null)
+    {
+    }
+
+    protected ConnectLoginHandler(IActionCenter actionCenter, AppSettings appSettings, LoginData loginData,
+        ControllerLoginApi controllerLoginApi) : base(actionCenter)
+    {
+        AppSettings = appSettings;
+        LoginData = loginData;
+        _controllerLoginApi = controllerLoginApi;
+    }
 
     public AppSettings AppSettings { get; }
 
     public LoginData LoginData { get; }
 
-    public ProviderNameObject FetchProviderDetails() => throw new NotImplementedException();
+    /// <summary>
+    /// The message shown when the controller refuses the sign-in (HTTP 401).
+    /// </summary>
+    protected virtual AuthenticationDisplayMessages AuthenticationDisplayMessages { get; } = new();
 
-    public Task LoginAsync() => throw new NotImplementedException();
+    public ProviderNameObject FetchProviderDetails() => _controllerLoginApi.GetProviderDetails(LoginData.IdentityProvider.Name);
 
-    public IOtpSeed InitializeOnBoardingOtpSeed() => throw new NotImplementedException();
+    public Task LoginAsync() => _controllerLoginApi.LoginAsync(LoginData, AuthenticationDisplayMessages);
+
+    public IOtpSeed InitializeOnBoardingOtpSeed() => _controllerLoginApi.InitializeOnBoardingOtpSeed();
 }

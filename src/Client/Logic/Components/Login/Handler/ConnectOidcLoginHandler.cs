@@ -1,6 +1,8 @@
 using System;
 using System.Threading.Tasks;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -29,6 +31,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private bool _tryProviderLogin;
         private bool _switchUser;
         private bool _blockRetry;
+
+        public ConnectOidcLoginHandler(IActionCenter actionCenter, AppSettings appSettings, LoginData loginData,
+            ControllerLoginApi controllerLoginApi, ISecureStorage secureStorage, ProviderHandlerFactory factory)
+            : base(actionCenter, appSettings, loginData, controllerLoginApi)
+        {
+            _secureStorage = secureStorage;
+            _factory = factory;
+            _client = loginData.IdentityProvider as OidcProvider ?? throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
+        }
 
         /// <summary>
         /// Cancel is ignored when no sign-in is running, or when the provider has already handed

@@ -1,5 +1,7 @@
 using System;
 using System.Threading.Tasks;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -23,6 +25,14 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private readonly SamlProvider _client;
         private ProviderHandler _providerHandler;
         private bool _tryProviderLogin;
+
+        public ConnectSamlLoginHandler(IActionCenter actionCenter, AppSettings appSettings, LoginData loginData,
+            ControllerLoginApi controllerLoginApi, ProviderHandlerFactory factory)
+            : base(actionCenter, appSettings, loginData, controllerLoginApi)
+        {
+            _factory = factory;
+            _client = loginData.IdentityProvider as SamlProvider ?? throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
+        }
 
         protected override void HandleCancel(ExternalLoginAction action)
         {
