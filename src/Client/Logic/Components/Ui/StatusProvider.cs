@@ -467,7 +467,7 @@ public class StatusProvider : IActionCenterConsumer
         // straight away.
         if (!settings.PinCaching && _sessionCollection.SelectedProfile?.IdentityProvider is CertificateProvider certificateProvider)
         {
-            certificateProvider.SecureCertificate.RemoveCertificatePin();
+            certificateProvider.SecureCertificate?.RemoveCertificatePin();
         }
 
         SendCurrentState();
