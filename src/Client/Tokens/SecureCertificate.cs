@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -12,14 +13,14 @@ namespace Shared.Client.Tokens;
 /// <summary>
 /// A client certificate of the user in a PKCS#12 file: the certificate is readable without a PIN, the private key
 /// opens with the PIN (the file's password), as on a smart card. Id is the SHA-1 thumbprint (upper-case hex). With
-/// PIN caching an entered PIN is kept in memory until RemoveCertificatePin.
+/// PIN caching an entered PIN is kept in memory for the certificate (for every object of the same Id, for the life of
+/// the process) until RemoveCertificatePin.
 /// </summary>
 public class SecureCertificate
 {
     private static readonly Pkcs12LoaderLimits PublicPartOnly = new() { IgnorePrivateKeys = true, IgnoreEncryptedAuthSafes = true };
 
-    private readonly object _lock = new();
-    private SecureBytes _cachedPin;
+    private static readonly Dictionary<string, SecureBytes> CachedPins = new();
 
     private SecureCertificate(string path, X509Certificate2 certificate)
     {
@@ -45,9 +46,9 @@ public class SecureCertificate
     {
         get
         {
-            lock (_lock)
+            lock (CachedPins)
             {
-                return _cachedPin != null;
+                return CachedPins.ContainsKey(Id);
             }
         }
     }
@@ -70,27 +71,32 @@ public class SecureCertificate
     /// </summary>
     public SecureBytes GetCachedPin()
     {
-        lock (_lock)
+        lock (CachedPins)
         {
-            return _cachedPin?.Clone();
+            return CachedPins.GetValueOrDefault(Id)?.Clone();
         }
     }
 
     public void CachePin(SecureBytes pin)
     {
-        lock (_lock)
+        lock (CachedPins)
         {
-            _cachedPin?.Dispose();
-            _cachedPin = pin?.Clone();
+            RemoveCertificatePin();
+            if (pin != null)
+            {
+                CachedPins[Id] = pin.Clone();
+            }
         }
     }
 
     public void RemoveCertificatePin()
     {
-        lock (_lock)
+        lock (CachedPins)
         {
-            _cachedPin?.Dispose();
-            _cachedPin = null;
+            if (CachedPins.Remove(Id, out SecureBytes pin))
+            {
+                pin.Dispose();
+            }
         }
     }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Security;
 using System.Security.Cryptography;
@@ -36,10 +37,10 @@ public class ConnectCertificateLoginHandler(
         ?? throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
 
     /// <summary>
-    /// Signs in by itself only with the PIN cached for the certificate used last.
+    /// Signs in by itself only with a cached PIN (PIN caching on).
     /// </summary>
     protected override bool CanAutoLogin(bool allowAutoLogin) =>
-        allowAutoLogin && AppSettings.PinCaching && _provider.SecureCertificate?.PinCached == true;
+        allowAutoLogin && AppSettings.PinCaching && ClientCertificateStore.Load().Any(c => c.PinCached);
 
     protected override void DefaultActionData(CertificateLoginAction action)
     {
@@ -183,19 +184,19 @@ public class ConnectCertificateLoginHandler(
     }
 
     /// <summary>
-    /// Reads the store; the certificate used last keeps its object (and cached PIN), the selection its thumbprint.
+    /// Reads the store. The selection keeps its thumbprint, else the certificate used last, else (PIN caching on) one
+    /// with a cached PIN is chosen. With PIN caching off no PIN stays cached.
     /// </summary>
     private void LoadCertificates(CertificateLoginAction action)
     {
         var certificates = ClientCertificateStore.Load();
-        SecureCertificate used = _provider.SecureCertificate;
-        int index = certificates.FindIndex(c => c.Id == used?.Id);
-        if (index >= 0)
+        if (!AppSettings.PinCaching)
         {
-            certificates[index] = used;
+            certificates.ForEach(c => c.RemoveCertificatePin());
         }
 
-        string selected = action.SelectedCertificate?.Id ?? used?.Id;
+        string selected = action.SelectedCertificate?.Id ?? _provider.SecureCertificate?.Id
+            ?? certificates.Find(c => c.PinCached)?.Id;
         action.Certificates = certificates;
         action.SelectedCertificate = certificates.Find(c => c.Id == selected);
     }
