@@ -16,7 +16,7 @@ public class ControllerSettings
     /// <summary>
     /// Plain HTTP loopback port of the SAML and OIDC sign-in pages; 0 picks a free port.
     /// </summary>
-    public int IdpPort { get; set; } = 8445;
+    public int IdpPort { get; set; }
 
     public string ProfileName { get; set; } = "Stand-in controller";
 

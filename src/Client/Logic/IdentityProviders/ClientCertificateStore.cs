@@ -11,14 +11,14 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// The user's client certificates: the PKCS#12 files (*.p12, *.pfx) of one folder in the data folder. A file whose
 /// certificate cannot be read without its password (encrypted certificate bags) is skipped.
 /// </summary>
-public static class ClientCertificateStore
+public class ClientCertificateStore(string folder)
 {
     /// <summary>
-    /// Set at start to &lt;data folder&gt;/certificates; null: no certificates.
+    /// &lt;data folder&gt;/certificates; null: no certificates.
     /// </summary>
-    public static string Folder { get; set; }
+    public string Folder { get; } = folder;
 
-    public static List<SecureCertificate> Load()
+    public List<SecureCertificate> Load()
     {
         var certificates = new List<SecureCertificate>();
         if (Folder == null || !Directory.Exists(Folder))

@@ -27,7 +27,8 @@ public class ConnectCertificateLoginHandler(
     IActionCenter actionCenter,
     AppSettings appSettings,
     LoginData loginData,
-    ControllerLoginApi controllerLoginApi)
+    ControllerLoginApi controllerLoginApi,
+    ClientCertificateStore certificateStore)
     : ConnectLoginHandler<CertificateLoginAction>(actionCenter, appSettings, loginData, controllerLoginApi)
 {
     private const string ChooseCertificateMessage = "Please choose a certificate.";
@@ -40,7 +41,7 @@ public class ConnectCertificateLoginHandler(
     /// Signs in by itself only with a cached PIN (PIN caching on).
     /// </summary>
     protected override bool CanAutoLogin(bool allowAutoLogin) =>
-        allowAutoLogin && AppSettings.PinCaching && ClientCertificateStore.Load().Any(c => c.PinCached);
+        allowAutoLogin && AppSettings.PinCaching && certificateStore.Load().Any(c => c.PinCached);
 
     protected override void DefaultActionData(CertificateLoginAction action)
     {
@@ -189,7 +190,7 @@ public class ConnectCertificateLoginHandler(
     /// </summary>
     private void LoadCertificates(CertificateLoginAction action)
     {
-        var certificates = ClientCertificateStore.Load();
+        var certificates = certificateStore.Load();
         if (!AppSettings.PinCaching)
         {
             certificates.ForEach(c => c.RemoveCertificatePin());
