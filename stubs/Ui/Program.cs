@@ -21,7 +21,7 @@ if (rest.Count == 0)
     return 2;
 }
 
-var print = new JsonSerializerOptions { WriteIndented = true };
+var print = new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 JsonElement? lastState = null;
 using var client = new TcpClient();
 try

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -99,12 +100,14 @@ public class UiTests(ControllerStandInFixture standIn) : IDisposable
         state.GetProperty("actions").EnumerateArray().Cast<JsonElement?>().FirstOrDefault(a => a.Value.GetProperty("type").GetString() == type);
 
     /// <summary>
-    /// A client (business logic and UI listener on a free port) and one UI connection to it.
+    /// A client (business logic and UI listener on a free port) and one UI connection to it; it keeps the sign-in
+    /// links (samlLink, weblink) the client sends.
     /// </summary>
-    private sealed class Client : IAsyncDisposable
+    internal sealed class Client : IAsyncDisposable
     {
         private readonly object _lock = new();
         private JsonElement? _state;
+        private readonly Queue<string> _links = new();
         private BusinessLogic _businessLogic;
         private UiServiceListener _listener;
         private JsonRpc _rpc;
@@ -136,6 +139,18 @@ public class UiTests(ControllerStandInFixture standIn) : IDisposable
                     Monitor.PulseAll(client._lock);
                 }
             });
+            foreach (var name in new[] { "samlLink", "weblink" })
+            {
+                client._rpc.AddLocalRpcMethod(name, (JsonElement link) =>
+                {
+                    lock (client._lock)
+                    {
+                        client._links.Enqueue(link.GetProperty("url").GetString());
+                        Monitor.PulseAll(client._lock);
+                    }
+                });
+            }
+
             client._rpc.StartListening();
             return client;
         }
@@ -144,6 +159,25 @@ public class UiTests(ControllerStandInFixture standIn) : IDisposable
         {
             return await _rpc.InvokeAsync<JsonElement>(method, arguments);
         }
+
+        /// <summary>
+        /// The next sign-in link the client sent (and not yet taken).
+        /// </summary>
+        public Task<string> WaitForLinkAsync() => Task.Run(() =>
+        {
+            lock (_lock)
+            {
+                while (_links.Count == 0)
+                {
+                    if (!Monitor.Wait(_lock, TimeSpan.FromSeconds(15)))
+                    {
+                        throw new TimeoutException("No sign-in link.");
+                    }
+                }
+
+                return _links.Dequeue();
+            }
+        });
 
         /// <summary>
         /// The first currentState (the last one received, or a later one) that matches.

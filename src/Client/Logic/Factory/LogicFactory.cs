@@ -10,6 +10,7 @@ using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Proxy;
 
 namespace Shared.Client.Logic.Factory;
@@ -57,7 +58,7 @@ public class LogicFactory
         VpnDriver = new ProxyVpnDriver(new NullProxyAutoConfig());
         var sessionLogicFactory = new SessionLogicFactory(AppSettings, SecureStorage, SystemInformationProvider,
             () => StatusProvider.ShouldAutoLogin, VpnDriver, new VpnDriverCommunicationFactory(VpnDriver),
-            new SiteStatusMonitor(VpnDriver), LogPackageHandler);
+            new SiteStatusMonitor(VpnDriver), LogPackageHandler, new ClientCertificateStore(Path.Combine(dataFolder, "certificates")));
         SetupLogic.OnProfileRemoved += profile => sessionLogicFactory.RememberedCredentials.Remove(profile.ExtractedId);
         SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection, ClientIdleLogic);
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;

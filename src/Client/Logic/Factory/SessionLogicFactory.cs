@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 
 namespace Shared.Client.Logic.Factory;
@@ -29,7 +30,8 @@ public class SessionLogicFactory(
     IVpnDriver vpnDriver,
     ITextMessageCommunicationFactory vpnCommunicationFactory,
     SiteStatusMonitor siteStatusMonitor,
-    LogPackageHandler logPackageHandler)
+    LogPackageHandler logPackageHandler,
+    Shared.Client.Logic.IdentityProviders.ClientCertificateStore clientCertificateStore = null)
 {
     public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
 
@@ -41,7 +43,8 @@ public class SessionLogicFactory(
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
 
         var actionCenter = new ActionCenter();
-        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter);
+        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter,
+            new ProviderHandlerFactory(secureStorage, actionCenter.SendSamlLink, actionCenter.SendWeblink));
         var siteStatusProvider = new SiteStatusProvider();
         var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, new DeviceClaimsTokenConsumer(),
             siteStatusProvider, null, logPackageHandler);
@@ -52,7 +55,7 @@ public class SessionLogicFactory(
 
         ISessionLogic sessionLogic = new SessionLogic(profile, appSettings, secureStorage, controllerApi, controllerLoginApi,
             tokenProvider, certificateProvider, actionCenter, siteStatusProvider, RememberedCredentials,
-            shouldAutoLogin, userActionLifeCycleLogic, sites, deviceNetworkLogic);
+            shouldAutoLogin, userActionLifeCycleLogic, sites, deviceNetworkLogic, clientCertificateStore);
         return Task.FromResult(sessionLogic);
     }
 }

@@ -18,6 +18,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
@@ -47,6 +48,7 @@ public class SessionLogic : ISessionLogic
     private readonly ICertificateProvider _certificateProvider;
     private readonly ActionCenter _actionCenter;
     private readonly UserActionLifeCycleLogic _userActionLifeCycleLogic;
+    private readonly ClientCertificateStore _clientCertificateStore;
     private readonly SiteStatusProvider _siteStatusProvider;
     private readonly RememberedCredentials _rememberedCredentials;
     private readonly Func<bool> _shouldAutoLogin;
@@ -82,7 +84,8 @@ public class SessionLogic : ISessionLogic
         Func<bool> shouldAutoLogin,
         UserActionLifeCycleLogic userActionLifeCycleLogic = null,
         ISessionSites sites = null,
-        IDeviceNetworkLogic deviceNetworkLogic = null)
+        IDeviceNetworkLogic deviceNetworkLogic = null,
+        ClientCertificateStore clientCertificateStore = null)
     {
         Profile = profile;
         _appSettings = appSettings;
@@ -92,7 +95,9 @@ public class SessionLogic : ISessionLogic
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
         _actionCenter = actionCenter;
-        _userActionLifeCycleLogic = userActionLifeCycleLogic ?? new UserActionLifeCycleLogic(actionCenter);
+        _userActionLifeCycleLogic = userActionLifeCycleLogic ?? new UserActionLifeCycleLogic(actionCenter,
+            new ProviderHandlerFactory(secureStorage, actionCenter.SendSamlLink, actionCenter.SendWeblink));
+        _clientCertificateStore = clientCertificateStore ?? new ClientCertificateStore(null);
         _siteStatusProvider = siteStatusProvider;
         _rememberedCredentials = rememberedCredentials;
         _shouldAutoLogin = shouldAutoLogin;
@@ -435,11 +440,13 @@ public class SessionLogic : ISessionLogic
     internal LoginHandlerContext CreateLoginHandlerContext(IdentityProvider identityProvider)
     {
         _loginData = new LoginData(identityProvider, _controllerUrl);
-        return new LoginHandlerContext(_actionCenter, _appSettings, _loginData, _controllerLoginApi, _rememberedCredentials, Profile.ExtractedId);
+        return new LoginHandlerContext(_actionCenter, _appSettings, _loginData, _controllerLoginApi, _rememberedCredentials, Profile.ExtractedId,
+            _secureStorage, _userActionLifeCycleLogic.ProviderHandlerFactory, _clientCertificateStore);
     }
 
     internal LoginHandlerContext CurrentLoginHandlerContext =>
-        new(_actionCenter, _appSettings, _loginData, _controllerLoginApi, _rememberedCredentials, Profile.ExtractedId);
+        new(_actionCenter, _appSettings, _loginData, _controllerLoginApi, _rememberedCredentials, Profile.ExtractedId,
+            _secureStorage, _userActionLifeCycleLogic.ProviderHandlerFactory, _clientCertificateStore);
 
     public async Task SuspendAsync()
     {

@@ -12,11 +12,20 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// answers. The consumables are part 5's; this part removes requests on logout. Without an action
 /// center (a controller logic outside a session) it keeps its own.
 /// </summary>
-public class UserActionLifeCycleLogic(ActionCenter actionCenter = null)
+public class UserActionLifeCycleLogic(ActionCenter actionCenter = null, ProviderHandlerFactory providerHandlerFactory = null)
 {
     public ActionCenter ActionCenter { get; } = actionCenter ?? new ActionCenter();
 
-    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => throw new NotImplementedException();
+    /// <summary>
+    /// Makes the SAML/OIDC handlers of the session (sign-in and token renewal); null: none.
+    /// </summary>
+    public ProviderHandlerFactory ProviderHandlerFactory { get; } = providerHandlerFactory;
+
+    /// <summary>
+    /// The handler that renews the tokens of a signed-in session's provider (null: none needed, or no factory).
+    /// </summary>
+    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) =>
+        ProviderHandlerFactory?.CreateProviderHandler(identityProvider, true);
 
     public void TokenRenewalResult(ErrorMessage errorMessage) => throw new NotImplementedException();
 

@@ -16,14 +16,6 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
 {
     private readonly ControllerLoginApi _controllerLoginApi;
 
-    /// <summary>
-    /// Only for handlers not yet given their constructor (SAML and OIDC, part 6); such a handler has
-    /// no action center or controller to work with.
-    /// </summary>
-    protected ConnectLoginHandler() : base(null)
-    {
-    }
-
     protected ConnectLoginHandler(IActionCenter actionCenter, AppSettings appSettings, LoginData loginData,
         ControllerLoginApi controllerLoginApi) : base(actionCenter)
     {

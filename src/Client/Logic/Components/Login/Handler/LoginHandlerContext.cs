@@ -1,6 +1,9 @@
 using Shared.Client.App;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
 
@@ -13,4 +16,7 @@ public record LoginHandlerContext(
     LoginData LoginData,
     ControllerLoginApi ControllerLoginApi,
     RememberedCredentials RememberedCredentials,
-    string ProfileId);
+    string ProfileId,
+    ISecureStorage SecureStorage,
+    ProviderHandlerFactory ProviderHandlerFactory,
+    ClientCertificateStore ClientCertificateStore);

@@ -16,7 +16,12 @@ public static class LoginHandlerFactory
         {
             CredentialsProvider => new ConnectCredentialsLoginHandler(context.ActionCenter, context.AppSettings,
                 context.LoginData, context.ControllerLoginApi, context.RememberedCredentials, context.ProfileId),
-            // Certificate, SAML and OIDC handlers are part 6's.
+            CertificateProvider => new ConnectCertificateLoginHandler(context.ActionCenter, context.AppSettings, context.LoginData,
+                context.ControllerLoginApi, context.ClientCertificateStore),
+            SamlProvider => new ConnectSamlLoginHandler(context.ActionCenter, context.AppSettings, context.LoginData,
+                context.ControllerLoginApi, context.ProviderHandlerFactory),
+            OidcProvider => new ConnectOidcLoginHandler(context.ActionCenter, context.AppSettings, context.LoginData,
+                context.ControllerLoginApi, context.SecureStorage, context.ProviderHandlerFactory),
             _ => throw new ErrorMessageException($"Sign-in with '{identityProvider.Name}' is not supported by this client.")
         };
     }

@@ -6,14 +6,15 @@ using System.Runtime.Serialization;
 using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.View;
 
 /// <summary>
 /// A pending action as the UI sees it: id, type and the action's public values (camelCase). Left
 /// out are members marked [IgnoreDataMember]/[JsonIgnore], secrets (SecureBytes, SecureString and
-/// strings named *Password, *Pin or *Otp) and values of other types than plain values, errors and
-/// lists of strings.
+/// strings named *Password, *Pin or *Otp) and values of other types than plain values, errors,
+/// client certificates and lists of strings or client certificates.
 /// </summary>
 public static class ActionView
 {
@@ -50,7 +51,7 @@ public static class ActionView
     {
         null => false,
         string or bool or Enum or Guid or DateTime or DateTimeOffset or ErrorMessage => true,
-        IEnumerable<string> => true,
+        IEnumerable<string> or SecureCertificate or IEnumerable<SecureCertificate> => true,
         IEnumerable => false,
         _ => value.GetType().IsPrimitive || value is decimal
     };
