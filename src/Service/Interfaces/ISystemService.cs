@@ -1,6 +1,9 @@
 namespace Shared.Service.Interfaces;
 
-public interface ISystemService
+/// <summary>
+/// The client run as a service: no UI, configured through a headless endpoint.
+/// </summary>
+public interface ISystemService : IDisposable
 {
-
+    Task StartService(bool blocking = false);
 }

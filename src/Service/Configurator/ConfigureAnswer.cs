@@ -1,0 +1,21 @@
+namespace Shared.Service.Configurator;
+
+/// <summary>
+/// The one-line answer to a headless command, and what the connection must do next.
+/// </summary>
+public class ConfigureAnswer(string text, bool configurationChanged = false, bool statusRequested = false)
+{
+    public string Text { get; } = text;
+
+    /// <summary>
+    /// The profile or credentials changed, so pending login actions may now be answerable.
+    /// </summary>
+    public bool ConfigurationChanged { get; } = configurationChanged;
+
+    /// <summary>
+    /// The session's status is to be appended to the text.
+    /// </summary>
+    public bool StatusRequested { get; } = statusRequested;
+
+    public static ConfigureAnswer Error(string message) => new($"{ConfigureParser.ErrorPrefix} {message}");
+}
