@@ -1,12 +1,12 @@
 namespace Shared.Client.App.Interfaces;
 
+/// <summary>
+/// Platform services around the UI: cookie clean-up and pausing the client.
+/// </summary>
 public interface IPlatformTools
 {
     void ClearCookies();
 
-    /// <summary>
-    /// False while the platform has paused the client; login actions are then left unanswered.
-    /// </summary>
     bool ShouldIBeRunning { get; }
 
     bool Pause { set; }

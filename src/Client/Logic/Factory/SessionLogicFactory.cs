@@ -1,9 +1,58 @@
+using Shared.Base.Stream.Interfaces;
+using Shared.Client.App;
+using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Gateway.Factory;
+using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.Provider;
 
 namespace Shared.Client.Logic.Factory;
 
-public class SessionLogicFactory
+/// <summary>
+/// Makes the session of a profile with its own tokens, certificates, controller API and action
+/// center.
+/// </summary>
+public class SessionLogicFactory(
+    AppSettings appSettings,
+    ISecureStorage secureStorage,
+    ISystemInformationProvider systemInformationProvider,
+    Func<bool> shouldAutoLogin,
+    IVpnDriver vpnDriver,
+    ITextMessageCommunicationFactory vpnCommunicationFactory,
+    SiteStatusMonitor siteStatusMonitor,
+    LogPackageHandler logPackageHandler)
 {
-    public Task<ISessionLogic> CreateAsync(Profile profile) => throw new NotImplementedException();
+    public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
+
+    public Task<ISessionLogic> CreateAsync(Profile profile)
+    {
+        var tokenProvider = new TokenProvider();
+        var certificateProvider = new CertificateProvider(secureStorage, tokenProvider);
+        var controllerApi = new ControllerApi(secureStorage, tokenProvider, certificateProvider, systemInformationProvider.DeviceInfo);
+        var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
+
+        var actionCenter = new ActionCenter();
+        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter);
+        var siteStatusProvider = new SiteStatusProvider();
+        var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, new DeviceClaimsTokenConsumer(),
+            siteStatusProvider, null, logPackageHandler);
+        var sites = new SiteConnectionLogic(vpnDriver, siteStatusMonitor, tokenProvider, certificateProvider, gatewayLogicFactory,
+            ClientAppSource.FromApplicationVersion());
+        var deviceNetworkLogic = new DeviceNetworkLogic(tokenProvider, siteStatusProvider, systemInformationProvider);
+        deviceNetworkLogic.Initialize();
+
+        ISessionLogic sessionLogic = new SessionLogic(profile, appSettings, secureStorage, controllerApi, controllerLoginApi,
+            tokenProvider, certificateProvider, actionCenter, siteStatusProvider, RememberedCredentials,
+            shouldAutoLogin, userActionLifeCycleLogic, sites, deviceNetworkLogic);
+        return Task.FromResult(sessionLogic);
+    }
 }
