@@ -2,10 +2,13 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
+using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
 using Shared.Debug;
+using Shared.Service;
+using Shared.Service.Configurator;
 
 namespace Shared.Client.App;
 
@@ -96,12 +99,21 @@ public static class Program
     }
 
     /// <summary>
-    /// Service mode (part 7): ServiceApp with the headless endpoint and the configurator.
+    /// Service mode: no UI; headless clients configure the profile and credentials through line
+    /// commands on the UI port. Ends on Ctrl+C/SIGTERM.
     /// </summary>
     private static int RunService(Settings settings)
     {
-        Log.Error("Service mode is not available in this build.");
-        return 2;
+        var logicFactory = new LogicFactory(settings.DataFolder, settings.ClientType, settings.CryptoKey, isService: true);
+        using (var serviceApp = new ServiceApp(logicFactory.StatusProvider, new TcpServiceServerCommunicationFactory(settings.UiPort),
+                   new ConfiguratorManager(), new AlwaysOnHeadlessPlatformTools(), logicFactory, settings.DataFolder))
+        using (RegisterStopSignals(logicFactory.StatusProvider.Shutdown))
+        {
+            serviceApp.StartService(blocking: true).GetAwaiter().GetResult();
+        }
+
+        Log.Info("Client stopped.");
+        return 0;
     }
 
     private static IDisposable RegisterStopSignals(Action stop)

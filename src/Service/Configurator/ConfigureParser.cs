@@ -1,8 +1,9 @@
+using System.Linq;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Cryptography;
 using Shared.Debug;
-using Shared.Utility.Url;
 
 namespace Shared.Service.Configurator;
 
@@ -62,14 +63,13 @@ public class ConfigureParser
 
     private ConfigureAnswer SetProfile(string url)
     {
-        if (!EvsatixUrlValidator.IsSafeUrl(url))
+        if (!Profile.TryParse(url, out var profile, out var error))
         {
-            return ConfigureAnswer.Error("invalid profile URL");
+            return ConfigureAnswer.Error(error);
         }
 
-        // TODO(part 3): add and select the profile in the setup.
-        Log.Info("Headless client set the profile URL");
-        return new ConfigureAnswer($"{OkPrefix} profile set", configurationChanged: true);
+        Log.Info($"Headless client set {profile.ToLogString()}");
+        return new ConfigureAnswer($"{OkPrefix} profile set: {profile.Name}", configurationChanged: true, profileUrl: url);
     }
 
     private ConfigureAnswer SetUsername(string username)
@@ -100,6 +100,8 @@ public class ConfigureParser
     {
         string username = string.IsNullOrEmpty(_configuratorManager.Username) ? "-" : _configuratorManager.Username;
         string password = _configuratorManager.HasPassword ? "set" : "unset";
-        return $"username={username} password={password}";
+        var profiles = _setup.Profiles.Select(p => p.Name).ToList();
+        string profileNames = profiles.Count == 0 ? "-" : string.Join(",", profiles);
+        return $"profiles={profileNames} username={username} password={password}";
     }
 }

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using System.Threading;
+using Shared.Client.Logic.Exceptions;
 using Shared.Service.Configurator;
 
 namespace Shared.Service.Headless;
@@ -29,14 +30,29 @@ public class HeadlessConnectionFactory
 
         while (await reader.ReadLineAsync(cancellationToken) is { } line)
         {
-            var answer = _configureParser.Parse(line);
+            await writer.WriteLineAsync(Apply(_configureParser.Parse(line)).AsMemory(), cancellationToken);
+        }
+    }
+
+    private string Apply(ConfigureAnswer answer)
+    {
+        try
+        {
+            if (answer.ProfileUrl is not null)
+            {
+                _serviceUiHandler.SetProfileUrl(answer.ProfileUrl);
+            }
+
             if (answer.ConfigurationChanged)
             {
                 _serviceUiHandler.AnswerPendingLoginActions();
             }
 
-            string text = answer.StatusRequested ? $"{answer.Text} {_serviceUiHandler.GetStatus()}" : answer.Text;
-            await writer.WriteLineAsync(text.AsMemory(), cancellationToken);
+            return answer.StatusRequested ? $"{answer.Text} {_serviceUiHandler.GetStatus()}" : answer.Text;
+        }
+        catch (ErrorMessageException e)
+        {
+            return $"{ConfigureParser.ErrorPrefix} {e.ErrorMessage}";
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -11,9 +10,9 @@ using Shared.Service.Exceptions;
 namespace Shared.Service.Headless;
 
 /// <summary>
-/// Plays the UI in service mode: answers the pending login actions from the configuration.
-/// Each action is answered once per configured credentials, so a refused login is tried again
-/// only after the headless client changes the configuration.
+/// Plays the UI in service mode: adds the configured profile and answers the pending login
+/// actions from the configuration. A pending action is answered once per configured credentials,
+/// so a refused sign-in is tried again only after the headless client changes them.
 /// </summary>
 public class ServiceUiHandler : IDisposable
 {
@@ -22,9 +21,9 @@ public class ServiceUiHandler : IDisposable
     private readonly IPlatformTools _platformTools;
     private readonly object _lock = new();
     /// <summary>
-    /// The credentials each action was answered with (a holder, since they may be null).
+    /// The credentials each pending action was answered with; forgotten once it is no longer pending.
     /// </summary>
-    private readonly ConditionalWeakTable<LoginAction, StrongBox<ConfiguredCredentials>> _answered = new();
+    private readonly Dictionary<LoginAction, ConfiguredCredentials> _answered = new(ReferenceEqualityComparer.Instance);
     private string _lastRefusal;
     private bool _disposed;
 
@@ -39,6 +38,15 @@ public class ServiceUiHandler : IDisposable
     }
 
     /// <summary>
+    /// Adds and selects the profile as a UI's setMimeUrl does; a URL the setup refuses throws
+    /// ErrorMessageException.
+    /// </summary>
+    public void SetProfileUrl(string url)
+    {
+        _statusProvider.SetupLogic.AddProfileFromUrl(url);
+    }
+
+    /// <summary>
     /// Answers off the raising thread, as a UI would, so the session has finished publishing the
     /// action before it sees the answer.
     /// </summary>
@@ -49,38 +57,44 @@ public class ServiceUiHandler : IDisposable
 
     public void AnswerPendingLoginActions()
     {
-        foreach (var action in TakeActionsToAnswer(out var credentials))
+        foreach (var action in TakeActionsToAnswer())
         {
-            Answer(action, credentials);
+            Answer(action);
         }
     }
 
-    private List<LoginAction> TakeActionsToAnswer(out ConfiguredCredentials credentials)
+    private List<LoginAction> TakeActionsToAnswer()
     {
         lock (_lock)
         {
-            credentials = _configuratorManager.GetCredentials();
+            var pending = PendingLoginActions();
+            foreach (var gone in _answered.Keys.Where(action => !pending.Contains(action)).ToList())
+            {
+                _answered.Remove(gone);
+            }
+
             if (_disposed || !_platformTools.ShouldIBeRunning)
             {
                 return [];
             }
 
+            var credentials = _configuratorManager.GetCredentials();
             var toAnswer = new List<LoginAction>();
-            foreach (var action in _statusProvider.GetPendingConsumerActions().OfType<LoginAction>().ToList())
+            foreach (var action in pending)
             {
                 if (action.Processing
-                    || (_answered.TryGetValue(action, out var answeredWith) && ReferenceEquals(answeredWith.Value, credentials)))
+                    || (_answered.TryGetValue(action, out var answeredWith) && ReferenceEquals(answeredWith, credentials)))
                 {
                     continue;
                 }
 
                 if (action is CredentialsLoginAction && credentials is null)
                 {
-                    Log.Debug("Credentials login pending: waiting for the headless client to configure credentials");
+                    Log.Debug("Credentials sign-in pending: waiting for the headless client to configure credentials");
                     continue;
                 }
 
-                _answered.AddOrUpdate(action, new StrongBox<ConfiguredCredentials>(credentials));
+                _answered[action] = credentials;
                 toAnswer.Add(action);
             }
 
@@ -88,41 +102,44 @@ public class ServiceUiHandler : IDisposable
         }
     }
 
-    private void Answer(LoginAction action, ConfiguredCredentials credentials)
+    private void Answer(LoginAction action)
     {
-        Log.Info($"Answering {action.GetType().Name} from the service configuration");
+        Log.Info($"Answering '{action.Type}' from the service configuration");
+        string refusal = null;
         try
         {
             action.PlapResponse(_configuratorManager);
-            lock (_lock)
-            {
-                _lastRefusal = null;
-            }
         }
         catch (Exception e) when (e is ProviderNotSupportedException or OnboardingProviderNotSupportedException)
         {
-            Log.Warn($"Service mode cannot answer {action.GetType().Name}: {e.Message}");
-            lock (_lock)
-            {
-                _lastRefusal = e.Message;
-            }
+            Log.Warn($"Service mode cannot answer '{action.Type}': {e.Message}");
+            refusal = e.Message;
+        }
+
+        lock (_lock)
+        {
+            _lastRefusal = refusal;
         }
     }
 
+    private List<LoginAction> PendingLoginActions() =>
+        _statusProvider.GetPendingConsumerActions().OfType<LoginAction>().ToList();
+
     /// <summary>
-    /// "connection=&lt;status&gt; pending=&lt;login actions or -&gt; [error=&lt;message&gt;]", one line.
+    /// One line: "connection=&lt;status&gt; pending=&lt;login action types or -&gt;", then
+    /// " error=&lt;message&gt;" when a sign-in was refused.
     /// </summary>
     public string GetStatus()
     {
-        var loginActions = _statusProvider.GetPendingConsumerActions().OfType<LoginAction>().ToList();
-        string pending = loginActions.Count == 0 ? "-" : string.Join(",", loginActions.Select(a => a.GetType().Name));
+        var pending = PendingLoginActions();
+        string pendingTypes = pending.Count == 0 ? "-" : string.Join(",", pending.Select(action => action.Type));
         string error;
         lock (_lock)
         {
-            error = _lastRefusal ?? loginActions.Select(a => a.ErrorMessage).FirstOrDefault(e => e.HasError())?.Message;
+            error = _lastRefusal ?? pending.Select(action => action.ErrorMessage).FirstOrDefault(e => e.HasError())?.Message;
         }
 
-        string status = $"connection={_statusProvider.ConnectionStatus} pending={pending}";
+        string status = $"connection={_statusProvider.ConnectionStatus} pending={pendingTypes}";
         return error is null ? status : $"{status} error={error}";
     }
 
