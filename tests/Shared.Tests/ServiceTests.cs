@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
@@ -46,7 +47,7 @@ public class ServiceTests(ControllerStandInFixture standIn) : IDisposable
             for (var deadline = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < deadline; await Task.Delay(100))
             {
                 var status = await Send("status");
-                if (status.Contains(expected))
+                if (Regex.IsMatch(status, expected))
                 {
                     return status;
                 }
@@ -62,8 +63,8 @@ public class ServiceTests(ControllerStandInFixture standIn) : IDisposable
             await WaitForStatus("error=Invalid username or password."));
 
         await Send("password secret-a");
-        Assert.Matches("^OK profiles=.+ username=alice password=set connection=LoggedIn pending=-$",
-            await WaitForStatus("connection=LoggedIn"));
+        Assert.Matches("^OK profiles=Stand-in controller username=alice password=set connection=(LoggedIn|Connected) sites=.+ pending=-$",
+            await WaitForStatus("connection=(LoggedIn|Connected)"));
     }
 
     [Theory]

@@ -126,20 +126,27 @@ public class ServiceUiHandler : IDisposable
         _statusProvider.GetPendingConsumerActions().OfType<LoginAction>().ToList();
 
     /// <summary>
-    /// One line: "connection=&lt;status&gt; pending=&lt;login action types or -&gt;", then
-    /// " error=&lt;message&gt;" when a sign-in was refused.
+    /// One line: "connection=&lt;status&gt; sites=&lt;name:status,... or -&gt; pending=&lt;login action
+    /// types or -&gt;", then " error=&lt;message&gt;" when a sign-in was refused or the session failed.
     /// </summary>
     public string GetStatus()
     {
         var pending = PendingLoginActions();
         string pendingTypes = pending.Count == 0 ? "-" : string.Join(",", pending.Select(action => action.Type));
+        var sessionDetails = _statusProvider.SessionDetailsHandler.SessionDetails;
+        var sites = sessionDetails.Sites;
+        string siteStates = sites is null || sites.Count == 0
+            ? "-"
+            : string.Join(",", sites.Select(site => $"{site.Key}:{site.Value.Status}"));
         string error;
         lock (_lock)
         {
-            error = _lastRefusal ?? pending.Select(action => action.ErrorMessage).FirstOrDefault(e => e.HasError())?.Message;
+            error = _lastRefusal
+                ?? pending.Select(action => action.ErrorMessage).Append(sessionDetails.ErrorMessage)
+                    .FirstOrDefault(e => e.HasError())?.Message;
         }
 
-        string status = $"connection={_statusProvider.ConnectionStatus} pending={pendingTypes}";
+        string status = $"connection={_statusProvider.ConnectionStatus} sites={siteStates} pending={pendingTypes}";
         return error is null ? status : $"{status} error={error}";
     }
 
