@@ -15,12 +15,17 @@ public class ProviderHandlerFactory(ISecureStorage secureStorage, Action<string,
     /// </summary>
     public ProviderHandler CreateProviderHandler(IdentityProvider provider, bool renewal)
     {
-        Log.Debug($"Provider handler for {provider} ({(renewal ? "renewal" : "sign-in")}).");
-        return provider switch
+        ProviderHandler handler = provider switch
         {
             SamlProvider saml => new SamlHandler(saml, sendSamlLink),
             OidcProvider oidc => new OidcHandler(oidc, secureStorage, sendWeblink),
             _ => null
         };
+        if (handler != null)
+        {
+            Log.Debug($"Provider handler for {provider} ({(renewal ? "renewal" : "sign-in")}).");
+        }
+
+        return handler;
     }
 }
