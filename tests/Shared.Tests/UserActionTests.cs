@@ -63,7 +63,7 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
     public async Task RemediesOfAGatewayAreAskedOnceAndEarnTheirClaims()
     {
         var provider = await SignInAsync();
-        var logic = new UserActionLifeCycleLogic(_actions, _stack.Api, _stack.Tokens, () => provider);
+        var logic = new UserActionLifeCycleLogic(_actions, null, _stack.Api, _stack.Tokens, () => provider);
         var ui = Ui();
         var remedies = JsonNode.Parse("""
             [{"type":"OtpAuthentication","message":"Code?","claimSuffix":"otp"}, {"type":"Reason","claimSuffix":"why"},
@@ -105,7 +105,7 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
     public async Task RenewalAsksForTheOtpOrThePasswordAgain()
     {
         var provider = await SignInAsync();
-        var logic = new UserActionLifeCycleLogic(_actions, _stack.Api, _stack.Tokens, () => provider);
+        var logic = new UserActionLifeCycleLogic(_actions, null, _stack.Api, _stack.Tokens, () => provider);
         var ui = Ui();
         PostAuthenticationResponse renewed = null;
         await logic.ConsumeAsync(new RenewalMfaConsumable("Code please", response => renewed = response, null, null, null));

@@ -14,6 +14,7 @@ using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Types;
 
@@ -31,7 +32,8 @@ public class SessionLogicFactory(
     IVpnDriver vpnDriver,
     ITextMessageCommunicationFactory vpnCommunicationFactory,
     SiteStatusMonitor siteStatusMonitor,
-    LogPackageHandler logPackageHandler)
+    LogPackageHandler logPackageHandler,
+    Shared.Client.Logic.IdentityProviders.ClientCertificateStore clientCertificateStore = null)
 {
     public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
 
@@ -50,7 +52,9 @@ public class SessionLogicFactory(
         tokenProvider.OnEntitlementTokensUpdated += data =>
             OnProfileConfiguration?.Invoke(data.ProfileSettings, new ConfiguringCollectiveIdentifier(profile.ControllerHost)) ?? Task.CompletedTask;
         var actionCenter = new ActionCenter();
-        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter, controllerApi, tokenProvider, () => profile.IdentityProvider);
+        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter,
+            new ProviderHandlerFactory(secureStorage, actionCenter.SendSamlLink, actionCenter.SendWeblink), controllerApi, tokenProvider,
+            () => profile.IdentityProvider);
         var siteStatusProvider = new SiteStatusProvider();
         var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, new DeviceClaimsTokenConsumer(),
             siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
@@ -61,7 +65,7 @@ public class SessionLogicFactory(
 
         ISessionLogic sessionLogic = new SessionLogic(profile, appSettings, secureStorage, controllerApi, controllerLoginApi,
             tokenProvider, certificateProvider, actionCenter, siteStatusProvider, RememberedCredentials,
-            shouldAutoLogin, userActionLifeCycleLogic, sites, deviceNetworkLogic);
+            shouldAutoLogin, userActionLifeCycleLogic, sites, deviceNetworkLogic, clientCertificateStore);
         return Task.FromResult(sessionLogic);
     }
 }

@@ -37,25 +37,32 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private readonly ControllerApi _controllerApi;
     private readonly ITokenProvider _tokenProvider;
     private readonly Func<IdentityProvider> _identityProvider;
-    private readonly Func<IdentityProvider, ProviderHandler> _createProviderHandler;
     private readonly ConcurrentDictionary<string, string> _reasons = new();
 
     /// <param name="identityProvider">The session's identity provider (renewal, enter password).</param>
-    /// <param name="createProviderHandler">The renewal handler of an external identity provider.</param>
-    public UserActionLifeCycleLogic(ActionCenter actionCenter = null, ControllerApi controllerApi = null, ITokenProvider tokenProvider = null,
-        Func<IdentityProvider> identityProvider = null, Func<IdentityProvider, ProviderHandler> createProviderHandler = null)
+    public UserActionLifeCycleLogic(ActionCenter actionCenter = null, ProviderHandlerFactory providerHandlerFactory = null,
+        ControllerApi controllerApi = null, ITokenProvider tokenProvider = null, Func<IdentityProvider> identityProvider = null)
     {
         ActionCenter = actionCenter ?? new ActionCenter();
+        ProviderHandlerFactory = providerHandlerFactory;
         _controllerApi = controllerApi;
         _tokenProvider = tokenProvider;
         _identityProvider = identityProvider ?? (() => null);
-        _createProviderHandler = createProviderHandler;
         ActionCenter.AppShortcutStore.Source = () => _tokenProvider?.AuthorizationData;
     }
 
     public ActionCenter ActionCenter { get; }
 
-    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => _createProviderHandler?.Invoke(identityProvider);
+    /// <summary>
+    /// Makes the SAML/OIDC handlers of the session (sign-in and token renewal); null: none.
+    /// </summary>
+    public ProviderHandlerFactory ProviderHandlerFactory { get; }
+
+    /// <summary>
+    /// The handler that renews the tokens of a signed-in session's provider (null: none needed, or no factory).
+    /// </summary>
+    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) =>
+        ProviderHandlerFactory?.CreateProviderHandler(identityProvider, true);
 
     /// <summary>
     /// The renewal by the user ended: its prompts go, or show the error.
