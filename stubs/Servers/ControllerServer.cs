@@ -145,7 +145,10 @@ public sealed class ControllerServer : IAsyncDisposable
         app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
         {
             var contract = await Read<EnterPasswordContract>(request);
-            return WithSession(request, session => contract?.Password == session.User.Password
+            return WithSession(request, session => contract != null && (session.Provider.Type == ProviderNameObject.TypeCredentials
+                ? contract.Password == session.User.Password
+                : _externalSignIn.Check(session.Provider, new LoginContract { SamlResponse = contract.SamlResponse, IdToken = contract.IdToken, SignedData = contract.SignedData })
+                    .user?.Username == session.User.Username)
                 ? Remedied(session, contract.ClaimSuffix)
                 : Error(401, "The password is not valid."));
         });

@@ -19,6 +19,8 @@ public static class DisplayMessages
 
     public static string InvalidOtp => "The one-time password is not valid.";
 
+    public static string InvalidPin => "The PIN is not valid.";
+
     public static string InvalidPassword => "The password is not valid.";
 
     public static string LicenseError => "The controller has no valid license.";

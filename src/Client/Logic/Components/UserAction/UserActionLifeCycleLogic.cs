@@ -2,9 +2,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -196,22 +198,70 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         }
     }
 
+    /// <summary>
+    /// The user proves again who they are, as they signed in: password, certificate (PIN) or external sign-in.
+    /// </summary>
     private void ShowEnterPassword(RemedyProperties properties)
     {
-        switch (_identityProvider())
+        var provider = _identityProvider();
+        void EnterPassword(EnterPasswordInfo info) =>
+            _tokenProvider.ClaimsToken = _controllerApi.Fetcher.GetEnterPasswordClaimsToken(_tokenProvider.ClaimsToken, info);
+        switch (provider)
         {
             case CredentialsProvider:
                 Show(new EnterPasswordCredentialsAction(properties), action => Answer(action, DisplayMessages.InvalidPassword, () =>
                 {
                     var info = new EnterPasswordInfo(properties, action.Password);
                     action.Password = null;
-                    _tokenProvider.ClaimsToken = _controllerApi.Fetcher.GetEnterPasswordClaimsToken(_tokenProvider.ClaimsToken, info);
+                    EnterPassword(info);
                 }));
                 break;
-            default:
-                Show(new EnterPasswordExternalAction(properties), action => Answer(action, DisplayMessages.LoginFailed, () =>
-                    throw new ErrorMessageException("Entering the password again is not offered for this sign-in.")));
+            case CertificateProvider certificate when certificate.SecureCertificate?.PinCached == true:
+                Show(new EnterPasswordCertificateAction(properties, () => SignChallenge(certificate, null)), action => Answer(action,
+                    DisplayMessages.InvalidPin, () => EnterPassword(new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction()))));
                 break;
+            case CertificateProvider certificate:
+                Show(new EnterPasswordCertificatePinAction(properties, pin => SignChallenge(certificate, pin)), action => Answer(action,
+                    DisplayMessages.InvalidPin, () => EnterPassword(new EnterPasswordInfo(properties, signedData: action.CreateSignedDataFunction(action.Pin)))));
+                break;
+            default:
+                Show(new EnterPasswordExternalAction(properties), action => RenewExternal(action, provider, () =>
+                    EnterPassword(new EnterPasswordInfo(properties, samlToken: (provider as SamlProvider)?.Token, idToken: (provider as OidcProvider)?.IdToken))));
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Signs a fresh challenge of the controller with the session's certificate, opened with the PIN (null: the cached one).
+    /// </summary>
+    private SignedData SignChallenge(CertificateProvider certificate, string pin)
+    {
+        var challenge = _controllerApi.Fetcher.GetProviderById(certificate.Id)?.Challenge ?? throw new ErrorMessageException(DisplayMessages.LoginFailed);
+        using var secret = pin == null ? certificate.SecureCertificate.GetCachedPin() : new SecureBytes(pin);
+        certificate.SignChallenge(certificate.SecureCertificate, challenge, secret);
+        return certificate.SignedData;
+    }
+
+    /// <summary>
+    /// Signs in again at the external identity provider (usually in the browser), then does the answer's work.
+    /// </summary>
+    private void RenewExternal(Ui.ProviderActions.UserAction action, IdentityProvider provider, Action then)
+    {
+        void Finish()
+        {
+            try
+            {
+                Answer(action, DisplayMessages.LoginFailed, then);
+            }
+            catch (ErrorMessageException)
+            {
+            }
+        }
+
+        var handler = CreateProviderHandler(provider) ?? throw new ErrorMessageException(DisplayMessages.LoginFailed);
+        if (handler.RenewToken(Finish, null, false, false))
+        {
+            Finish();
         }
     }
 
@@ -243,27 +293,29 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
             CertificateProvider => ("renewCertificate", "Please confirm your certificate to stay signed in."),
             _ => ("renewExternal", "Please sign in again to stay signed in.")
         };
-        Show(new UserPromptAction(type, type, message, RenewalGroup, false), action => Answer(action, DisplayMessages.LoginFailed, () =>
+        Show(new UserPromptAction(type, type, message, RenewalGroup, false), action =>
         {
             switch (provider)
             {
                 case CredentialsProvider credentials:
-                    credentials.SetCredentials(credentials.Username, new SecureBytes(action.Answer));
+                    Answer(action, DisplayMessages.InvalidPassword, () =>
+                    {
+                        credentials.SetCredentials(credentials.Username, new SecureBytes(action.Answer));
+                        renewal.OnTokenRenewed();
+                    });
                     break;
-                case CertificateProvider:
+                case CertificateProvider certificate:
+                    Answer(action, DisplayMessages.InvalidPin, () =>
+                    {
+                        SignChallenge(certificate, action.Answer);
+                        renewal.OnTokenRenewed();
+                    });
                     break;
                 default:
-                    var handler = CreateProviderHandler(provider) ?? throw new ErrorMessageException(DisplayMessages.LoginFailed);
-                    if (!handler.RenewToken(renewal.OnTokenRenewed, null, false, false))
-                    {
-                        return;
-                    }
-
+                    RenewExternal(action, provider, renewal.OnTokenRenewed);
                     break;
             }
-
-            renewal.OnTokenRenewed();
-        }));
+        });
     }
 
     /// <summary>
@@ -334,7 +386,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
 
             action.ErrorMessage = new ErrorMessage(e switch
             {
-                HttpUnauthorizedException => refused,
+                HttpUnauthorizedException or CryptographicException => refused,
                 ErrorMessageException m => m.Message,
                 IOException => DisplayMessages.ControllerConnectionError,
                 _ => DisplayMessages.InternalError
