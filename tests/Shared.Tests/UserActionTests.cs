@@ -88,6 +88,8 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
         Assert.True(R(ui.respondEnterPassword(Id("enterPasswordCredentials"), "secret-a")).Success);
         Assert.True(R(ui.respondMessage(Id("displayMessage"))).Success);
 
+        logic.ConsumeRemedy("Site B", "gateway", remedies);
+        await Task.Delay(300);
         Assert.Empty(Pending());
         var claims = TokenParser.ReadPayload<JsonElement>(_stack.Tokens.ClaimsToken.Token);
         Assert.Equal(["otp", "pw"], claims.GetProperty("remedies").EnumerateArray().Select(e => e.GetString()));

@@ -29,8 +29,8 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// <summary>
 /// Turns consumables (message of the day, password warning, MFA and token renewal) and the remedies gateways ask for
 /// into user actions of the session's action center, and does what the UI's answer asks (at the controller when it
-/// earns a new claims token). An action with the id of a pending one replaces it; a remedy already pending is not
-/// asked again. The remedies of one gateway share a group id.
+/// earns a new claims token). An action with the id of a pending one replaces it; a remedy pending or just answered is
+/// not asked again. The remedies of one gateway share a group id.
 /// </summary>
 public class UserActionLifeCycleLogic : IRemedyConsumer
 {
@@ -39,7 +39,10 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private readonly ControllerApi _controllerApi;
     private readonly ITokenProvider _tokenProvider;
     private readonly Func<IdentityProvider> _identityProvider;
+    private static readonly TimeSpan AnsweredGrace = TimeSpan.FromSeconds(30);
+
     private readonly ConcurrentDictionary<string, string> _reasons = new();
+    private readonly ConcurrentDictionary<string, DateTime> _answered = new();
 
     /// <param name="identityProvider">The session's identity provider (renewal, enter password).</param>
     public UserActionLifeCycleLogic(ActionCenter actionCenter = null, ProviderHandlerFactory providerHandlerFactory = null,
@@ -123,6 +126,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         if (userActionType == typeof(Ui.Interfaces.IUserAction))
         {
             _reasons.Clear();
+            _answered.Clear();
         }
     }
 
@@ -146,7 +150,8 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
             }
 
             var id = Ui.ProviderActions.UserAction.Base64UrlEncode(properties.LookupKey);
-            if (ActionCenter.GetUserActionFromId(id) != null)
+            // A gateway may still ask while the answer is on its way.
+            if (ActionCenter.GetUserActionFromId(id) != null || _answered.TryGetValue(id, out var answered) && DateTime.UtcNow - answered < AnsweredGrace)
             {
                 continue;
             }
@@ -332,7 +337,11 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         ActionCenter.RequestNewInput(action);
     }
 
-    private void Done(Ui.ProviderActions.UserAction action) => ActionCenter.RemoveRequest(action, true);
+    private void Done(Ui.ProviderActions.UserAction action)
+    {
+        _answered[action.Id] = DateTime.UtcNow;
+        ActionCenter.RemoveRequest(action, true);
+    }
 
     /// <summary>
     /// Does the answer's work, then the action goes. A failure stays on the action and is thrown to the UI's call; a
