@@ -1,5 +1,0 @@
-namespace Shared.Client.Logic.Components.MacroHooks;
-
-public class MacroHook
-{
-}

@@ -1,5 +1,0 @@
-namespace Shared.Client.Logic.Session.State.Core.Actions;
-
-public class SessionStateAction
-{
-}
