@@ -101,7 +101,8 @@ public static class SdpProxyWrapper
     }
 
     /// <summary>
-    /// Serves the PAC script until <see cref="sdp_proxy_stop"/>. Returns 0, or -1 for an unknown proxy.
+    /// Runs until <see cref="sdp_proxy_stop"/>; the PAC script is served while gateways are deployed (UpdatePac).
+    /// Returns 0, or -1 for an unknown proxy.
     /// </summary>
     public static int sdp_proxy_run(IntPtr proxy)
     {
@@ -111,15 +112,28 @@ public static class SdpProxyWrapper
             return -1;
         }
 
-        TcpListener listener = null;
+        p.Stopped.Wait();
+        lock (p.Lock)
+        {
+            p.PacListener?.Stop();
+            p.PacListener = null;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Opens the first free port of the PAC range; without one the proxy keeps running without a PAC script.
+    /// </summary>
+    private static void OpenPacListener(Proxy p)
+    {
         var address = ResolveListenAddress(p.PacListenHost);
-        for (var i = 0; i < Math.Max((int)p.PacPortCount, 1) && listener == null; i++)
+        for (var i = 0; i < Math.Max((int)p.PacPortCount, 1) && p.PacListener == null; i++)
         {
             var candidate = new TcpListener(address, p.PacPort + i);
             try
             {
                 candidate.Start();
-                listener = candidate;
+                p.PacListener = candidate;
             }
             catch (SocketException)
             {
@@ -127,29 +141,16 @@ public static class SdpProxyWrapper
             }
         }
 
-        if (listener == null)
+        if (p.PacListener == null)
         {
-            // Kept running without a PAC script, as the tables still serve the client.
             ReportError(p, $"No free PAC port in {p.PacPort}..{p.PacPort + p.PacPortCount - 1}; no PAC script served");
-            p.Stopped.Wait();
-            return 0;
+            return;
         }
 
-        lock (p.Lock)
-        {
-            p.PacListener = listener;
-            p.PacListenPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
+        p.PacListenPort = ((IPEndPoint)p.PacListener.LocalEndpoint).Port;
+        var listener = p.PacListener;
+        new Thread(() => ServePac(p, listener)) { IsBackground = true, Name = "sdp proxy PAC" }.Start();
         Write(p, LogLevel.Info, $"PAC script served on {p.PacListenHost}:{p.PacListenPort}");
-        UpdatePac(p);
-
-        var serving = new Thread(() => ServePac(p, listener)) { IsBackground = true, Name = "sdp proxy PAC" };
-        serving.Start();
-        p.Stopped.Wait();
-        listener.Stop();
-        serving.Join(TimeSpan.FromSeconds(2));
-        return 0;
     }
 
     public static void sdp_proxy_stop(IntPtr proxy)
@@ -507,6 +508,20 @@ public static class SdpProxyWrapper
         ProxyPacCallback callback;
         lock (p.Lock)
         {
+            if (p.Gateways.Count == 0)
+            {
+                // Nothing deployed: the PAC port is given back.
+                p.PacListener?.Stop();
+                p.PacListener = null;
+                p.PacScript = null;
+                return;
+            }
+
+            if (p.PacListener == null && !p.Stopped.IsSet)
+            {
+                OpenPacListener(p);
+            }
+
             var script = BuildPacScript(p);
             if (p.PacListener == null || script == p.PacScript)
             {
