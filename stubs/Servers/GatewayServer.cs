@@ -2,7 +2,8 @@
 // CA; it asks for the client's VPN certificate (which must chain to the same CA), sends READY and a PING after the
 // handshake, and answers the control channel JSON-RPC (login, updateTokens, unreachableSites) by checking that the
 // claims and entitlement tokens were issued by the controller stand-in (its signature, not expired, same user).
-// It logs every login with the user, the site and the device claims it received; it forwards no traffic.
+// It logs every login with the user, the site and the device claims it received; it forwards no traffic. With
+// "askForLogs" it asks the client after each login to upload its logs to the controller (uploadLogs).
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -159,10 +160,28 @@ public sealed class GatewayServer : IDisposable
                     break;
                 case JsonRpc when body.Length > 1:
                     var json = body[0] == Zlib ? Inflate(body.AsSpan(1)) : Encoding.UTF8.GetString(body, 1, body.Length - 1);
-                    var answer = Answer(tunnel, JsonNode.Parse(json) as JsonObject);
+                    var message = JsonNode.Parse(json) as JsonObject;
+                    if (message?["method"] == null)
+                    {
+                        Log($"answer from '{tunnel.User}': {json}");
+                        break;
+                    }
+
+                    var answer = Answer(tunnel, message);
                     if (answer != null)
                     {
                         await tunnel.WriteAsync(JsonRpcPacket(answer.ToJsonString()));
+                    }
+
+                    if (_settings.AskForLogs && message["method"]?.ToString() == ControlChannelProtocol.Login && answer?["result"] != null)
+                    {
+                        var uploadId = $"{tunnel.User}-{DateTime.UtcNow:yyyyMMddHHmmss}";
+                        Log($"asking '{tunnel.User}' for its logs as '{uploadId}'");
+                        await tunnel.WriteAsync(JsonRpcPacket(new JsonObject
+                        {
+                            ["jsonrpc"] = "2.0", ["id"] = "logs", ["method"] = ControlChannelProtocol.UploadLogs,
+                            ["params"] = new JsonObject { [ControlChannelProtocol.UploadId] = uploadId }
+                        }.ToJsonString()));
                     }
 
                     break;

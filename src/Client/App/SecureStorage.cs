@@ -32,6 +32,11 @@ public class SecureStorage : ISecureStorage
 
     public event Action OnReload;
 
+    /// <summary>
+    /// Raised after an entry was stored or removed (the web client's UI keeps the blob).
+    /// </summary>
+    public event Action OnChanged;
+
     private Dictionary<string, Dictionary<string, string>> Load()
     {
         if (!File.Exists(_path))
@@ -83,17 +88,23 @@ public class SecureStorage : ISecureStorage
             values[key] = value;
             Save();
         }
+
+        OnChanged?.Invoke();
     }
 
     private void Remove(string section, string key)
     {
         lock (_lock)
         {
-            if (key != null && _sections.TryGetValue(section, out var values) && values.Remove(key))
+            if (key == null || !_sections.TryGetValue(section, out var values) || !values.Remove(key))
             {
-                Save();
+                return;
             }
+
+            Save();
         }
+
+        OnChanged?.Invoke();
     }
 
     public void Wipe()

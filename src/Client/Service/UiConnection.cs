@@ -36,7 +36,7 @@ public sealed class UiConnection : IDisposable
         _statusProvider = statusProvider;
         var stream = client.GetStream();
         var formatter = new SystemTextJsonFormatter { JsonSerializerOptions = JsonOptions };
-        _rpc = new JsonRpc(new HeaderDelimitedMessageHandler(stream, stream, formatter));
+        _rpc = new UiJsonRpc(new HeaderDelimitedMessageHandler(stream, stream, formatter));
         _rpc.AddLocalRpcTarget(new EmpowerRpcService(statusProvider, incomingContractLogic, isWeb, _liveAppInstance));
 
         _statusProvider.OnSendCurrentState += SendCurrentState;

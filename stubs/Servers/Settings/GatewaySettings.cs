@@ -4,4 +4,9 @@ namespace Servers.Settings;
 public class GatewaySettings
 {
     public int Port { get; set; } = 8444;
+
+    /// <summary>
+    /// After each accepted login, ask the client to upload its logs to the controller.
+    /// </summary>
+    public bool AskForLogs { get; set; }
 }

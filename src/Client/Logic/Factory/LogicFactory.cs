@@ -25,7 +25,8 @@ public class LogicFactory
         DataFolder = dataFolder;
         Directory.CreateDirectory(dataFolder);
         SettingsManager = new SettingsManager(dataFolder, isService);
-        SecureStorage = new SecureStorage(dataFolder);
+        var secureStorage = new SecureStorage(dataFolder);
+        SecureStorage = secureStorage;
         SystemInformationProvider = clientType == ClientType.Web
             ? new WebSystemInformationProvider(Path.Combine(dataFolder, "logs"))
             : new NullSystemInformationProvider();
@@ -50,14 +51,20 @@ public class LogicFactory
 
         SessionCollection = new SessionCollection(setup, SettingsManager);
         SetupLogic = new SetupLogic(setup, SessionCollection);
-        LogPackageHandler = new LogPackageHandler();
+        LogPackageHandler = new LogPackageHandler(Path.Combine(dataFolder, "logs"));
         StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, SettingsManager, SecureStorage,
             SystemInformationProvider, AppSettings, SessionCollection);
+        if (clientType == ClientType.Web)
+        {
+            // The web UI keeps the secure storage: it gets the blob after each change and gives it back in ready.
+            secureStorage.OnChanged += () => StatusProvider.SendStoredSettings(secureStorage.ExportToBlob());
+        }
+
         ClientIdleLogic = new ClientIdleLogic();
         VpnDriver = new ProxyVpnDriver(new NullProxyAutoConfig());
         var sessionLogicFactory = new SessionLogicFactory(AppSettings, SecureStorage, SystemInformationProvider,
             () => StatusProvider.ShouldAutoLogin, VpnDriver, new VpnDriverCommunicationFactory(VpnDriver),
-            new SiteStatusMonitor(VpnDriver), LogPackageHandler);
+            new SiteStatusMonitor(VpnDriver), LogPackageHandler, SettingsManager);
         SetupLogic.OnProfileRemoved += profile => sessionLogicFactory.RememberedCredentials.Remove(profile.ExtractedId);
         SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection, ClientIdleLogic);
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;

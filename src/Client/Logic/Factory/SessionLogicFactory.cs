@@ -1,6 +1,7 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
@@ -29,7 +30,8 @@ public class SessionLogicFactory(
     IVpnDriver vpnDriver,
     ITextMessageCommunicationFactory vpnCommunicationFactory,
     SiteStatusMonitor siteStatusMonitor,
-    LogPackageHandler logPackageHandler)
+    LogPackageHandler logPackageHandler,
+    ISettingsManager settingsManager)
 {
     public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
 
@@ -37,13 +39,20 @@ public class SessionLogicFactory(
     {
         var tokenProvider = new TokenProvider();
         var certificateProvider = new CertificateProvider(secureStorage, tokenProvider);
-        var controllerApi = new ControllerApi(secureStorage, tokenProvider, certificateProvider, systemInformationProvider.DeviceInfo);
+        var deviceInfo = systemInformationProvider.DeviceInfo;
+        var deviceClaims = new DeviceClaimsTokenConsumer(systemInformationProvider, deviceInfo,
+            new DeviceScriptHandler(settingsManager, [new ShellScriptExtensionHandler()]));
+        var controllerApi = new ControllerApi(secureStorage, tokenProvider, certificateProvider, deviceInfo, deviceClaims);
+        deviceClaims.DownloadScripts = names => controllerApi.Fetcher.DownloadScripts(tokenProvider.ClaimsToken, names);
+        tokenProvider.OnClaimsTokenUpdated += authentication => deviceClaims.Collect(authentication);
+        logPackageHandler.SetUploader(tokenProvider, (path, id) =>
+            controllerApi.Fetcher.UploadLogs(tokenProvider.ClaimsToken, path, id, controllerApi.ControllerUrl.Url.Host));
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
 
         var actionCenter = new ActionCenter();
         var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter);
         var siteStatusProvider = new SiteStatusProvider();
-        var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, new DeviceClaimsTokenConsumer(),
+        var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, deviceClaims,
             siteStatusProvider, null, logPackageHandler);
         var sites = new SiteConnectionLogic(vpnDriver, siteStatusMonitor, tokenProvider, certificateProvider, gatewayLogicFactory,
             ClientAppSource.FromApplicationVersion());

@@ -33,11 +33,13 @@ public class ControlChannelClient : IControlChannelClient
     private readonly IRemedyConsumer _remedyConsumer;
     private readonly ClientAppSource _clientAppSource;
     private readonly TimeSpan _requestTimeout;
+    private readonly Action<string> _uploadLogs;
     private readonly Dictionary<long, (ControlChannelRequestHandler handler, string tokenId)> _pending = new();
     private bool _disposed;
 
     public ControlChannelClient(ITextMessageCommunication communication, int apiVersion, string siteId, string gatewayName,
-        string debugName, IRemedyConsumer remedyConsumer, ClientAppSource clientAppSource, TimeSpan? requestTimeout = null)
+        string debugName, IRemedyConsumer remedyConsumer, ClientAppSource clientAppSource, TimeSpan? requestTimeout = null,
+        Action<string> uploadLogs = null)
     {
         _communication = communication;
         _apiVersion = apiVersion;
@@ -47,6 +49,7 @@ public class ControlChannelClient : IControlChannelClient
         _remedyConsumer = remedyConsumer;
         _clientAppSource = clientAppSource;
         _requestTimeout = requestTimeout ?? TimeSpan.FromSeconds(30);
+        _uploadLogs = uploadLogs;
         _communication.OnMessageReceived += HandleMessage;
     }
 
@@ -271,23 +274,49 @@ public class ControlChannelClient : IControlChannelClient
     }
 
     /// <summary>
-    /// The client offers no methods to the gateway: requests are answered "method not found", notifications ignored.
+    /// The client offers the gateway one method, uploadLogs (the logs go to the controller, off this thread);
+    /// other requests are answered "method not found", notifications ignored.
     /// </summary>
     private void HandleGatewayRequest(JsonObject message)
     {
         var method = message["method"]?.ToString();
+        var id = message["id"]?.DeepClone();
+        if (method == ControlChannelProtocol.UploadLogs && _uploadLogs != null)
+        {
+            var uploadId = message["params"]?[ControlChannelProtocol.UploadId]?.ToString() ?? Guid.NewGuid().ToString();
+            Log.Info(_debugName.CreateCallerLog($"Gateway '{_gatewayName}' asks for the logs ('{uploadId}')."));
+            _ = Task.Run(() =>
+            {
+                try
+                {
+                    _uploadLogs(uploadId);
+                    Answer(id, null);
+                }
+                catch (Exception e)
+                {
+                    Log.Warn(_debugName.CreateCallerLog($"The logs could not be uploaded: {e.Message}"));
+                    Answer(id, new JsonObject { ["code"] = ControlChannelProtocol.OperationFailed, ["message"] = e.Message });
+                }
+            });
+            return;
+        }
+
         Log.Debug(_debugName.CreateCallerLog($"Gateway '{_gatewayName}' called '{method}', which the client does not offer."));
-        if (message["id"] is not JsonNode id)
+        Answer(id, new JsonObject { ["code"] = ControlChannelProtocol.MethodNotFound, ["message"] = $"Method '{method}' not found." });
+    }
+
+    /// <summary>
+    /// Answers a gateway request (not a notification): true, or the error.
+    /// </summary>
+    private void Answer(JsonNode id, JsonObject error)
+    {
+        if (id == null || _disposed)
         {
             return;
         }
 
-        var answer = new JsonObject
-        {
-            ["jsonrpc"] = "2.0",
-            ["id"] = id.DeepClone(),
-            ["error"] = new JsonObject { ["code"] = ControlChannelProtocol.MethodNotFound, ["message"] = $"Method '{method}' not found." }
-        };
+        var answer = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id };
+        answer[error == null ? "result" : "error"] = error ?? (JsonNode)true;
         _communication.Send(answer.ToJsonString());
     }
 }

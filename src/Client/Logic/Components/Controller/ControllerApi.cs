@@ -10,6 +10,7 @@ using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Communication.Rpc.Fetcher.Factory;
@@ -31,7 +32,7 @@ public class ControllerApi : IControllerApi, IVpnCertificateFetcher, IDisposable
     private readonly ITokenProvider _tokenProvider;
     private readonly ICertificateProvider _certificateProvider;
     private readonly DeviceInfo _deviceInfo;
-    private readonly IDeviceClaimsTokenConsumer _deviceClaimsTokenConsumer;
+    private readonly DeviceClaimsTokenConsumer _deviceClaimsTokenConsumer;
     private ControllerFetcher _fetcher;
     private ControllerUrl _controllerUrl;
     private string _caCertificate;
@@ -39,7 +40,7 @@ public class ControllerApi : IControllerApi, IVpnCertificateFetcher, IDisposable
 
     /// <param name="deviceClaimsTokenConsumer">Source of the device claims sent with authorizations; may be null.</param>
     public ControllerApi(ISecureStorage secureStorage, ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
-        DeviceInfo deviceInfo, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer = null)
+        DeviceInfo deviceInfo, DeviceClaimsTokenConsumer deviceClaimsTokenConsumer = null)
     {
         _secureStorage = secureStorage;
         _tokenProvider = tokenProvider;
@@ -192,11 +193,11 @@ public class ControllerApi : IControllerApi, IVpnCertificateFetcher, IDisposable
     }
 
     /// <summary>
-    /// Re-authorizes with the current device claims; false when there are none to send.
+    /// Collects the device claims again and re-authorizes with them; false when they did not change.
     /// </summary>
     public bool UpdateDeviceClaims()
     {
-        if (_deviceClaimsTokenConsumer?.DeviceClaimsToken == null)
+        if (_deviceClaimsTokenConsumer?.Collect() != true)
         {
             return false;
         }

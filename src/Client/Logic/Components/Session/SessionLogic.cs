@@ -112,6 +112,7 @@ public class SessionLogic : ISessionLogic
         {
             _deviceNetworkLogic.OnSuspend += () => SetSuspendedAsync(true).GetAwaiter().GetResult();
             _deviceNetworkLogic.OnResume += () => SetSuspendedAsync(false).GetAwaiter().GetResult();
+            _deviceNetworkLogic.OnIpAddressChange += () => _controllerLogic?.ForceDeviceClaimUpdate();
         }
         _controllerLoginApi.OnCollectiveFailoverTriggered += MarkUnavailable;
     }

@@ -666,6 +666,6 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
             return;
         
         Log.Warn("Web Client attempted an API that is not allowed.");
-        throw new RemoteInvocationException("Not allowed", -10, (Exception?)null);
+        throw new RemoteInvocationException("Not allowed", -10, (object?)null);
     }
 }

@@ -22,6 +22,7 @@ public class ControlChannelFactory : IControlChannelFactory
     private readonly IRemedyConsumer _remedyConsumer;
     private readonly ISiteStatusProvider _siteStatusProvider;
     private readonly ClientAppSource _clientAppSource;
+    private readonly Action<string> _uploadLogs;
     private ControlChannelClient _client;
 
     public ControlChannelFactory(int apiVersion, string siteId, string gatewayName, string debugName, ITextMessageCommunicationFactory communicationFactory, IRemedyConsumer remedyConsumer, ISiteStatusProvider siteStatusProvider, ITokenProvider tokenProvider, ClientAppSource clientAppSource, LogPackageHandler logPackageHandler)
@@ -34,6 +35,7 @@ public class ControlChannelFactory : IControlChannelFactory
         _remedyConsumer = remedyConsumer;
         _siteStatusProvider = siteStatusProvider;
         _clientAppSource = clientAppSource;
+        _uploadLogs = logPackageHandler == null ? null : id => logPackageHandler.UploadLogs(tokenProvider, id);
     }
 
     /// <summary>
@@ -49,7 +51,7 @@ public class ControlChannelFactory : IControlChannelFactory
         CleanUp();
         var communication = _communicationFactory.CreateCommunication(_siteId, _gatewayName);
         _client = new ControlChannelClient(communication, _apiVersion, _siteId, _gatewayName, _debugName, _remedyConsumer,
-            _clientAppSource);
+            _clientAppSource, uploadLogs: _uploadLogs);
         return _client;
     }
 

@@ -9,6 +9,7 @@ public static class ControlChannelProtocol
     public const string Login = "login";
     public const string UpdateTokens = "updateTokens";
     public const string UnreachableSites = "unreachableSites";
+    public const string UploadLogs = "uploadLogs";
 
     public const string ClaimsToken = "claimsToken";
     public const string EntitlementToken = "entitlementToken";
@@ -18,6 +19,7 @@ public static class ControlChannelProtocol
     public const string Sites = "sites";
     public const string TokenId = "tokenId";
     public const string Remedy = "remedy";
+    public const string UploadId = "uploadId";
 
     public const int ClaimsTokenInvalid = -32001;
     public const int NewClaimsTokenRequired = -32002;

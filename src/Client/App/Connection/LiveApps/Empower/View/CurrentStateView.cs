@@ -26,6 +26,10 @@ public class CurrentStateView
 
     public bool IsFallback { get; init; }
 
+    public bool IsProfileGroup { get; init; }
+
+    public IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; init; }
+
     /// <summary>
     /// On a fallback profile: since when the group's preferred profiles are unavailable.
     /// </summary>
@@ -59,6 +63,8 @@ public class CurrentStateView
             SelectedProfile = statusProvider.SetupLogic.SelectedProfile?.ExtractedId,
             ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
             IsFallback = isFallback,
+            IsProfileGroup = statusProvider.CurrentCollective != null && statusProvider.IsProfileGroup,
+            ProfilesControlledByAdminCollectives = statusProvider.ProfilesControlledByAdminCollectives,
             UnavailableSince = unavailableSince == DateTimeOffset.MaxValue ? null : unavailableSince,
             ProfileSwitch = statusProvider.AppSettings.LastProfileSwitch?.SwitchingStatus,
             Actions = statusProvider.GetPendingConsumerActions().Select(ActionView.Create).ToList(),
