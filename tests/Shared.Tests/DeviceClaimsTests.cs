@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Base.Types;
@@ -13,6 +15,9 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Tokens;
+using Shared.Debug;
 using Shared.Utility;
 using Shared.Utility.Version;
 
@@ -95,6 +100,39 @@ public class DeviceClaimsTests : IDisposable
     {
         await Assert.ThrowsAnyAsync<Exception>(() =>
             _handler.SaveScriptsAsync(Task.FromException<List<DeviceScriptFileContract>?>(new IOException("down"))));
+    }
+
+    [Fact]
+    public void DeviceClaimsCarryTheSystemInformationAndTheOnDemandScriptResults()
+    {
+        var checksum = Convert.ToHexString(SHA256.HashData(Script));
+        var downloads = 0;
+        var consumer = new DeviceClaimsTokenConsumer(new NullSystemInformationProvider(), new DeviceInfo { DeviceId = "d1" }, _handler)
+        {
+            DownloadScripts = names =>
+            {
+                downloads++;
+                return names.Select(n => new DeviceScriptFileContract { Name = n, Filename = n + ".sh", File = Script }).ToList();
+            }
+        };
+        var sent = new List<DeviceClaimsToken>();
+        consumer.DeviceClaimsUpdated += sent.Add;
+        var authentication = new AuthenticationData(new ClaimsToken("c", new ClaimsTokenInfo()),
+        [
+            new() { Name = "posture", Command = "runScript", Script = "check", Args = "disk" },
+            new() { Name = "unknown", Command = "readRegistry", Script = "check" },
+            new() { Name = "missing", Command = "runScript", Script = "none" }
+        ], [new() { Name = "check", Filename = "check.sh", ChecksumSha256 = checksum }], null, null, null, false, false, null, null, false);
+
+        Assert.True(consumer.Collect(authentication));
+        Assert.False(consumer.Collect(authentication.WithClaimsToken(new ClaimsToken("c2", new ClaimsTokenInfo()))));
+        Assert.False(consumer.Collect());
+
+        var claims = JsonNode.Parse(TokenParser.ReadPayload<JsonElement>(TokenParser.CreateDeviceClaimsToken(Assert.Single(sent))).GetRawText())!;
+        Assert.Equal(PlatformInformation.PrintOs(), (string)claims["os"]!["name"]!);
+        Assert.Equal("d1", (string)claims["deviceId"]!);
+        Assert.Equal("""{"posture":"disk ok"}""", claims["onDemand"]!.ToJsonString());
+        Assert.Equal(1, downloads);
     }
 
     [Fact]
