@@ -28,6 +28,9 @@ public sealed class ControllerServer : IAsyncDisposable
     private readonly string _dataFolder;
     private readonly ConcurrentDictionary<string, bool> _revokedSessions = new();
     private readonly ConcurrentDictionary<string, string> _onBoardingCookies = new();
+    private readonly ConcurrentDictionary<string, string[]> _remedies = new();
+    private readonly OtpVerifier _otp;
+    private readonly ExternalSignIn _externalSignIn;
     private WebApplication _app;
 
     public ControllerServer(ControllerSettings settings, GatewaySettings gateway, string dataFolder)
@@ -37,6 +40,8 @@ public sealed class ControllerServer : IAsyncDisposable
         _dataFolder = dataFolder;
         Ca = new CertificateAuthority(dataFolder);
         Jwt = new JwtIssuer(dataFolder);
+        _otp = new OtpVerifier(settings);
+        _externalSignIn = new ExternalSignIn(settings, Ca, Jwt);
     }
 
     public CertificateAuthority Ca { get; }
@@ -44,6 +49,11 @@ public sealed class ControllerServer : IAsyncDisposable
     public JwtIssuer Jwt { get; }
 
     public int Port { get; private set; }
+
+    /// <summary>
+    /// The plain HTTP port of the SAML and OIDC sign-in pages.
+    /// </summary>
+    public int IdpPort { get; private set; }
 
     /// <summary>
     /// The device claims last sent per user (untrustedClaimsToken payload).
@@ -56,7 +66,10 @@ public sealed class ControllerServer : IAsyncDisposable
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var serverCertificate = Ca.IssueServerCertificate(_settings.Host);
         builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.Listen(IPAddress.Loopback, _settings.Port, listen => listen.UseHttps(serverCertificate)));
+        {
+            kestrel.Listen(IPAddress.Loopback, _settings.Port, listen => listen.UseHttps(serverCertificate));
+            kestrel.Listen(IPAddress.Loopback, _settings.IdpPort);
+        });
         _app = builder.Build();
         _app.Use(async (context, next) =>
         {
@@ -64,9 +77,12 @@ public sealed class ControllerServer : IAsyncDisposable
             Console.WriteLine($"[controller] {context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
         });
         MapEndpoints(_app);
+        _externalSignIn.Map(_app);
         await _app.StartAsync();
-        string address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        Port = new Uri(address).Port;
+        var addresses = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses;
+        Port = new Uri(addresses.First(a => a.StartsWith("https:"))).Port;
+        IdpPort = _externalSignIn.IdpPort = new Uri(addresses.First(a => a.StartsWith("http:"))).Port;
+        _externalSignIn.ControllerPort = Port;
     }
 
     public async ValueTask DisposeAsync()
@@ -116,21 +132,24 @@ public sealed class ControllerServer : IAsyncDisposable
             return Json(new { });
         }));
         app.MapPost("/authentication/on-boarding/otp/initialize/", async (HttpRequest request) => InitializeOnBoardingOtp(await Read<LoginContract>(request)));
-        app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) => OnBoardWithOtp(await Read<LoginContract>(request)));
+        app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) => await OnBoardWithOtpAsync(await Read<LoginContract>(request)));
         app.MapGet("/authentication/otp/initialize/", (HttpRequest request) => WithSession(request, InitializeOtp));
         app.MapPost("/authentication/otp/initialize/", (HttpRequest request) => WithSession(request, InitializeOtp));
         app.MapPost("/authentication/otp/", async (HttpRequest request) =>
         {
             var otp = await Read<RadiusOtpContract>(request);
-            return WithSession(request, session => Totp.Check(session.User.OtpSecret, otp?.Otp)
-                ? Json(new AuthenticationResponseContract { ClaimsToken = IssueClaimsToken(session.User, session.Provider, session.SessionId) })
-                : Error(401, "The one-time password is not valid."));
+            return Session(request) is not { } session ? Error(401, "A valid claims token is required.")
+                : await _otp.CheckAsync(session.User, otp?.Otp) ? Remedied(session, otp!.ClaimSuffix)
+                : Error(401, "The one-time password is not valid.");
         });
         app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
         {
             var contract = await Read<EnterPasswordContract>(request);
-            return WithSession(request, session => contract?.Password == session.User.Password
-                ? Json(new AuthenticationResponseContract { ClaimsToken = IssueClaimsToken(session.User, session.Provider, session.SessionId) })
+            return WithSession(request, session => contract != null && (session.Provider.Type == ProviderNameObject.TypeCredentials
+                ? contract.Password == session.User.Password
+                : _externalSignIn.Check(session.Provider, new LoginContract { SamlResponse = contract.SamlResponse, IdToken = contract.IdToken, SignedData = contract.SignedData })
+                    .user?.Username == session.User.Username)
+                ? Remedied(session, contract.ClaimSuffix)
                 : Error(401, "The password is not valid."));
         });
         app.MapGet("/authorization/", (HttpRequest request) => WithSession(request, Authorize));
@@ -171,7 +190,13 @@ public sealed class ControllerServer : IAsyncDisposable
     {
         return provider == null
             ? Error(404, "No such identity provider.")
-            : Json(new ProviderNameObject { Id = provider.Id, Name = provider.Name, Type = provider.Type });
+            : Json(Describe(new ProviderNameObject { Id = provider.Id, Name = provider.Name, Type = provider.Type }, provider));
+    }
+
+    private ProviderNameObject Describe(ProviderNameObject answer, IdentityProviderSettings provider)
+    {
+        _externalSignIn.Describe(provider, answer);
+        return answer;
     }
 
     private (UserSettings user, IdentityProviderSettings provider, IResult error) CheckCredentials(LoginContract login)
@@ -184,7 +209,8 @@ public sealed class ControllerServer : IAsyncDisposable
 
         if (!string.Equals(provider.Type, ProviderNameObject.TypeCredentials, StringComparison.OrdinalIgnoreCase))
         {
-            return (null, provider, Error(401, $"Sign-in of type '{provider.Type}' is not offered by this stand-in."));
+            var (externalUser, externalError) = _externalSignIn.Check(provider, login);
+            return (externalUser, provider, externalError);
         }
 
         UserSettings user = _settings.Users.Find(u => u.Username == login.Username && (u.IdentityProvider == null || u.IdentityProvider == provider.Name));
@@ -223,7 +249,10 @@ public sealed class ControllerServer : IAsyncDisposable
             ClaimsToken = IssueClaimsToken(user, provider, Guid.NewGuid().ToString()),
             OnBoardingCookie = onBoardingCookie,
             DnsServers = sites.SelectMany(s => s.DnsServers).Distinct().ToList(),
-            DnsSearchDomains = sites.SelectMany(s => s.DnsSearchDomains).Distinct().ToList()
+            DnsSearchDomains = sites.SelectMany(s => s.DnsSearchDomains).Distinct().ToList(),
+            PasswordWarning = user.PasswordExpiresInDays is { } days
+                ? new PasswordWarningContract { Message = $"Your password expires in {days} days.", Expires = DateTime.UtcNow.AddDays(days) }
+                : null
         });
     }
 
@@ -235,18 +264,10 @@ public sealed class ControllerServer : IAsyncDisposable
             return error;
         }
 
-        return string.IsNullOrEmpty(user.OtpSecret)
-            ? Error(404, "The user has no OTP secret.")
-            : Json(new OtpInitializationResponseContract
-            {
-                Type = "Secret",
-                Secret = user.OtpSecret,
-                OtpAuthUrl = $"otpauth://totp/{Uri.EscapeDataString(_settings.ProfileName)}:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}",
-                InputType = "Numeric"
-            });
+        return _otp.Seed(user, true) is { } seed ? Json(seed) : Error(404, "The user has no OTP secret.");
     }
 
-    private IResult OnBoardWithOtp(LoginContract login)
+    private async Task<IResult> OnBoardWithOtpAsync(LoginContract login)
     {
         var (user, provider, error) = CheckCredentials(login);
         if (error != null)
@@ -254,7 +275,7 @@ public sealed class ControllerServer : IAsyncDisposable
             return error;
         }
 
-        if (!Totp.Check(user.OtpSecret, login.Otp?.Otp))
+        if (!await _otp.CheckAsync(user, login.Otp?.Otp))
         {
             Console.WriteLine($"[controller] on-boarding OTP of '{user.Username}' refused");
             return Error(401, "The one-time password is not valid.");
@@ -267,9 +288,17 @@ public sealed class ControllerServer : IAsyncDisposable
 
     private IResult InitializeOtp(SessionInfo session)
     {
-        return string.IsNullOrEmpty(session.User.OtpSecret)
-            ? Error(404, "The user has no OTP secret.")
-            : Json(new OtpInitializationResponseContract { InputType = "Numeric" });
+        return _otp.Seed(session.User, false) is { } seed ? Json(seed) : Error(404, "The user has no OTP secret.");
+    }
+
+    /// <summary>
+    /// A new claims token of the session that also holds the remedy's claim suffix (the gateways look for it).
+    /// </summary>
+    private IResult Remedied(SessionInfo session, string claimSuffix)
+    {
+        _remedies.AddOrUpdate(session.SessionId, [claimSuffix ?? ""], (_, known) => [.. known, claimSuffix ?? ""]);
+        Console.WriteLine($"[controller] '{session.User.Username}' answered the remedy '{claimSuffix}'");
+        return Json(new AuthenticationResponseContract { ClaimsToken = IssueClaimsToken(session.User, session.Provider, session.SessionId) });
     }
 
     private IResult Authorize(SessionInfo session, HttpRequest request)
@@ -299,7 +328,8 @@ public sealed class ControllerServer : IAsyncDisposable
                 Name = site.Name,
                 ApiVersion = 1,
                 Gateways = [new EntitlementGatewayInfo { Name = $"{site.Name} gateway", Host = $"127.0.0.1:{_gateway.Port}", VpnProtocol = VpnProtocol.Tls, Weight = 1 }],
-                Routes = site.Routes
+                Routes = site.Routes,
+                Apps = site.Apps
             };
             tokens.Add(Jwt.Sign(new JsonObject
             {
@@ -319,7 +349,10 @@ public sealed class ControllerServer : IAsyncDisposable
         {
             EntitlementTokens = tokens,
             MessageOfTheDay = _settings.MessageOfTheDay,
-            TrustedNetworkCheckDnsSuffix = _settings.TrustedNetworkCheckDnsSuffix
+            TrustedNetworkCheckDnsSuffix = _settings.TrustedNetworkCheckDnsSuffix,
+            ProfileSettings = _settings.PushedProfiles is { Count: > 0 } pushed
+                ? new ProfileSettingsContract { ProfileUrls = pushed.Select(name => ProfileUrl(_settings.IdentityProviders.Find(p => p.Name == name))).ToList() }
+                : null
         });
     }
 
@@ -357,7 +390,8 @@ public sealed class ControllerServer : IAsyncDisposable
             ["dn"] = DistinguishedName(user),
             ["idp"] = provider.Name,
             ["iat"] = now,
-            ["exp"] = now + _settings.ClaimsTokenLifetimeSeconds
+            ["exp"] = now + _settings.ClaimsTokenLifetimeSeconds,
+            ["remedies"] = new JsonArray(_remedies.GetValueOrDefault(sessionId, []).Select(suffix => (JsonNode)suffix).ToArray())
         });
     }
 

@@ -13,6 +13,11 @@ public class ControllerSettings
     /// </summary>
     public int Port { get; set; } = 8443;
 
+    /// <summary>
+    /// Plain HTTP loopback port of the SAML and OIDC sign-in pages; 0 picks a free port.
+    /// </summary>
+    public int IdpPort { get; set; }
+
     public string ProfileName { get; set; } = "Stand-in controller";
 
     public GroupingSettings Grouping { get; set; }
@@ -24,6 +29,16 @@ public class ControllerSettings
     public int VpnCertificateLifetimeDays { get; set; } = 30;
 
     public string MessageOfTheDay { get; set; }
+
+    /// <summary>
+    /// How long a push approval takes (the stand-in approves every push by itself).
+    /// </summary>
+    public int PushApprovalSeconds { get; set; } = 2;
+
+    /// <summary>
+    /// Identity providers whose profile URLs are pushed to the clients as their profile configuration.
+    /// </summary>
+    public List<string> PushedProfiles { get; set; }
 
     public string TrustedNetworkCheckDnsSuffix { get; set; }
 

@@ -5,6 +5,7 @@ using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Login.Handler;
@@ -14,7 +15,9 @@ using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Types;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -31,9 +34,15 @@ public class SessionLogicFactory(
     ITextMessageCommunicationFactory vpnCommunicationFactory,
     SiteStatusMonitor siteStatusMonitor,
     LogPackageHandler logPackageHandler,
-    ISettingsManager settingsManager)
+    ISettingsManager settingsManager,
+    Shared.Client.Logic.IdentityProviders.ClientCertificateStore clientCertificateStore = null)
 {
     public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
+
+    /// <summary>
+    /// Takes the profile configuration a controller sends with the entitlements.
+    /// </summary>
+    public Func<ProfileSettingsContract, ConfiguringCollectiveIdentifier, Task> OnProfileConfiguration { get; set; }
 
     public Task<ISessionLogic> CreateAsync(Profile profile)
     {
@@ -49,11 +58,15 @@ public class SessionLogicFactory(
             controllerApi.Fetcher.UploadLogs(tokenProvider.ClaimsToken, path, id, controllerApi.ControllerUrl.Url.Host));
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
 
+        tokenProvider.OnEntitlementTokensUpdated += data =>
+            OnProfileConfiguration?.Invoke(data.ProfileSettings, new ConfiguringCollectiveIdentifier(profile.ControllerHost)) ?? Task.CompletedTask;
         var actionCenter = new ActionCenter();
-        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter);
+        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter,
+            new ProviderHandlerFactory(secureStorage, actionCenter.SendSamlLink, actionCenter.SendWeblink), controllerApi, tokenProvider,
+            () => profile.IdentityProvider);
         var siteStatusProvider = new SiteStatusProvider();
         var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, deviceClaims,
-            siteStatusProvider, null, logPackageHandler);
+            siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
         var sites = new SiteConnectionLogic(vpnDriver, siteStatusMonitor, tokenProvider, certificateProvider, gatewayLogicFactory,
             ClientAppSource.FromApplicationVersion());
         var deviceNetworkLogic = new DeviceNetworkLogic(tokenProvider, siteStatusProvider, systemInformationProvider);
@@ -61,7 +74,7 @@ public class SessionLogicFactory(
 
         ISessionLogic sessionLogic = new SessionLogic(profile, appSettings, secureStorage, controllerApi, controllerLoginApi,
             tokenProvider, certificateProvider, actionCenter, siteStatusProvider, RememberedCredentials,
-            shouldAutoLogin, userActionLifeCycleLogic, sites, deviceNetworkLogic);
+            shouldAutoLogin, userActionLifeCycleLogic, sites, deviceNetworkLogic, clientCertificateStore);
         return Task.FromResult(sessionLogic);
     }
 }

@@ -16,14 +16,25 @@ public static class LoginHandlerFactory
         {
             CredentialsProvider => new ConnectCredentialsLoginHandler(context.ActionCenter, context.AppSettings,
                 context.LoginData, context.ControllerLoginApi, context.RememberedCredentials, context.ProfileId),
-            // Certificate, SAML and OIDC handlers are part 6's.
+            CertificateProvider => new ConnectCertificateLoginHandler(context.ActionCenter, context.AppSettings, context.LoginData,
+                context.ControllerLoginApi, context.ClientCertificateStore),
+            SamlProvider => new ConnectSamlLoginHandler(context.ActionCenter, context.AppSettings, context.LoginData,
+                context.ControllerLoginApi, context.ProviderHandlerFactory),
+            OidcProvider => new ConnectOidcLoginHandler(context.ActionCenter, context.AppSettings, context.LoginData,
+                context.ControllerLoginApi, context.SecureStorage, context.ProviderHandlerFactory),
             _ => throw new ErrorMessageException($"Sign-in with '{identityProvider.Name}' is not supported by this client.")
         };
     }
 
     /// <summary>
-    /// The handler that asks for the on-boarding OTP over the same login data (part 5), or null
-    /// when there is none.
+    /// The handler that asks for the on-boarding OTP over the same login data, or null when the
+    /// sign-in left no OTP seed.
     /// </summary>
-    public static ILoginHandler CreateOnBoardingOtp(SessionLogic session) => null;
+    public static ILoginHandler CreateOnBoardingOtp(SessionLogic session)
+    {
+        var context = session.CurrentLoginHandlerContext;
+        return context.LoginData?.OnBoardingOtpSeed is null
+            ? null
+            : new ConnectOnBoardingOtpLoginHandler(context.ActionCenter, context.AppSettings, context.LoginData, context.ControllerLoginApi);
+    }
 }
