@@ -27,7 +27,7 @@ public class LogPackageTests : IDisposable
         _handler.OnSaveLogs += folder =>
         {
             File.WriteAllText(Path.Combine(folder, "session.txt"), "state");
-            return new AppShortcutStore();
+            return new AppShortcutStore { Source = () => null };
         };
     }
 

@@ -32,7 +32,7 @@ public class LogPackageHandler(string logDirectory)
             var shortcuts = OnSaveLogs?.Invoke(sessionFolder);
             if (shortcuts != null)
             {
-                File.WriteAllText(Path.Combine(sessionFolder, "app-shortcuts.json"), shortcuts.ToJson());
+                File.WriteAllText(Path.Combine(sessionFolder, "app-shortcuts.json"), shortcuts.Sites.ToJson());
             }
 
             var path = Filesystem.CreateTempZipFromPaths(
