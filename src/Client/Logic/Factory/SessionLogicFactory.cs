@@ -1,6 +1,7 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
@@ -33,6 +34,7 @@ public class SessionLogicFactory(
     ITextMessageCommunicationFactory vpnCommunicationFactory,
     SiteStatusMonitor siteStatusMonitor,
     LogPackageHandler logPackageHandler,
+    ISettingsManager settingsManager,
     Shared.Client.Logic.IdentityProviders.ClientCertificateStore clientCertificateStore = null)
 {
     public RememberedCredentials RememberedCredentials { get; } = new(secureStorage, () => appSettings.CryptoKey);
@@ -46,7 +48,14 @@ public class SessionLogicFactory(
     {
         var tokenProvider = new TokenProvider();
         var certificateProvider = new CertificateProvider(secureStorage, tokenProvider);
-        var controllerApi = new ControllerApi(secureStorage, tokenProvider, certificateProvider, systemInformationProvider.DeviceInfo);
+        var deviceInfo = systemInformationProvider.DeviceInfo;
+        var deviceClaims = new DeviceClaimsTokenConsumer(systemInformationProvider, deviceInfo,
+            new DeviceScriptHandler(settingsManager, [new ShellScriptExtensionHandler()]));
+        var controllerApi = new ControllerApi(secureStorage, tokenProvider, certificateProvider, deviceInfo, deviceClaims);
+        deviceClaims.DownloadScripts = names => controllerApi.Fetcher.DownloadScripts(tokenProvider.ClaimsToken, names);
+        tokenProvider.OnClaimsTokenUpdated += authentication => deviceClaims.Collect(authentication);
+        logPackageHandler.SetUploader(tokenProvider, (path, id) =>
+            controllerApi.Fetcher.UploadLogs(tokenProvider.ClaimsToken, path, id, controllerApi.ControllerUrl.Url.Host));
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
 
         tokenProvider.OnEntitlementTokensUpdated += data =>
@@ -56,7 +65,7 @@ public class SessionLogicFactory(
             new ProviderHandlerFactory(secureStorage, actionCenter.SendSamlLink, actionCenter.SendWeblink), controllerApi, tokenProvider,
             () => profile.IdentityProvider);
         var siteStatusProvider = new SiteStatusProvider();
-        var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, new DeviceClaimsTokenConsumer(),
+        var gatewayLogicFactory = new GatewayLogicFactory(vpnCommunicationFactory, tokenProvider, deviceClaims,
             siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
         var sites = new SiteConnectionLogic(vpnDriver, siteStatusMonitor, tokenProvider, certificateProvider, gatewayLogicFactory,
             ClientAppSource.FromApplicationVersion());
