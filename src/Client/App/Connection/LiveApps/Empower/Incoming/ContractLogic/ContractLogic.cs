@@ -13,8 +13,7 @@ public abstract class ContractLogic<TContract>(TContract contract) : IContractLo
 {
     protected TContract Contract { get; } = contract;
 
-    // Contract logics of later parts override this.
-    public virtual object Execute(StatusProvider statusProvider) => throw new NotImplementedException();
+    public abstract object Execute(StatusProvider statusProvider);
 
     /// <summary>
     /// The pending action of the kind, or an ErrorMessageException with notPendingMessage.
