@@ -121,11 +121,9 @@ public class ConnectCertificateLoginHandler(
         }
         catch (OnBoardingOtpException e)
         {
-            LoginData.OnBoardingOtpMessage = e.OtpMessage;
             try
             {
-                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                Finish(LoginState.OnBoardingOtp);
+                ContinueWithOnBoardingOtp(e);
             }
             catch (ErrorMessageException ex)
             {

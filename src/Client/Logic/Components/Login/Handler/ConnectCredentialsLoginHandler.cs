@@ -108,11 +108,9 @@ public class ConnectCredentialsLoginHandler(
         }
         catch (OnBoardingOtpException e)
         {
-            LoginData.OnBoardingOtpMessage = e.OtpMessage;
             try
             {
-                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                Finish(LoginState.OnBoardingOtp);
+                ContinueWithOnBoardingOtp(e);
             }
             catch (ErrorMessageException ex)
             {

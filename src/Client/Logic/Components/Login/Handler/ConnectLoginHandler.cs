@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
@@ -38,4 +39,16 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
     public Task LoginAsync() => _controllerLoginApi.LoginAsync(LoginData, AuthenticationDisplayMessages);
 
     public IOtpSeed InitializeOnBoardingOtpSeed() => _controllerLoginApi.InitializeOnBoardingOtpSeed();
+
+    /// <summary>
+    /// The controller accepts the sign-in only with an on-boarding OTP: its message and seed are kept in the login
+    /// data and this step ends in OnBoardingOtp.
+    /// </summary>
+    /// <exception cref="ErrorMessageException">The seed could not be fetched.</exception>
+    protected void ContinueWithOnBoardingOtp(OnBoardingOtpException e)
+    {
+        LoginData.OnBoardingOtpMessage = e.OtpMessage;
+        LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+        Finish(LoginState.OnBoardingOtp);
+    }
 }
