@@ -433,6 +433,8 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
+                    // The engine forgets this deployment's routes and DNS too; the next Deploy starts clean.
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
                     _vpnProxySites.Clear();
                 }
                 // System settings/OS Proxy reset

@@ -54,6 +54,10 @@ catch (RemoteInvocationException e)
 {
     Console.WriteLine($"error {e.ErrorCode}: {e.Message}");
 }
+catch (RemoteMethodNotFoundException e)
+{
+    Console.WriteLine($"error {(int)e.ErrorCode}: {e.Message}");
+}
 catch (ConnectionLostException)
 {
     Console.WriteLine("connection closed by the client");

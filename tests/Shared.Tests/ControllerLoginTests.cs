@@ -15,6 +15,7 @@ using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Exceptions.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 using Shared.Client.Logic.Provider;
@@ -65,6 +66,21 @@ public class ControllerLoginTests(ControllerStandInFixture standIn)
 
         Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, error.Message);
         Assert.Null(client.Tokens.ClaimsToken);
+    }
+
+    [Fact]
+    public async Task PushApprovedAfterTheCancelIsDropped()
+    {
+        using var client = new ClientStack();
+        IdentityProvider provider = client.Initialize(standIn.Url, standIn.Server.Ca.Fingerprint);
+        await Assert.ThrowsAsync<OnBoardingOtpException>(() => client.LoginAsync(provider, standIn.Url, "dave", "secret-d"));
+        var checks = 0;
+
+        // Not canceled when the request goes out, canceled by the time the approval comes back.
+        await Assert.ThrowsAsync<OtpCanceledException>(() => client.LoginApi.LoginWithOnBoardingOtpAsync(new LoginData(provider, standIn.Url), "push", () => checks++ > 0));
+
+        Assert.Null(client.Tokens.ClaimsToken);
+        Assert.Null(client.Tokens.AuthorizationData);
     }
 
     [Fact]

@@ -99,7 +99,7 @@ public class ServiceTests(ControllerStandInFixture standIn) : IDisposable
         Assert.True(parser.Parse("password  s3cret pass ").ConfigurationChanged);
         var credentials = manager.GetCredentials();
         Assert.Equal("alice", credentials.Username);
-        Assert.Equal("s3cret pass ", credentials.SecurePassword.ToUnsecureString());
+        Assert.Equal(" s3cret pass ", credentials.SecurePassword.ToUnsecureString());
         Assert.Same(credentials, manager.GetCredentials());
 
         var status = parser.Parse("status");

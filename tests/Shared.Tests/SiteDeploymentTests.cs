@@ -69,6 +69,7 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
         await sites.UndeployAsync();
         deployment.WaitUntil(() => standIn.Gateway.TunnelCount == 0);
         Assert.Empty(deployment.Monitor.Sites.Statuses);
+        Assert.Empty(deployment.Tables.DnsSearchDomains);
     }
 
     [Fact]

@@ -74,6 +74,26 @@ public class UiTests(ControllerStandInFixture standIn) : IDisposable
     }
 
     [Fact]
+    public async Task AnErrorAnswerToPingCountsAsAliveAndASilentUiIsDropped()
+    {
+        await using var client = await Client.StartAsync(_dataFolder);
+        await client.CallAsync("ready");
+        Assert.True(await client.Listener.PingAsync(500));
+
+        using var silent = new TcpClient();
+        await silent.ConnectAsync("127.0.0.1", client.Listener.Port);
+        var answered = true;
+        for (var i = 0; i < 20 && answered; i++)
+        {
+            await Task.Delay(100);
+            answered = await client.Listener.PingAsync(500);
+        }
+
+        Assert.False(answered);
+        Assert.True(await client.Listener.PingAsync(500));
+    }
+
+    [Fact]
     public async Task BadProfileUrlIsRefusedByValidateUrl()
     {
         await using var client = await Client.StartAsync(_dataFolder);
@@ -116,6 +136,8 @@ public class UiTests(ControllerStandInFixture standIn) : IDisposable
         public LogicFactory Factory { get; private init; }
 
         public Task Logic { get; private set; }
+
+        public UiServiceListener Listener => _listener;
 
         public static async Task<Client> StartAsync(string dataFolder)
         {

@@ -63,16 +63,17 @@ public sealed class UiConnection : IDisposable
         using var timeout = new CancellationTokenSource(timeoutMs);
         try
         {
-            await _rpc.InvokeWithCancellationAsync("ping", [], timeout.Token);
-            return true;
-        }
-        catch (RemoteInvocationException)
-        {
+            // StreamJsonRpc waits for the reply even after the cancel, so the wait itself is bounded.
+            await _rpc.InvokeWithCancellationAsync("ping", [], timeout.Token).WaitAsync(timeout.Token);
             return true;
         }
         catch (Exception e) when (e is OperationCanceledException or ConnectionLostException or ObjectDisposedException)
         {
             return false;
+        }
+        catch (RemoteRpcException)
+        {
+            return true;
         }
     }
 

@@ -106,6 +106,11 @@ public sealed class UiServiceListener : IServiceListener
         {
             if (!answers[i])
             {
+                lock (_connections)
+                {
+                    _connections.Remove(connections[i]);
+                }
+
                 connections[i].Dispose();
             }
         }

@@ -41,7 +41,7 @@ public class ConfigureParser
 
         int split = line.IndexOfAny([' ', '\t']);
         string command = (split < 0 ? line : line[..split]).ToLowerInvariant();
-        string argument = split < 0 ? "" : line[(split + 1)..].TrimStart();
+        string argument = split < 0 ? "" : line[(split + 1)..];
 
         switch (command)
         {

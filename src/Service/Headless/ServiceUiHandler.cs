@@ -24,7 +24,10 @@ public class ServiceUiHandler : IDisposable
     /// The credentials each pending action was answered with; forgotten once it is no longer pending.
     /// </summary>
     private readonly Dictionary<LoginAction, ConfiguredCredentials> _answered = new(ReferenceEqualityComparer.Instance);
-    private string _lastRefusal;
+    /// <summary>
+    /// The last answered action and why service mode could not answer it; shown while that action is pending.
+    /// </summary>
+    private (LoginAction Action, string Message) _lastRefusal;
     private bool _disposed;
 
     public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configuratorManager,
@@ -118,7 +121,7 @@ public class ServiceUiHandler : IDisposable
 
         lock (_lock)
         {
-            _lastRefusal = refusal;
+            _lastRefusal = (action, refusal);
         }
     }
 
@@ -141,7 +144,7 @@ public class ServiceUiHandler : IDisposable
         string error;
         lock (_lock)
         {
-            error = _lastRefusal
+            error = (pending.Contains(_lastRefusal.Action) ? _lastRefusal.Message : null)
                 ?? pending.Select(action => action.ErrorMessage).Append(sessionDetails.ErrorMessage)
                     .FirstOrDefault(e => e.HasError())?.Message;
         }

@@ -1,4 +1,4 @@
-// Stand-in servers: the settings file of the stand-in program (controller now, gateway beside it later).
+// Stand-in servers: the settings file of the stand-in program (controller and gateway).
 using Shared.Utility.Json;
 
 namespace Servers.Settings;

@@ -151,22 +151,31 @@ public class ControllerApi : IControllerApi, IVpnCertificateFetcher, IDisposable
 
     public Task<PostAuthenticationResponse> ValidateOnBoardingOtpAsync(IdentityProvider identityProvider, IOtpSeed onBoardingOtpSeed, string otp, Func<bool> isCanceled)
     {
-        return Task.Run(() =>
+        void ThrowIfCanceled()
         {
             if (isCanceled?.Invoke() == true)
             {
                 throw new OtpCanceledException();
             }
+        }
 
+        return Task.Run(() =>
+        {
+            ThrowIfCanceled();
+            AuthenticationData data;
             try
             {
                 int timeout = OnBoardingOtpExtraTimeoutSeconds + (onBoardingOtpSeed?.Timeout ?? 0);
-                return KeepAuthentication(Fetcher.OnBoardWithOtp(identityProvider, null, _deviceInfo, otp, onBoardingOtpSeed?.State, timeout));
+                data = Fetcher.OnBoardWithOtp(identityProvider, null, _deviceInfo, otp, onBoardingOtpSeed?.State, timeout);
             }
             catch (HttpUnauthorizedException)
             {
                 throw new ErrorMessageException(DisplayMessages.InvalidOtp);
             }
+
+            // An answer that arrives after the cancel (a push approved late) is dropped.
+            ThrowIfCanceled();
+            return KeepAuthentication(data);
         });
     }
 

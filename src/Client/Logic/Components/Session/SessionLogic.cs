@@ -510,7 +510,7 @@ public class SessionLogic : ISessionLogic
     }
 
     /// <summary>
-    /// Part 4 keeps when all sites went down; a profile switch starts that count again.
+    /// Forgets whether the sites were up, so after a profile switch the next pass sets Connected or LoggedIn anew.
     /// </summary>
     public void ResetAllSitesDownTimeStamp()
     {

@@ -33,6 +33,8 @@ public class ConnectCredentialsLoginHandler(
         _ => AppSettings.KeepCredentials
     };
 
+    protected override AuthenticationDisplayMessages AuthenticationDisplayMessages { get; } = new();
+
     protected override bool CanAutoLogin(bool allowAutoLogin) =>
         allowAutoLogin && KeepSignedIn && rememberedCredentials.Exists(profileId);
 

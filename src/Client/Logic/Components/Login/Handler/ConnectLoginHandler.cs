@@ -30,9 +30,9 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
     public LoginData LoginData { get; }
 
     /// <summary>
-    /// The message shown when the controller refuses the sign-in (HTTP 401).
+    /// The message shown when the controller refuses the sign-in (HTTP 401); the credentials handler names the password.
     /// </summary>
-    protected virtual AuthenticationDisplayMessages AuthenticationDisplayMessages { get; } = new();
+    protected virtual AuthenticationDisplayMessages AuthenticationDisplayMessages { get; } = new(DisplayMessages.LoginFailed);
 
     public ProviderNameObject FetchProviderDetails() => _controllerLoginApi.GetProviderDetails(LoginData.IdentityProvider.Name);
 

@@ -6,7 +6,8 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 /// <summary>
-/// Stops automatic sign-in: it is not tried again, and a sign-in it started is cancelled.
+/// Stops automatic sign-in: it is not tried again. The ongoing automatic sign-in actions get a cancel, but a sign-in
+/// already in flight still completes (the login handler does not listen to the cancel during auto-login).
 /// </summary>
 public class CancelAutoLoginContractLogic(EmptyContract contract) : ContractLogic<EmptyContract>(contract)
 {
