@@ -166,6 +166,17 @@ public class DeviceClaimsTests : IDisposable
         Assert.Throws<InvalidCastException>(() => provider.SetWebInformation("en", "macOS", "d", "not a browser"));
     }
 
+    [Fact]
+    public void DesktopProviderKeepsItsDeviceIdAndListsEachDnsSuffixOnce()
+    {
+        var id = new DesktopSystemInformationProvider(_dir).DeviceInfo.DeviceId;
+        var provider = new DesktopSystemInformationProvider(_dir);
+        Assert.True(Guid.TryParse(id, out _));
+        Assert.Equal(id, provider.DeviceInfo.DeviceId);
+        var suffixes = provider.GetDnsSuffixes().ToList();
+        Assert.Equal(suffixes.Where(s => s != "").Distinct(), suffixes);
+    }
+
     private class JumpingClock(int stepMillis) : ITimeProvider
     {
         private DateTime _now = new(2024, 1, 1);

@@ -30,7 +30,7 @@ public class LogicFactory
         SecureStorage = secureStorage;
         SystemInformationProvider = clientType == ClientType.Web
             ? new WebSystemInformationProvider(Path.Combine(dataFolder, "logs"))
-            : new NullSystemInformationProvider();
+            : new DesktopSystemInformationProvider(dataFolder);
         OsInformation = SystemInformationProvider.OsInformation;
 
         var setup = new Setup(Path.Combine(dataFolder, "profiles.json"));
