@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Factory;
@@ -50,6 +52,24 @@ public class WebClientTests : IDisposable
         factory.SecureStorage.StoreCredentials("q", "d");
         var sent = Encoding.UTF8.GetString(Convert.FromBase64String(await blob.Task.WaitAsync(TimeSpan.FromSeconds(10))));
         Assert.Equal("""{"credentials":{"p":"c","q":"d"}}""", sent);
+    }
+
+    [Fact]
+    public void ReadyWithTheLastBlobBringsBackTheProfilesAndSettingsOnAnEmptyDataFolder()
+    {
+        var source = new LogicFactory(Path.Combine(_dataFolder, "source"), ClientType.Web);
+        string blob = null;
+        source.StatusProvider.OnSendStoredSettings += sent => blob = sent;
+        source.SetupLogic.AddProfileFromUrl(SessionTests.ProfileUrl("a.example", "A"));
+        source.SettingsManager.Profile = source.SetupLogic.AddProfileFromUrl(SessionTests.ProfileUrl("b.example", "B")).ExtractedId;
+        source.StatusProvider.SetAutoSaml(true);
+        source.StatusProvider.SetNoIntroMessage(true);
+
+        var target = new LogicFactory(Path.Combine(_dataFolder, "target"), ClientType.Web);
+        new EmpowerRpcService(target.StatusProvider, new EmpowerIncomingContractLogic(target.StatusProvider), true, Guid.NewGuid()).ready(false, blob);
+        Assert.Equal(["A", "B"], target.SetupLogic.Profiles.Select(p => p.Name));
+        Assert.Equal("B", target.SessionCollection.GetFirstPrioritizedProfile().Name);
+        Assert.True(target.AppSettings.AutoSaml && target.AppSettings.NoIntroMessage);
     }
 
     public void Dispose() => Directory.Delete(_dataFolder, true);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Shared.Client.App.Interfaces;
 using Shared.Debug;
@@ -9,7 +10,8 @@ namespace Shared.Client.App;
 
 /// <summary>
 /// ISecureStorage as one JSON file (secure-storage.json, owner-only on Unix) in the data folder.
-/// The blob is the base64 of that JSON.
+/// The blob is the base64 of that JSON; it also carries the data folder's blob files (the web client's profiles and
+/// settings) in the section "files", which SaveFromBlob writes back to the data folder.
 /// </summary>
 public class SecureStorage : ISecureStorage
 {
@@ -18,14 +20,19 @@ public class SecureStorage : ISecureStorage
     private const string ClientCertificates = "clientCertificates";
     private const string OidcRefreshTokens = "oidcRefreshTokens";
     private const string Credentials = "credentials";
+    private const string Files = "files";
 
     private readonly object _lock = new();
     private readonly string _path;
+    private readonly string _dataFolder;
+    private readonly string[] _blobFiles;
     private Dictionary<string, Dictionary<string, string>> _sections;
 
-    public SecureStorage(string dataFolder)
+    public SecureStorage(string dataFolder, params string[] blobFiles)
     {
         Directory.CreateDirectory(dataFolder);
+        _dataFolder = dataFolder;
+        _blobFiles = blobFiles;
         _path = Path.Combine(dataFolder, "secure-storage.json");
         _sections = Load();
     }
@@ -127,6 +134,15 @@ public class SecureStorage : ISecureStorage
         {
             string json = Encoding.UTF8.GetString(Convert.FromBase64String(blob));
             _sections = Serializer.ToObject<Dictionary<string, Dictionary<string, string>>>(json) ?? new();
+            _sections.Remove(Files, out var files);
+            foreach (var name in _blobFiles)
+            {
+                if (files?.TryGetValue(name, out var text) == true)
+                {
+                    File.WriteAllText(Path.Combine(_dataFolder, name), text);
+                }
+            }
+
             Save();
         }
 
@@ -137,7 +153,10 @@ public class SecureStorage : ISecureStorage
     {
         lock (_lock)
         {
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(_sections.ToJson()));
+            var files = _blobFiles.Where(name => File.Exists(Path.Combine(_dataFolder, name)))
+                .ToDictionary(name => name, name => File.ReadAllText(Path.Combine(_dataFolder, name)));
+            var sections = files.Count == 0 ? _sections : new(_sections) { [Files] = files };
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(sections.ToJson()));
         }
     }
 

@@ -24,6 +24,11 @@ public class SettingsManager : ISettingsManager
         _values = Load();
     }
 
+    /// <summary>
+    /// Raised after a change was written (the web client's UI keeps the settings in the blob).
+    /// </summary>
+    public event Action OnChanged;
+
     public string ScriptsPath { get; }
 
     public bool IsService { get; }
@@ -79,6 +84,17 @@ public class SettingsManager : ISettingsManager
         }
     }
 
+    /// <summary>
+    /// Reads settings.json again (the web client's blob may have restored it).
+    /// </summary>
+    public void Reload()
+    {
+        lock (_lock)
+        {
+            _values = Load();
+        }
+    }
+
     private Values Load()
     {
         if (!File.Exists(_path))
@@ -101,9 +117,18 @@ public class SettingsManager : ISettingsManager
     {
         lock (_lock)
         {
+            var before = _values.ToJson();
             change(_values);
-            File.WriteAllText(_path, _values.ToJson());
+            var after = _values.ToJson();
+            if (after == before)
+            {
+                return;
+            }
+
+            File.WriteAllText(_path, after);
         }
+
+        OnChanged?.Invoke();
     }
 
     private class Values

@@ -25,9 +25,11 @@ public class LogicFactory
     {
         DataFolder = dataFolder;
         Directory.CreateDirectory(dataFolder);
-        SettingsManager = new SettingsManager(dataFolder, isService);
-        var secureStorage = new SecureStorage(dataFolder);
+        var settingsManager = new SettingsManager(dataFolder, isService);
+        SettingsManager = settingsManager;
+        var secureStorage = new SecureStorage(dataFolder, clientType == ClientType.Web ? ["profiles.json", "settings.json"] : []);
         SecureStorage = secureStorage;
+        secureStorage.OnReload += settingsManager.Reload;
         SystemInformationProvider = clientType == ClientType.Web
             ? new WebSystemInformationProvider(Path.Combine(dataFolder, "logs"))
             : new NullSystemInformationProvider();
@@ -57,8 +59,12 @@ public class LogicFactory
             SystemInformationProvider, AppSettings, SessionCollection);
         if (clientType == ClientType.Web)
         {
-            // The web UI keeps the secure storage: it gets the blob after each change and gives it back in ready.
-            secureStorage.OnChanged += () => StatusProvider.SendStoredSettings(secureStorage.ExportToBlob());
+            // The web UI keeps the secure storage, the profiles and the settings: it gets the blob after each change
+            // and gives it back in ready.
+            Action send = () => StatusProvider.SendStoredSettings(secureStorage.ExportToBlob());
+            secureStorage.OnChanged += send;
+            settingsManager.OnChanged += send;
+            setup.OnSaved += send;
         }
 
         ClientIdleLogic = new ClientIdleLogic();

@@ -18,6 +18,11 @@ public class Setup(string filePath)
 
     public string FilePath { get; } = filePath;
 
+    /// <summary>
+    /// Raised after the profiles were written (the web client's UI keeps them in the blob).
+    /// </summary>
+    public event Action OnSaved;
+
     public IReadOnlyList<Profile> Profiles
     {
         get
@@ -108,6 +113,7 @@ public class Setup(string filePath)
         var temporary = FilePath + ".tmp";
         File.WriteAllText(temporary, stored.ToJson());
         File.Move(temporary, FilePath, true);
+        OnSaved?.Invoke();
     }
 
     private class StoredSetup

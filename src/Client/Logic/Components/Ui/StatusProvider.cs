@@ -346,8 +346,8 @@ public class StatusProvider : IActionCenterConsumer
     }
 
     /// <summary>
-    /// The stored blob must be saved before AutoSaml and NoIntroMessage are read back from the
-    /// settings manager, because those values come from it.
+    /// The stored blob must be saved before AutoSaml, KeepCredentials and NoIntroMessage are read
+    /// back from the settings manager, because those values come from it.
     /// </summary>
     public void Ready(ReadyParams readyParams)
     {
@@ -364,6 +364,7 @@ public class StatusProvider : IActionCenterConsumer
             Log.Info("Received storage blob from the UI.");
             _secureStorage.SaveFromBlob(readyParams.StoredSettingsBlob);
             AppSettings.AutoSaml = _settingsManager.AutoSaml;
+            AppSettings.KeepCredentials = _settingsManager.KeepCredentials;
             AppSettings.NoIntroMessage = _settingsManager.NoIntroMessage;
 
             if (AppSettings.NoIntroMessage)
