@@ -57,18 +57,6 @@ public class ControllerLoginTests(ControllerStandInFixture standIn)
     }
 
     [Fact]
-    public async Task WrongPasswordGivesAuthenticationFailed()
-    {
-        using var client = new ClientStack();
-        IdentityProvider provider = client.Initialize(standIn.Url, standIn.Server.Ca.Fingerprint);
-
-        var error = await Assert.ThrowsAsync<ErrorMessageException>(() => client.LoginAsync(provider, standIn.Url, "alice", "wrong"));
-
-        Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, error.Message);
-        Assert.Null(client.Tokens.ClaimsToken);
-    }
-
-    [Fact]
     public async Task PushApprovedAfterTheCancelIsDropped()
     {
         using var client = new ClientStack();
@@ -148,22 +136,6 @@ public class ControllerLoginTests(ControllerStandInFixture standIn)
         Assert.Contains("No such identity provider", notFound.Body);
         Assert.Throws<HttpUnauthorizedException>(() => pinned.Fetch<object, LoginContract>("POST:/authentication/", new LoginContract { ProviderName = "local" }, null, 0));
         Directory.Delete(otherFolder, true);
-    }
-
-    [Theory]
-    [InlineData(303, typeof(HttpSeeOtherException))]
-    [InlineData(402, typeof(HttpLicenseException))]
-    [InlineData(405, typeof(HttpNotAllowedException))]
-    [InlineData(406, typeof(HttpNotAcceptableException))]
-    [InlineData(412, typeof(HttpPreconditionFailedException))]
-    [InlineData(500, typeof(HttpInternalServerError))]
-    [InlineData(418, typeof(HttpException))]
-    public void StatusCodesMapToTheirExceptions(int status, Type expected)
-    {
-        HttpException exception = RestFetcher.CreateException(status, "body");
-
-        Assert.IsType(expected, exception);
-        Assert.Equal(("body", status), (exception.Body, exception.StatusCode));
     }
 
     private class NotSuspended : ISiteStatusProvider

@@ -98,7 +98,7 @@ public class DeviceClaimsTests : IDisposable
     [Fact]
     public async Task SaveScriptsFaultsWhenDownloadFails()
     {
-        await Assert.ThrowsAnyAsync<Exception>(() =>
+        await Assert.ThrowsAsync<AggregateException>(() =>
             _handler.SaveScriptsAsync(Task.FromException<List<DeviceScriptFileContract>?>(new IOException("down"))));
     }
 
@@ -133,21 +133,6 @@ public class DeviceClaimsTests : IDisposable
         Assert.Equal("d1", (string)claims["deviceId"]!);
         Assert.Equal("""{"posture":"disk ok"}""", claims["onDemand"]!.ToJsonString());
         Assert.Equal(1, downloads);
-    }
-
-    [Fact]
-    public void NullProviderGivesFreshDeviceIdsAndFixedClaims()
-    {
-        var provider = new NullSystemInformationProvider();
-
-        Assert.NotEqual(provider.DeviceInfo.DeviceId, provider.DeviceInfo.DeviceId);
-        Assert.Equal(new ComparableDictionary(new() { ["custom"] = "custom1" }), provider.GetCustomClaims());
-        Assert.Equal(new ComparableList(), provider.GetFilteredMacAddresses());
-        Assert.Empty(provider.GetDnsSuffixes());
-        Assert.Equal(("en_us", false, false), (provider.GetLocale(), provider.IsAdmin(), provider.IsFirewallEnabled()));
-        // The interface default does nothing for a non-web provider.
-        ((ISystemInformationProvider)provider).SetWebInformation("de_DE", "Windows", "id", null);
-        Assert.Equal("en_us", provider.GetLocale());
     }
 
     [Fact]

@@ -57,13 +57,13 @@ public class SignInKindsTests(ControllerStandInFixture standIn) : IDisposable
         await client.CallAsync("logout");
         await client.WaitForStateAsync(s => Login(s) is not null);
         await client.CallAsync("loginCertificate", thumbprint);
-        await client.WaitForStateAsync(s => Status(s) == "loggedIn");
+        Assert.False(ShowsPin(await client.WaitForStateAsync(s => Status(s) == "loggedIn" || ShowsPin(s))));
 
         await client.CallAsync("setPinCaching", false);
         await client.CallAsync("logout");
         await client.WaitForStateAsync(s => Login(s) is not null);
         await client.CallAsync("loginCertificate", thumbprint);
-        await client.WaitForStateAsync(ShowsPin);
+        Assert.True(ShowsPin(await client.WaitForStateAsync(s => Status(s) == "loggedIn" || ShowsPin(s))));
     }
 
     [Fact]

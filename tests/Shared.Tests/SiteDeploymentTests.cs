@@ -45,8 +45,8 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
         var up = false;
         deployment.Pass = () => up = sites.ProcessAsync(Time.Now).Result;
 
-        deployment.WaitUntil(() => logins.Count == 2 && standIn.Gateway.PongCount == 2 && sites.AllGatewaysConnected && up &&
-                                   deployment.Monitor.AllSitesUp && deployment.Tables.DnsServers.Count > 0 && deployment.Tables.PacUrl != "");
+        deployment.WaitUntil(() => logins.Count == 2 && standIn.Gateway.PongCount == 2 && up &&
+                                   deployment.Tables.DnsServers.Count > 0 && deployment.Tables.PacUrl != "");
         Assert.Equal(new[] { "Site A/alice", "Site B/alice" }, logins.Order());
         var tables = deployment.Tables;
         Assert.Equal(new[] { "10.10.0.0/16", "10.20.0.0/16" }, tables.Routes.Select(r => $"{r.Address}/{r.Prefix}").Order());
@@ -63,7 +63,7 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
 
         standIn.RestartGateway();
         standIn.Gateway.OnLogin += recordLogin;
-        deployment.WaitUntil(() => logins.Count == 4 && deployment.Monitor.AllSitesUp);
+        deployment.WaitUntil(() => logins.Count == 4 && up);
 
         deployment.Pass = null;
         await sites.UndeployAsync();

@@ -37,14 +37,19 @@ public class TokenTests
     }
 
     [Theory]
-    [InlineData(0, 300, 100, TokenValidity.Valid)]
-    [InlineData(0, 300, 250, TokenValidity.ExpiringSoon)]
-    [InlineData(0, 300, 300, TokenValidity.Expired)]
-    [InlineData(0, 86400, 86400 - 600, TokenValidity.Valid)]
-    [InlineData(0, 86400, 86400 - 200, TokenValidity.ExpiringSoon)]
-    public void ValidityFollowsExpiry(long issuedAt, long expires, long now, TokenValidity expected)
+    [InlineData(300, 100, TokenValidity.Valid)]
+    [InlineData(300, 250, TokenValidity.ExpiringSoon)]
+    [InlineData(300, 300, TokenValidity.Expired)]
+    [InlineData(86400, 86400 - 600, TokenValidity.Valid)]
+    [InlineData(86400, 86400 - 200, TokenValidity.ExpiringSoon)]
+    public void ValidityFollowsExpiry(long lifetime, long elapsed, TokenValidity expected)
     {
-        Assert.Equal(expected, TokenProvider.Compute(issuedAt, expires, DateTimeOffset.FromUnixTimeSeconds(now)));
+        using RSA key = RSA.Create(2048);
+        long issuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - elapsed;
+
+        var tokens = new TokenProvider { ClaimsToken = TokenParser.ParseClaimsToken(Sign(key, $$"""{"jti":"c","iat":{{issuedAt}},"exp":{{issuedAt + lifetime}}}""")) };
+
+        Assert.Equal(expected, tokens.ClaimsTokenValidity);
     }
 
     [Fact]

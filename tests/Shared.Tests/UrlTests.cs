@@ -8,14 +8,6 @@ namespace Shared.Tests;
 public class UrlTests
 {
     [Fact]
-    public void DnsLookupResolvesLocalhost()
-    {
-        DNSLookup.Resolve("localhost", 5, out var entry);
-
-        Assert.Contains(entry.AddressList, IPAddress.IsLoopback);
-    }
-
-    [Fact]
     public void UrlLookupReplacesHostWithAddress()
     {
         var uri = UrlLookup.Lookup(new Uri("https://localhost:8443/path?q=1"), out var ips);

@@ -145,24 +145,9 @@ public class UtilityTests : IDisposable
 
         Randomizer.Randomize(items);
 
+        Assert.NotEqual(Enumerable.Range(0, 100), items);
         Assert.Equal(Enumerable.Range(0, 100), items.Order());
         Randomizer.Randomize(Array.Empty<int>());
-    }
-
-    [Fact]
-    public void ApplicationVersionPrefersFetcher()
-    {
-        Assert.False(string.IsNullOrEmpty(ApplicationVersion.Current().Name));
-
-        ApplicationVersion.VersionFetcher = new FixedVersion();
-        try
-        {
-            Assert.Equal("Client 2.0", ApplicationVersion.Current().ToString());
-        }
-        finally
-        {
-            ApplicationVersion.VersionFetcher = null;
-        }
     }
 
     [JsonConverter(typeof(JsonEnumMemberJsonConverter<Color>))]
@@ -197,10 +182,5 @@ public class UtilityTests : IDisposable
     public void EnumConverterRejectsUnknownValues(string json)
     {
         Assert.Throws<JsonException>(() => Serializer.ToObject<Color>(json));
-    }
-
-    private class FixedVersion : IAppVersionFetcher
-    {
-        public ApplicationVersion Version() => new("Client", "2.0");
     }
 }

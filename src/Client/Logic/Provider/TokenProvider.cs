@@ -135,7 +135,7 @@ public class TokenProvider : ITokenProvider
     /// <summary>
     /// Validity of a token issued and expiring at the given Unix seconds.
     /// </summary>
-    public static TokenValidity Compute(long issuedAt, long expires, DateTimeOffset now)
+    private static TokenValidity Compute(long issuedAt, long expires, DateTimeOffset now)
     {
         DateTimeOffset expiry = DateTimeOffset.FromUnixTimeSeconds(expires);
         if (now >= expiry)

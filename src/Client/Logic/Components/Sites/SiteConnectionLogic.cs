@@ -53,11 +53,6 @@ public class SiteConnectionLogic : ISessionSites
     public SiteStatusMonitor SiteStatusMonitor { get; }
 
     /// <summary>
-    /// True once every entitled gateway is logged in.
-    /// </summary>
-    public bool AllGatewaysConnected => _gatewayLogics.Count > 0 && _gatewayLogics.Values.All(logic => logic.IsConnected);
-
-    /// <summary>
     /// One pass while signed in and not suspended: deploys the sites when they are not (first pass, after an undeploy)
     /// or when the entitlement tokens changed, tells the gateways which sites are unreachable and processes them.
     /// True while the sites are deployed and at least one of them is up.

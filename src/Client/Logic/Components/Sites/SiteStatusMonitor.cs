@@ -50,17 +50,6 @@ public class SiteStatusMonitor : IDisposable
         }
     }
 
-    public bool AllSitesUp
-    {
-        get
-        {
-            lock (_lock)
-            {
-                return _sites.Statuses.Count > 0 && _sites.Statuses.Values.All(s => s.SiteState == SiteState.Connected);
-            }
-        }
-    }
-
     public void Dispose()
     {
         _driver.OnSiteStatusChanged -= HandleSiteStatusChanged;

@@ -245,23 +245,18 @@ public class RestFetcher : IRestFetcher
                 body = response.Headers.Location?.ToString();
             }
 
-            throw CreateException(status, body);
+            throw status switch
+            {
+                303 => new HttpSeeOtherException(body),
+                401 => new HttpUnauthorizedException(body),
+                402 => new HttpLicenseException(body),
+                404 => new HttpNotFoundException(body),
+                405 => new HttpNotAllowedException(body),
+                406 => new HttpNotAcceptableException(body),
+                412 => new HttpPreconditionFailedException(body),
+                500 => new HttpInternalServerError(body),
+                _ => new HttpException(status, body)
+            };
         }
-    }
-
-    public static HttpException CreateException(int statusCode, string body)
-    {
-        return statusCode switch
-        {
-            303 => new HttpSeeOtherException(body),
-            401 => new HttpUnauthorizedException(body),
-            402 => new HttpLicenseException(body),
-            404 => new HttpNotFoundException(body),
-            405 => new HttpNotAllowedException(body),
-            406 => new HttpNotAcceptableException(body),
-            412 => new HttpPreconditionFailedException(body),
-            500 => new HttpInternalServerError(body),
-            _ => new HttpException(statusCode, body)
-        };
     }
 }
