@@ -715,11 +715,12 @@ namespace Shared.Proxy
 
         void ConnectSite(VpnProxySite site)
         {
-            // Retries every 2 s until the site connects, Logout clears the deployment, or a
-            // certificate or CRL error ends retries for this site.
+            // Retries every 2 s until the site connects, its deployment ends (Logout, or another
+            // deployment), or a certificate or CRL error ends retries for this site.
+            var deployment = _vpnDeployment;
             while (_keepConnecting)
             {
-                if (_vpnDeployment is null)
+                if (_vpnDeployment is null || !ReferenceEquals(_vpnDeployment, deployment))
                 {
                     Log.Info("Deployment had been aborted. Aborting connection to site " + site.Name);
                     break;
