@@ -7,10 +7,16 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Base.Types;
 using Shared.Client.App;
+using Shared.Client.DeviceClaims;
+using Shared.Client.App.Connection.LiveApps.Empower;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Factory;
 using Shared.Cryptography;
 
 namespace Shared.Tests;
@@ -95,11 +101,63 @@ public class SessionTests
     public async Task SignedInProfileOfTheGroupStaysAndAbortStopsTheChoice()
     {
         var weighted = FakeSession.Create("weighted", 5);
-        var signedIn = FakeSession.Create("fallback", 0, status: ConnectionStatus.LoggedIn);
+        var signedIn = FakeSession.Create("signed-in", 1, status: ConnectionStatus.LoggedIn);
 
         Assert.Same(signedIn, await new List<ISessionLogic> { weighted, signedIn }.SelectSessionLogicAsync(DateTimeOffset.UtcNow, CancellationToken.None));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new List<ISessionLogic> { weighted, FakeSession.Create("other", 1) }
             .SelectSessionLogicAsync(DateTimeOffset.UtcNow, new CancellationToken(true)));
+    }
+
+    [Fact]
+    public async Task FailoverOfTheCurrentGroupProfileMovesOnInTheGroup()
+    {
+        var (factory, preferred, fallback) = Group();
+        preferred.SetUp(false);
+        await factory.SessionCollectionLogic.ProcessAsync(Time.Now);
+
+        Assert.Same(fallback, factory.SessionCollection.CurrentSessionLogic);
+        Assert.True(factory.StatusProvider.IsSessionFallback());
+        Assert.Equal(preferred.UnavailableAt, factory.StatusProvider.GetFirstUnavailableAtAtInGroup());
+    }
+
+    [Fact]
+    public async Task BackFromTheFallbackIsOfferedOnceAndEachAnswerDoesWhatItSays()
+    {
+        var (factory, preferred, fallback) = Group();
+        var status = factory.StatusProvider;
+        var ui = new EmpowerRpcService(status, new EmpowerIncomingContractLogic(status), false, Guid.NewGuid());
+        var time = Time.Now;
+        async Task<string> OfferAfterFailover()
+        {
+            preferred.SetUp(false);
+            await factory.SessionCollectionLogic.ProcessAsync(time += 1);
+            preferred.SetUp(true);
+            await factory.SessionCollectionLogic.ProcessAsync(time += 60);
+            await factory.SessionCollectionLogic.ProcessAsync(time += 60);
+            return Assert.Single(status.GetPendingConsumerActions(), a => a.Type == "reconnectFallbackProfile").Id;
+        }
+
+        Assert.True(((ContractResult)ui.respondReconnectFallbackProfile(await OfferAfterFailover())).Success);
+        await factory.SessionCollectionLogic.ProcessAsync(time += 1);
+        Assert.Same(preferred.Session, factory.SessionCollection.CurrentSessionLogic);
+
+        Assert.True(((ContractResult)ui.respondCancelReconnectFallbackProfile(await OfferAfterFailover())).Success);
+        await factory.SessionCollectionLogic.ProcessAsync(time += 600);
+        Assert.Same(fallback, factory.SessionCollection.CurrentSessionLogic);
+        Assert.Empty(status.GetPendingConsumerActions());
+    }
+
+    /// <summary>
+    /// A client whose current profile is the signed-in preferred one of a group with a fallback.
+    /// </summary>
+    private static (LogicFactory, FakeSession, ISessionLogic) Group()
+    {
+        var factory = new LogicFactory(Directory.CreateTempSubdirectory("group-").FullName, ClientType.Desktop);
+        var preferred = FakeSession.Create("preferred", 10, status: ConnectionStatus.LoggedIn);
+        var fallback = FakeSession.Create("fallback", 0);
+        factory.SessionCollection.SessionLogics.AddRange([preferred, fallback]);
+        factory.SessionCollection.CurrentSessionLogic = preferred;
+        return (factory, (FakeSession)(object)preferred, fallback);
     }
 
     [Fact]
@@ -127,13 +185,32 @@ public class SessionTests
     }
 
     /// <summary>
-    /// An ISessionLogic with a grouped profile, a status and a reachability; other members are not used.
+    /// An ISessionLogic with a grouped profile, a status, a reachability and an action center; other members do nothing.
     /// </summary>
     public class FakeSession : DispatchProxy
     {
         public Profile Profile;
         public ConnectionStatus Status;
         public bool Available;
+        public DateTimeOffset UnavailableAt = DateTimeOffset.MaxValue;
+        public ActionCenter Actions = new();
+        private readonly SessionDetailsHandler _details = new();
+        private Action _failover;
+
+        public ISessionLogic Session => (ISessionLogic)(object)this;
+
+        /// <summary>
+        /// Its controller answers again, or it fails over (as SessionLogic marks it unavailable and raises the failover).
+        /// </summary>
+        public void SetUp(bool up)
+        {
+            Available = up;
+            UnavailableAt = up ? DateTimeOffset.MaxValue : DateTimeOffset.UtcNow;
+            if (!up)
+            {
+                _failover?.Invoke();
+            }
+        }
 
         public static ISessionLogic Create(string name, int weight, bool available = true, ConnectionStatus status = ConnectionStatus.Idle)
         {
@@ -149,9 +226,12 @@ public class SessionTests
         {
             "get_Profile" => Profile,
             "get_ConnectionStatus" => Status,
-            "get_UnavailableAt" => DateTimeOffset.MaxValue,
+            "get_UnavailableAt" => UnavailableAt,
+            "get_ActionCenter" => Actions,
+            "get_SessionDetailsHandler" => _details,
+            "add_OnCollectiveFailoverTriggered" => _failover = (Action)args[0],
             nameof(ISessionLogic.IsAvailableAsync) => Task.FromResult(Available),
-            _ => throw new NotSupportedException(targetMethod.Name)
+            _ => targetMethod.ReturnType == typeof(Task) ? Task.CompletedTask : targetMethod.ReturnType == typeof(bool) ? false : null
         };
     }
 }

@@ -148,7 +148,7 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
     }
 
     [Fact]
-    public async Task ProfileConfigurationClientUpdateAndFallbackAreAnsweredById()
+    public async Task ProfileConfigurationAndClientUpdateAreAnsweredById()
     {
         var logic = new UserActionLifeCycleLogic(_actions);
         var ui = Ui();
@@ -167,15 +167,6 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
         _actions.RequestNewInput(new NewClientUpdateAction { UpdateLink = "https://example.test/client" });
         Assert.True(R(ui.respondClientUpdate("new-client-update")).Success);
         Assert.Equal("https://example.test/client", link);
-
-        var fallback = new UserPromptAction("reconnectFallbackProfile", "fallback", "Back to the preferred profile?");
-        var answers = new List<string>();
-        fallback.OnUserInput += () => answers.Add(fallback.Answer);
-        _actions.RequestNewInput(fallback);
-        Assert.False(R(ui.respondReason("fallback", "no")).Success);
-        Assert.True(R(ui.respondCancelReconnectFallbackProfile("fallback")).Success);
-        Assert.True(R(ui.respondReconnectFallbackProfile("fallback")).Success);
-        Assert.Equal([null, "reconnect"], answers);
     }
 
     [Fact]
@@ -246,8 +237,8 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
     private EmpowerRpcService Ui()
     {
         _factory = new LogicFactory(_folder, ClientType.Desktop);
-        var session = DispatchProxy.Create<ISessionLogic, Session>();
-        ((Session)(object)session).Actions = _actions;
+        var session = SessionTests.FakeSession.Create("ui", 1);
+        ((SessionTests.FakeSession)(object)session).Actions = _actions;
         _factory.SessionCollection.CurrentSessionLogic = session;
         return new EmpowerRpcService(_factory.StatusProvider, new EmpowerIncomingContractLogic(_factory.StatusProvider), false, Guid.NewGuid());
     }
@@ -260,18 +251,5 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
         }
 
         Assert.True(condition());
-    }
-
-    public class Session : DispatchProxy
-    {
-        public ActionCenter Actions;
-        private readonly SessionDetailsHandler _details = new();
-
-        protected override object Invoke(MethodInfo targetMethod, object[] args) => targetMethod.Name switch
-        {
-            "get_ActionCenter" => Actions,
-            "get_SessionDetailsHandler" => _details,
-            _ => throw new NotSupportedException(targetMethod.Name)
-        };
     }
 }

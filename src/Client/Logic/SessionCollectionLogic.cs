@@ -28,12 +28,31 @@ public class SessionCollectionLogic : IDisposable
     private readonly SessionLogicFactory _sessionLogicFactory;
     private readonly SessionCollection _sessionCollection;
     private readonly IClientIdleLogic _idleLogic;
+    private const string ReconnectFallbackId = "reconnect-fallback-profile";
+
+    /// <summary>
+    /// The calm interval at which the fallback checks its group's weighted profiles, restarted when the fallback is
+    /// chosen; it never times out once the offer is made (pending, or answered by keeping the fallback).
+    /// </summary>
+    private readonly RetryTimer _fallbackCheckTimer = new(60, RetryTimer.Behavior.ForceNeverTimeout);
 
     public SessionCollectionLogic(SessionLogicFactory sessionLogicFactory, SessionCollection sessionCollection, IClientIdleLogic idleLogic)
     {
         _sessionLogicFactory = sessionLogicFactory;
         _sessionCollection = sessionCollection;
         _idleLogic = idleLogic;
+        _sessionCollection.OnSessionChanging += next =>
+        {
+            if (CurrentSessionLogic != null)
+            {
+                CurrentSessionLogic.OnCollectiveFailoverTriggered -= QueueFailover;
+            }
+
+            if (next != null)
+            {
+                next.OnCollectiveFailoverTriggered += QueueFailover;
+            }
+        };
     }
 
     public event Action OnSendCurrentState;
@@ -63,8 +82,8 @@ public class SessionCollectionLogic : IDisposable
     public bool IsFallbackSession()
     {
         // Grouping weight 0 marks the fallback profile. A missing session, profile or grouping
-        // yields false, because null == 0 is false.
-        return CurrentSessionLogic?.Profile?.Grouping?.Weight == 0;
+        // yields false.
+        return CurrentSessionLogic?.Profile?.Grouping?.IsFallback == true;
     }
 
     /// <summary>
@@ -119,7 +138,56 @@ public class SessionCollectionLogic : IDisposable
 
         await _idleLogic.ProcessAsync(currentTime, SessionLogics);
         await CurrentSessionLogic.ProcessAsync(currentTime);
+        if (IsFallbackSession() && _fallbackCheckTimer.HasTimedOut(currentTime))
+        {
+            await OfferPreferredProfileAsync(currentTime);
+        }
+
         return true;
+    }
+
+    /// <summary>
+    /// A collective failover of the current group profile (now marked unavailable) runs the group's selection again.
+    /// </summary>
+    private void QueueFailover()
+    {
+        if (CurrentSessionLogic?.Profile.Grouping != null && !_sessionCollection.HasQueuedSessionSelections())
+        {
+            Log.Info($"{CurrentSessionLogic.Profile.ToLogString()} failed over; choosing again in its group.");
+            _sessionCollection.QueueSessionSelection(CurrentSessionLogic.Profile);
+        }
+    }
+
+    /// <summary>
+    /// Offers once to leave the fallback for a weighted profile of its group that is reachable again: reconnecting
+    /// switches to it, cancelling keeps the fallback and stops asking until the fallback is chosen anew.
+    /// </summary>
+    private async Task OfferPreferredProfileAsync(Time currentTime)
+    {
+        _fallbackCheckTimer.RestartTimer(currentTime);
+        var fallback = CurrentSessionLogic;
+        _sessionCollection.TryGetSessionLogics(fallback.Profile, out var group);
+        foreach (var preferred in group.Where(s => s.Profile.Grouping?.IsFallback == false))
+        {
+            if (fallback.ActionCenter.GetUserActionFromId(ReconnectFallbackId) != null || !await preferred.IsAvailableAsync(CancellationToken.None))
+            {
+                continue;
+            }
+
+            Log.Info($"{preferred.Profile.ToLogString()} is reachable again; offering to reconnect.");
+            _fallbackCheckTimer.TimeoutBehavior = RetryTimer.Behavior.ForceNeverTimeout;
+            var offer = new UserPromptAction("reconnectFallbackProfile", ReconnectFallbackId,
+                $"The preferred profile '{preferred.Profile.Name}' is available again. Reconnect to it?");
+            offer.OnUserInput += () =>
+            {
+                fallback.ActionCenter.RemoveRequest(offer, true);
+                if (offer.Answer != null)
+                {
+                    _sessionCollection.QueueSessionSelection(preferred.Profile);
+                }
+            };
+            fallback.ActionCenter.RequestNewInput(offer);
+        }
     }
 
     private async Task ProcessSwitchSessionAsync(Time currentTime, Profile profile)
@@ -181,6 +249,11 @@ public class SessionCollectionLogic : IDisposable
             CurrentSessionLogic?.ResetAllSitesDownTimeStamp();
             OnFinishProfileSwitch?.Invoke();
             OnSendCurrentState?.Invoke();
+        }
+
+        if (IsFallbackSession())
+        {
+            _fallbackCheckTimer.RestartTimer(currentTime);
         }
 
         // A session suspended by an earlier switch is resumed when it is selected again.

@@ -132,6 +132,7 @@ public partial class ControllerLogic
         catch (IOErrorMessageException ex)
         {
             Log.Error($"Request to controller '{_controllerUrl}' has been rejected. Reason: {ex.Message}");
+            OnCollectiveFailoverTriggered?.Invoke();
         }
         catch (HttpInternalServerError ex)
         {
@@ -144,6 +145,7 @@ public partial class ControllerLogic
         catch (System.IO.IOException ex)
         {
             Log.Error($"Connection to controller '{_controllerUrl}' has failed. Reason: {ex.Message}");
+            OnCollectiveFailoverTriggered?.Invoke();
         }
         catch (FormatException ex)
         {

@@ -13,6 +13,11 @@ public interface ISessionLogic : System.IDisposable
 
     System.DateTimeOffset UnavailableAt { get; }
 
+    /// <summary>
+    /// Raised when the profile's controller failed (it is then marked unavailable).
+    /// </summary>
+    event Action OnCollectiveFailoverTriggered;
+
     ConnectionStatus ConnectionStatus { get; }
 
     bool IsSuspended { get; }

@@ -119,12 +119,14 @@ public class SessionLogic : ISessionLogic
             _deviceNetworkLogic.OnResume += () => SetSuspendedAsync(false).GetAwaiter().GetResult();
             _deviceNetworkLogic.OnIpAddressChange += () => _controllerLogic?.ForceDeviceClaimUpdate();
         }
-        _controllerLoginApi.OnCollectiveFailoverTriggered += MarkUnavailable;
+        _controllerLoginApi.OnCollectiveFailoverTriggered += Failover;
     }
 
     public Profile Profile { get; }
 
     public DateTimeOffset UnavailableAt { get; private set; } = DateTimeOffset.MaxValue;
+
+    public event Action OnCollectiveFailoverTriggered;
 
     public ConnectionStatus ConnectionStatus
     {
@@ -389,7 +391,7 @@ public class SessionLogic : ISessionLogic
         _controllerLogic = new ControllerLogic(_controllerUrl, Profile.IdentityProvider, _controllerApi, _userActionLifeCycleLogic,
             _tokenProvider, _certificateProvider, _siteStatusProvider, DeviceClaimsUpdateSeconds);
         _controllerLogic.OnLogout += (removeCredentials, errorMessage) => _requestedLogout = (removeCredentials, errorMessage);
-        _controllerLogic.OnCollectiveFailoverTriggered += MarkUnavailable;
+        _controllerLogic.OnCollectiveFailoverTriggered += Failover;
         SetStatus(ConnectionStatus.LoggedIn);
 
         foreach (var consumable in _loginData.Consumables)
@@ -635,6 +637,12 @@ public class SessionLogic : ISessionLogic
         }
     }
 
+    private void Failover()
+    {
+        MarkUnavailable();
+        OnCollectiveFailoverTriggered?.Invoke();
+    }
+
     private void MarkUnavailable()
     {
         if (UnavailableAt == DateTimeOffset.MaxValue)
@@ -679,7 +687,7 @@ public class SessionLogic : ISessionLogic
             }
 
             _disposed = true;
-            _controllerLoginApi.OnCollectiveFailoverTriggered -= MarkUnavailable;
+            _controllerLoginApi.OnCollectiveFailoverTriggered -= Failover;
             _sites?.Dispose();
             _deviceNetworkLogic?.Dispose();
             _controllerLogic?.Dispose();

@@ -6,9 +6,9 @@ using Shared.Debug;
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// Chooses the session of a profile group: a session already signed in stays; otherwise the
-/// weighted profiles are tried in a weighted random order, then the fallbacks (weight 0), and the
-/// first whose controller answers wins.
+/// Chooses the session of a profile group: a weighted session signed in and not failed over stays;
+/// otherwise the weighted profiles are tried in a weighted random order, then the fallbacks (weight 0),
+/// and the first whose controller answers wins.
 /// </summary>
 public static class SessionLogicListExtensions
 {
@@ -19,7 +19,7 @@ public static class SessionLogicListExtensions
             return sessionLogics[0];
         }
 
-        var loggedIn = sessionLogics.FirstOrDefault(s => s.ConnectionStatus.IsLoggedIn());
+        var loggedIn = sessionLogics.FirstOrDefault(s => s.ConnectionStatus.IsLoggedIn() && !IsFallback(s) && s.UnavailableAt == DateTimeOffset.MaxValue);
         if (loggedIn is not null)
         {
             return loggedIn;
@@ -53,7 +53,7 @@ public static class SessionLogicListExtensions
         return weighted.Count > 0 ? WeightedOrder(weighted, random).First() : sessionLogics.FirstOrDefault();
     }
 
-    private static bool IsFallback(ISessionLogic sessionLogic) => sessionLogic.Profile.Grouping?.Weight == 0;
+    private static bool IsFallback(ISessionLogic sessionLogic) => sessionLogic.Profile.Grouping?.IsFallback == true;
 
     private static int Weight(ISessionLogic sessionLogic) => Math.Max(1, sessionLogic.Profile.Grouping?.Weight ?? 1);
 
