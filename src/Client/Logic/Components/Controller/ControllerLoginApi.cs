@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+using DnsClient;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
@@ -55,6 +56,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private ControllerUrl _controllerUrl;
         private IdentityProvider _identityProvider;
+        private readonly TimeSpan _dnsResponseTimeout;
 
         public ControllerLoginApi(
             IControllerApi controllerApi,
@@ -68,6 +70,9 @@ namespace Shared.Client.Logic.Components.Controller
             this.secureStorage = secureStorage;
             this.tokenProvider = tokenProvider;
             this.requireCaCertificateInSystemStorage = requireCaCertificateInSystemStorage;
+            // This one timeout is shared by the desktop DNS query and the mobile resolver
+            // cancellation.
+            this._dnsResponseTimeout = TimeSpan.FromSeconds(2);
         }
 
         public event Action OnCollectiveFailoverTriggered;
@@ -758,6 +763,71 @@ namespace Shared.Client.Logic.Components.Controller
         /// <remarks>This method may perform blocking I/O operations.</remarks>
         public Shared.Client.Logic.Components.UserAction.Types.Otp.IOtpSeed InitializeOnBoardingOtpSeed()
             => controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
+
+        /// <summary>
+        /// Mobile platforms use the platform resolver through Dns. Other platforms query with
+        /// DnsClient.
+        /// </summary>
+        private static bool IsMobile
+            => OperatingSystem.IsAndroid() || OperatingSystem.IsIOS();
+        /// <summary>
+        /// Performs a DNS lookup for the controller URL to check if the host is responsive.
+        /// Returns true if DNS resolves within the DNS response timeout, false otherwise.
+        /// Only checks DNS resolution, ignores status code.
+        /// </summary>
+        public async Task<bool> IsDnsResponsive()
+        {
+            if (IsMobile)
+            {
+                return await HandleMobileIsDnsResponsive();
+            }
+            else
+            {
+                try
+                {
+                    var client = new LookupClient();
+                    // There is no null check on the URL here. A missing controller URL throws
+                    // inside the try, and the method reports false.
+                    var question = new DnsQuestion(_controllerUrl.Url.Host, QueryType.A, QueryClass.IN);
+                    // Caching is off so an earlier answer cannot hide a resolver that no longer
+                    // responds. Any answer within the timeout counts, even one with an error code
+                    // or no records. Only a timeout or transport failure gives false.
+                    await client.QueryAsync(
+                        question,
+                        new DnsQueryAndServerOptions { UseCache = false, Timeout = _dnsResponseTimeout });
+                    
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    Log.Debug($"DNS lookup failed: {ex.Message}");
+                    return false;
+                }
+            }
+        }
+        private async Task<bool> HandleMobileIsDnsResponsive()
+        {
+            string host = _controllerUrl?.Url?.Host;
+            if (string.IsNullOrWhiteSpace(host))
+            {
+                return false;
+            }
+
+            try
+            {
+                // The token cancels after the same timeout, 2 seconds. The resulting cancellation
+                // is caught below and reported as false.
+                using var cts = new CancellationTokenSource(_dnsResponseTimeout);
+                IPAddress[] addresses = await Dns.GetHostAddressesAsync(host, cts.Token).ConfigureAwait(false);
+                // Resolving to no addresses counts as unresponsive.
+                return addresses != null && addresses.Length > 0;
+            }
+            catch (Exception ex)
+            {
+                Log.Debug($"DNS resolution failed for host '{host}': {ex.Message}");
+                return false;
+            }
+        }
 
         /// <summary>
         /// Cleanup method.
