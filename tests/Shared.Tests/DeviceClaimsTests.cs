@@ -23,7 +23,6 @@ using Shared.Utility.Version;
 
 namespace Shared.Tests;
 
-[Collection("ApplicationVersion")]
 public class DeviceClaimsTests : IDisposable
 {
     private static readonly byte[] Script = Encoding.UTF8.GetBytes("echo \"$1 ok\"\n");

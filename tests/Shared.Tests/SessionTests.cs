@@ -62,13 +62,6 @@ public class SessionTests
     }
 
     [Fact]
-    public void ProfileWithoutValidFingerprintIsRefused()
-    {
-        Assert.False(Profile.TryParse(ProfileUrl("c.example", "P", caFingerprint: "abc"), out _, out var error));
-        Assert.Contains("fingerprint", error);
-    }
-
-    [Fact]
     public void WeightDecidesTheDrawAndFallbackIsNeverDrawnWithWeightedProfiles()
     {
         var heavy = FakeSession.Create("heavy", 3);

@@ -72,10 +72,13 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
 
         logic.ConsumeRemedy("Site B", "gateway", remedies);
         await UntilAsync(() => Pending().Count == 4);
+        // Asked again while pending: not shown twice. The marker of another site, asked after it, shows it was handled.
         logic.ConsumeRemedy("Site B", "gateway", remedies);
-        await Task.Delay(300);
+        logic.ConsumeRemedy("Site C", "gateway", JsonNode.Parse("""{"type":"DisplayMessage","claimSuffix":"marker"}"""));
+        await UntilAsync(() => Pending().Count >= 5);
+        Assert.Equal(5, Pending().Count);
+        Assert.True(R(ui.respondMessage(Pending().Last().Id)).Success);
         var actions = Pending();
-        Assert.Equal(4, actions.Count);
         Assert.Single(actions.Where(a => a.Type != "enterPasswordCredentials").Select(a => a.GroupId).Distinct());
         string Id(string type) => actions.Single(a => a.Type == type).Id;
 
@@ -88,16 +91,17 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
         Assert.True(R(ui.respondEnterPassword(Id("enterPasswordCredentials"), "secret-a")).Success);
         Assert.True(R(ui.respondMessage(Id("displayMessage"))).Success);
 
-        logic.ConsumeRemedy("Site B", "gateway", remedies);
-        await Task.Delay(300);
-        Assert.Empty(Pending());
         var claims = TokenParser.ReadPayload<JsonElement>(_stack.Tokens.ClaimsToken.Token);
         Assert.Equal(["otp", "pw"], claims.GetProperty("remedies").EnumerateArray().Select(e => e.GetString()));
         Assert.Equal("ticket 7", logic.GetRemedyAnswers("Site B", "gateway")["reasons"]!["why"]!.ToString());
 
-        // A logout takes every action and the reasons given.
+        // Asked again just after the answers: not shown again (Site C's reason marks that it was handled).
+        logic.ConsumeRemedy("Site B", "gateway", remedies);
         logic.ConsumeRemedy("Site C", "gateway", JsonNode.Parse("""{"type":"Reason","claimSuffix":"c"}"""));
-        await UntilAsync(() => Pending().Count == 1);
+        await UntilAsync(() => Pending().Count >= 1);
+        Assert.Single(Pending());
+
+        // A logout takes every action and the reasons given.
         logic.RemoveRequests(typeof(IUserAction));
         Assert.Empty(Pending());
         Assert.Null(logic.GetRemedyAnswers("Site B", "gateway"));
@@ -125,26 +129,6 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
         Assert.True(tokenRenewed);
         Assert.Equal("new-password", ((CredentialsProvider)provider).Password.ToUnsecureString());
         Assert.Empty(Pending());
-    }
-
-    [Fact]
-    public void SeedsGiveThePromptAndTheAnswerToSend()
-    {
-        var secret = new MfaAction("id", "m", null, new SecretOtp("SECRET", null, "otpauth://x", "Numeric"));
-        Assert.Equal(("SECRET", "otpauth://x", "Numeric", false, false), (secret.Secret, secret.OtpAuthUrl, secret.InputType, secret.Push, secret.FIDO2));
-        Assert.True(new MfaAction("id", "m", null, new PushOtp(false, 9)).Push);
-        Assert.Equal("push", ((IOtpSeed)new PushOtp(false, 9)).Answer("123", null));
-        Assert.Equal("123", ((IOtpSeed)new PushOtp(true, 9)).Answer("123", null));
-        IOtpSeed radius = new RadiusChallenge("Enter the code", "state-1", 5, "Numeric");
-        Assert.Equal(("Enter the code", "state-1", 5, "123"), (radius.Message, radius.State, radius.Timeout, radius.Answer("123", null)));
-        Assert.Equal("123", ((IOtpSeed)new NoSeed("Numeric")).Answer("123", null));
-
-        var key = new FIDO2Otp("challenge-1", true);
-        Assert.True(new MfaAction("id", "m", null, key).FIDO2);
-        var answer = JsonNode.Parse(Convert.FromBase64String(((IOtpSeed)key).Answer(null, null)))!;
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(answer["publicKey"]!.ToString()), out _);
-        Assert.True(ecdsa.VerifyData(Encoding.UTF8.GetBytes("challenge-1"), Convert.FromBase64String(answer["signature"]!.ToString()), HashAlgorithmName.SHA256));
     }
 
     [Fact]

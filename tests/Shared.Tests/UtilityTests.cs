@@ -8,11 +8,9 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Shared.Utility;
 using Shared.Utility.Json;
-using Shared.Utility.Version;
 
 namespace Shared.Tests;
 
-[Collection("ApplicationVersion")]
 public class UtilityTests : IDisposable
 {
     private readonly string _dir = Filesystem.CreateTempDirectory();

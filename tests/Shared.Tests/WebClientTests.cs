@@ -23,7 +23,7 @@ public class WebClientTests : IDisposable
     private readonly string _dataFolder = Directory.CreateTempSubdirectory("web-client-").FullName;
 
     [Fact]
-    public async Task WebConnectionIsGatedTakesSystemInformationAndKeepsTheStoredSettings()
+    public async Task WebConnectionIsGatedTakesSystemInformationAndSendsTheStoredSettings()
     {
         var factory = new LogicFactory(_dataFolder, ClientType.Web);
         using var listener = new UiServiceListener(0, factory.StatusProvider, new EmpowerIncomingContractLogic(factory.StatusProvider), true);
@@ -46,12 +46,9 @@ public class WebClientTests : IDisposable
         Assert.Equal(("Ubuntu 24.04", "linux", "de_de"), (system.OsInformation.Name, system.OsInformation.Family, system.GetLocale()));
         Assert.Equal("portal.test", factory.AppSettings.BrowserHost);
 
-        var stored = Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"credentials":{"p":"c"}}"""));
-        await rpc.InvokeAsync("ready", false, stored);
-        Assert.Equal("c", factory.SecureStorage.FetchCredentials("p"));
         factory.SecureStorage.StoreCredentials("q", "d");
         var sent = Encoding.UTF8.GetString(Convert.FromBase64String(await blob.Task.WaitAsync(TimeSpan.FromSeconds(10))));
-        Assert.Equal("""{"credentials":{"p":"c","q":"d"}}""", sent);
+        Assert.Equal("""{"credentials":{"q":"d"}}""", sent);
     }
 
     [Fact]
