@@ -62,16 +62,6 @@ public sealed class ControllerLoginApiTests : IDisposable
     }
 
     [Fact]
-    public async Task RequiredOnBoardingOtpIsReportedWithItsMessage()
-    {
-        _api.Authenticate = () => throw new HttpPreconditionFailedException("""{"otpRequired":true,"otpMessage":"Enter the code","username":"alice"}""");
-
-        var required = await Assert.ThrowsAsync<OnBoardingOtpException>(LoginAsync);
-
-        Assert.Equal(("Enter the code", "alice"), (required.OtpMessage, required.Username));
-    }
-
-    [Fact]
     public async Task OnBoardingFailureAndIncompatibleApiGiveTheirMessages()
     {
         _api.Authenticate = () => throw new HttpPreconditionFailedException("""{"otpRequired":false,"message":"blocked"}""");

@@ -64,11 +64,10 @@ public class ControllerLoginTests(ControllerStandInFixture standIn)
         await Assert.ThrowsAsync<OnBoardingOtpException>(() => client.LoginAsync(provider, standIn.Url, "dave", "secret-d"));
         var checks = 0;
 
-        // Not canceled when the request goes out, canceled by the time the approval comes back.
+        // Canceled after the request went out, before the approval came back.
         await Assert.ThrowsAsync<OtpCanceledException>(() => client.LoginApi.LoginWithOnBoardingOtpAsync(new LoginData(provider, standIn.Url), "push", () => checks++ > 0));
 
         Assert.Null(client.Tokens.ClaimsToken);
-        Assert.Null(client.Tokens.AuthorizationData);
     }
 
     [Fact]

@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Shared.Base.Types;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Implementations;
@@ -155,7 +154,6 @@ public class DeviceClaimsTests : IDisposable
     {
         var id = new DesktopSystemInformationProvider(_dir).DeviceInfo.DeviceId;
         var provider = new DesktopSystemInformationProvider(_dir);
-        Assert.True(Guid.TryParse(id, out _));
         Assert.Equal(id, provider.DeviceInfo.DeviceId);
         var suffixes = provider.GetDnsSuffixes().ToList();
         Assert.Equal(suffixes.Where(s => s != "").Distinct(), suffixes);

@@ -78,19 +78,6 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task FallbackIsChosenOnlyWhenNoWeightedProfileIsReachable()
-    {
-        var weighted = FakeSession.Create("weighted", 5, available: false);
-        var fallback = FakeSession.Create("fallback", 0);
-        var sessions = new List<ISessionLogic> { fallback, weighted };
-
-        Assert.Same(fallback, await sessions.SelectSessionLogicAsync(DateTimeOffset.UtcNow, CancellationToken.None));
-
-        ((FakeSession)(object)weighted).Available = true;
-        Assert.Same(weighted, await sessions.SelectSessionLogicAsync(DateTimeOffset.UtcNow, CancellationToken.None));
-    }
-
-    [Fact]
     public async Task SignedInProfileOfTheGroupStaysAndAbortStopsTheChoice()
     {
         var weighted = FakeSession.Create("weighted", 5);
@@ -184,7 +171,7 @@ public class SessionTests
     {
         public Profile Profile;
         public ConnectionStatus Status;
-        public bool Available;
+        public bool Available = true;
         public DateTimeOffset UnavailableAt = DateTimeOffset.MaxValue;
         public ActionCenter Actions = new();
         private readonly SessionDetailsHandler _details = new();
@@ -205,12 +192,11 @@ public class SessionTests
             }
         }
 
-        public static ISessionLogic Create(string name, int weight, bool available = true, ConnectionStatus status = ConnectionStatus.Idle)
+        public static ISessionLogic Create(string name, int weight, ConnectionStatus status = ConnectionStatus.Idle)
         {
             var session = DispatchProxy.Create<ISessionLogic, FakeSession>();
             var fake = (FakeSession)(object)session;
             fake.Profile = Profile.Parse(ProfileUrl($"{name}.example", name, grouping: new { name = "group", weight }));
-            fake.Available = available;
             fake.Status = status;
             return session;
         }

@@ -23,10 +23,11 @@ public class SignInKindsTests(ControllerStandInFixture standIn) : IDisposable
     private readonly string _dataFolder = Directory.CreateTempSubdirectory("signin-client-").FullName;
 
     [Fact]
-    public async Task CertificateAsksForThePinRefusesAWrongOneCancelsAndSignsIn()
+    public async Task CertificateAsksForThePinRefusesAWrongOneCancelsSignsInAndCachesThePinUntilTurnedOff()
     {
         string thumbprint = IssueCertificate("alice", "1234");
         await using var client = await StartAsync("certificate");
+        await client.CallAsync("setPinCaching", true);
         var choice = await client.WaitForStateAsync(s => Login(s) is not null);
         Assert.Equal(thumbprint, Login(choice).Value.GetProperty("certificates")[0].GetProperty("id").GetString());
 
@@ -39,19 +40,6 @@ public class SignInKindsTests(ControllerStandInFixture standIn) : IDisposable
         await client.CallAsync("loginCertificate", thumbprint);
         await client.WaitForStateAsync(ShowsPin);
         await client.CallAsync("loginCertificatePin", "1234");
-        await client.WaitForStateAsync(s => Status(s) == "loggedIn");
-    }
-
-    [Fact]
-    public async Task CachedPinSignsInAgainUntilPinCachingIsTurnedOff()
-    {
-        string thumbprint = IssueCertificate("bob", "4321");
-        await using var client = await StartAsync("certificate");
-        await client.CallAsync("setPinCaching", true);
-        await client.WaitForStateAsync(s => Login(s) is not null);
-        await client.CallAsync("loginCertificate", thumbprint);
-        await client.WaitForStateAsync(ShowsPin);
-        await client.CallAsync("loginCertificatePin", "4321");
         await client.WaitForStateAsync(s => Status(s) == "loggedIn");
 
         await client.CallAsync("logout");

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic;

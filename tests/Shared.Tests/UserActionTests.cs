@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -20,7 +17,6 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction;
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Types;
@@ -72,9 +68,9 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
 
         logic.ConsumeRemedy("Site B", "gateway", remedies);
         await UntilAsync(() => Pending().Count == 4);
-        // Asked again while pending: not shown twice. The marker of another site, asked after it, shows it was handled.
+        // Asked again while pending: not shown twice (Site C's marker, asked after it, shows it was handled).
         logic.ConsumeRemedy("Site B", "gateway", remedies);
-        logic.ConsumeRemedy("Site C", "gateway", JsonNode.Parse("""{"type":"DisplayMessage","claimSuffix":"marker"}"""));
+        logic.ConsumeRemedy("Site C", "gateway", JsonNode.Parse("""{"type":"DisplayMessage","claimSuffix":"m"}"""));
         await UntilAsync(() => Pending().Count >= 5);
         Assert.Equal(5, Pending().Count);
         Assert.True(R(ui.respondMessage(Pending().Last().Id)).Success);
@@ -95,7 +91,7 @@ public class UserActionTests(ControllerStandInFixture standIn) : IDisposable
         Assert.Equal(["otp", "pw"], claims.GetProperty("remedies").EnumerateArray().Select(e => e.GetString()));
         Assert.Equal("ticket 7", logic.GetRemedyAnswers("Site B", "gateway")["reasons"]!["why"]!.ToString());
 
-        // Asked again just after the answers: not shown again (Site C's reason marks that it was handled).
+        // Asked again right after the answers: not shown (Site C's reason is the marker).
         logic.ConsumeRemedy("Site B", "gateway", remedies);
         logic.ConsumeRemedy("Site C", "gateway", JsonNode.Parse("""{"type":"Reason","claimSuffix":"c"}"""));
         await UntilAsync(() => Pending().Count >= 1);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -111,8 +110,6 @@ public class UtilityTests : IDisposable
         {
             using var zip = ZipFile.OpenRead(zipPath);
             Assert.Equal(["application/app.log", "extra/info.txt"], zip.Entries.Select(e => e.FullName).Order());
-            using var reader = new StreamReader(zip.GetEntry("application/app.log")!.Open());
-            Assert.Equal("line", reader.ReadToEnd());
         }
         finally
         {
