@@ -45,14 +45,15 @@ public class DesktopSystemInformationProvider : ISystemInformationProvider
 
     public ComparableDictionary GetCustomClaims() => new(new());
 
+    public ComparableList GetMacAddresses() => MacAddresses(NetworkInterface.GetAllNetworkInterfaces());
+
+    public ComparableList GetFilteredMacAddresses() => MacAddresses(GetFilteredNetworkInterfaces());
+
     /// <summary>
     /// Empty and all-zero (loopback) addresses are left out.
     /// </summary>
-    public ComparableList GetMacAddresses() =>
-        [.. NetworkInterface.GetAllNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()).Where(mac => mac.Trim('0') != "")];
-
-    public ComparableList GetFilteredMacAddresses() =>
-        [.. GetFilteredNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()).Where(mac => mac.Trim('0') != "")];
+    private static ComparableList MacAddresses(IEnumerable<NetworkInterface> interfaces) =>
+        [.. interfaces.Select(n => n.GetPhysicalAddress().ToString()).Where(mac => mac.Trim('0') != "")];
 
     /// <summary>
     /// The interfaces that are up, not loopback or tunnel.
