@@ -30,6 +30,7 @@ namespace Shared.Proxy
         readonly Dictionary<string, VpnProxySite> _vpnProxySites = new Dictionary<string, VpnProxySite>();
         readonly object _redeployLock = new object();
         readonly IntPtr _proxyPtr;
+        readonly GCHandle _proxyHandle;
         readonly Thread _sdpProxyThread;
         readonly string _currentPacScript = string.Empty;
         string _enforcePacScript = string.Empty;
@@ -40,6 +41,7 @@ namespace Shared.Proxy
         string _ip4, _ip6;
         bool _proxyRunning;
         bool _keepConnecting = true;
+        int _sitesGivenUp;
         static OsProxyConfig _currentOsProxyConfig = null;
         static string _currentPacUrl = string.Empty;
         static bool _proxyPacUpdateDisabled = false;
@@ -52,9 +54,9 @@ namespace Shared.Proxy
 
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
         {
-            // This handle is passed as the error callback parameter so native code can refer back
-            // to this instance.
-            var proxyHandle = GCHandle.Alloc(this);
+            // This handle is passed as the error and close callback parameter so native code can
+            // refer back to this instance.
+            _proxyHandle = GCHandle.Alloc(this);
             _proxyPtr = SdpProxyWrapper.sdp_proxy_new();
 
             SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
@@ -62,7 +64,7 @@ namespace Shared.Proxy
             SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, (sbyte)maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, (sbyte)maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int)Log.Level);
-            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, (IntPtr)proxyHandle);
+            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, (IntPtr)_proxyHandle);
             SdpProxyWrapper.sdp_proxy_set_paccallback(_proxyPtr, proxyPacCallback);
             _proxyRunning = false;
 
@@ -332,7 +334,7 @@ namespace Shared.Proxy
             // "claimsToken":"*". The message sent is unmasked.
             string s = Regex.Replace(contract.ToJson(), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
             bool ret = false;
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
                 // The indexer throws KeyNotFoundException when the site is not registered.
                 var site = _vpnProxySites[contract.SiteId];
@@ -435,7 +437,10 @@ namespace Shared.Proxy
                     _sites.Statuses.Clear();
                     // The engine forgets this deployment's routes and DNS too; the next Deploy starts clean.
                     SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
                 // System settings/OS Proxy reset
                 if (vpnDeployment.ProxyAutoConfigUrlPersist && !string.IsNullOrEmpty(vpnDeployment.ProxyAutoConfigUrl))
@@ -483,6 +488,7 @@ namespace Shared.Proxy
                 Log.Warn("Deploy nothing");
                 return;
             }
+            var deployment = _vpnDeployment;
 
             lock (_sites)
             {
@@ -501,13 +507,17 @@ namespace Shared.Proxy
             string ip4 = null;
             string ip6 = null;
             _keepConnecting = true;
+            _sitesGivenUp = 0;
             // Gateways from an earlier deployment are dropped before the new sites connect.
             // Clearing the map also keeps the wait loop below from being satisfied by old sites.
             if (_vpnProxySites.Count > 0)
             {
                 // SdpProxy reset, because policy changed
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.Clear();
+                }
             }
 
             foreach (var site in _vpnDeployment.Sites)
@@ -532,12 +542,18 @@ namespace Shared.Proxy
             bool loop = true;
             while (loop)
             {
-                // Wait until at least one site is connected before proceeding to Dns handling
+                // Wait until at least one site is connected, every site has given up or the
+                // deployment has ended, before proceeding to Dns handling
                 lock (_vpnProxySites)
                 {
-                    loop = _vpnProxySites.Count == 0;
+                    loop = _vpnProxySites.Count == 0 && _sitesGivenUp < deployment.Sites.Count && ReferenceEquals(_vpnDeployment, deployment);
                 }
                 Thread.Sleep(500);
+            }
+            if (!ReferenceEquals(_vpnDeployment, deployment))
+            {
+                Log.Info("Deployment had been aborted.");
+                return;
             }
 
             bool has_dns_name = false;
@@ -733,14 +749,14 @@ namespace Shared.Proxy
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
 
                     // These handles become the callback parameters read back in
-                    // VpnProxySiteHandlerControlPacket and VpnProxySiteClose.
-                    var ctrlDataGH = GCHandle.Alloc(site);
-                    var proxyGH = GCHandle.Alloc(this);
+                    // VpnProxySiteHandlerControlPacket and VpnProxySiteClose. The site's handle is
+                    // weak: the site map keeps a registered site alive, and a dropped one is not rooted.
+                    var ctrlDataGH = GCHandle.Alloc(site, GCHandleType.Weak);
                     site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "",
                                                                              site.Ip4 ?? "", site.Ip6 ?? "",
                                                                              site.Tunnel,
                                                                              vpnCtrlCallback, (IntPtr)ctrlDataGH,
-                                                                             vpnCloseCallback, (IntPtr)proxyGH);
+                                                                             vpnCloseCallback, (IntPtr)_proxyHandle);
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
                     lock (_vpnProxySites)
                     {
@@ -792,6 +808,7 @@ namespace Shared.Proxy
                     err == VpnErrorCode.CrlCertRevoked)
                 {
                     Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
+                    Interlocked.Increment(ref _sitesGivenUp);
                     return;
                 }
                 Thread.Sleep(2000);

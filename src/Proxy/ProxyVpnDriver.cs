@@ -153,7 +153,16 @@ public class ProxyVpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelC
         string deploying = Serializer.ToJson(SiteConfigToDeploy.ConvertToVpnDeployment(siteConfig));
         Log.Debug("Deploying '" + deploying + "'.");
 
-        _proxyVpnDevice.Deploy(deploying, _siteConfig.ClientCertificateP12, _siteConfig.CaCert);
+        try
+        {
+            _proxyVpnDevice.Deploy(deploying, _siteConfig.ClientCertificateP12, _siteConfig.CaCert);
+        }
+        catch
+        {
+            // A config that failed to deploy is not held, so synchronizing it again deploys it.
+            _siteConfig = null;
+            throw;
+        }
         
         // OutOfSync is cleared only after Deploy returns.
         OutOfSync = false;

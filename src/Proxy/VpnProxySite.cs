@@ -352,8 +352,8 @@ namespace Shared.Proxy
                 return false;
             }
 
-            // This excludes the 2001::/16 and 2002::/16 prefixes.
-            if (addr[0] == 0x20 && (addr[1] == 0x01 || addr[1] == 0x02))
+            // This excludes the Teredo 2001::/32 and 6to4 2002::/16 prefixes.
+            if (addr[0] == 0x20 && ((addr[1] == 0x01 && addr[2] == 0 && addr[3] == 0) || addr[1] == 0x02))
             {
                 return false;
             }
@@ -619,7 +619,7 @@ namespace Shared.Proxy
                 // The position field is the number of bytes still to come after this fragment, so
                 // it counts down and the last fragment carries 0.
                 uint fragmentPos = GetUInt32(packet, 6);
-                uint fragmentLength = (uint)(datalen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                uint fragmentLength = (uint)(datalen - CTRL_FRAGMENT_HDR_SIZE);
 
                 // This is checked in ulong so a large position cannot wrap a uint. The 5-byte
                 // header must still fit under Array.MaxLength on top of the payload.

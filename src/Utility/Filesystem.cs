@@ -253,7 +253,7 @@ public static class Filesystem
 
         foreach (var di in dirInfo.GetDirectories())
         {
-            didRemove = didRemove && RemoveFilesInFolder(di, logFileErrors);
+            didRemove = RemoveFilesInFolder(di, logFileErrors) && didRemove;
             try
             {
                 di.Delete();

@@ -10,6 +10,7 @@ using Shared.Client.Logic.Components.ControlChannel.Factory;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Gateway;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 
@@ -21,7 +22,7 @@ namespace Shared.Tests;
 public class GatewayLogicTests
 {
     private readonly FakeTokenProvider _tokens = new();
-    private readonly FakeDeviceClaims _deviceClaims = new();
+    private readonly DeviceClaimsTokenConsumer _deviceClaims = new();
     private readonly ScriptedGateway _gateway = new();
     private readonly RemedyRecorder _remedies = new();
     private readonly GatewayLogic _logic;
@@ -29,6 +30,7 @@ public class GatewayLogicTests
 
     public GatewayLogicTests()
     {
+        _deviceClaims.Update(new DeviceClaimsToken(new Dictionary<string, object> { ["os"] = "tests" }));
         var factory = new ControlChannelFactory(3, "siteA", "gw1", "test", _gateway, _remedies, new NotSuspended(), _tokens,
             new ClientAppSource("tests", "1.0"), null);
         _logic = new GatewayLogic("siteA", "gw1", "test", factory, _tokens, _deviceClaims, new RetryTimerIncreasing(1, 30),
@@ -70,6 +72,20 @@ public class GatewayLogicTests
         Assert.Equal(new[] { "login", "updateTokens" }, Methods);
         Assert.Equal("claims-2", _gateway.Requests[1]["params"]![ControlChannelProtocol.ClaimsToken]!.ToString());
         Assert.False(_logic.NeedsUpdate);
+    }
+
+    [Fact]
+    public void NewDeviceClaimsAreSentUnlessTheEntitlementTokensExpired()
+    {
+        Pass();
+        _tokens.EntitlementTokensValidity = TokenValidity.ExpiringSoon;
+        _deviceClaims.Update(new DeviceClaimsToken(new Dictionary<string, object> { ["os"] = "changed" }));
+        Pass(1);
+        _tokens.EntitlementTokensValidity = TokenValidity.Expired;
+        _deviceClaims.Update(new DeviceClaimsToken(new Dictionary<string, object> { ["os"] = "ignored" }));
+
+        Assert.False(_logic.NeedsUpdate);
+        Assert.Equal(new[] { "login", "updateTokens" }, Methods);
     }
 
     [Fact]
@@ -335,11 +351,4 @@ internal sealed class FakeTokenProvider : ITokenProvider
 internal sealed class NotSuspended : ISiteStatusProvider
 {
     public bool Suspended => false;
-}
-
-internal sealed class FakeDeviceClaims : IDeviceClaimsTokenConsumer
-{
-    public DeviceClaimsToken DeviceClaimsToken { get; } = new(new Dictionary<string, object> { ["os"] = "tests" });
-
-    public event Action<DeviceClaimsToken> DeviceClaimsUpdated;
 }

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Servers;
+using Servers.Settings;
 using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.IdentityProviders;
@@ -94,6 +95,25 @@ public class SignInKindsTests(ControllerStandInFixture standIn) : IDisposable
         await Browser.GetStringAsync(await SignInPageAsync(link + "&user=alice"));
         await restarted.WaitForStateAsync(s => Status(s) == "loggedIn");
         Assert.Equal("alice", OidcRefreshToken.CreateFromJson(restarted.Factory.SecureStorage.FetchOidcRefreshToken("oidc")).Username);
+    }
+
+    [Fact]
+    public async Task AnAutomaticSignInThatCannotReachTheControllerShowsTheSignInWithTheError()
+    {
+        var folder = Directory.CreateTempSubdirectory("saml-standin-").FullName;
+        var server = new ControllerServer(new ControllerSettings { Port = 0, IdentityProviders = [new IdentityProviderSettings { Name = "saml", Type = "Saml" }] },
+            new GatewaySettings(), folder);
+        await server.StartAsync();
+        await using var client = await UiTests.Client.StartAsync(_dataFolder);
+        await client.CallAsync("setProvidedUrl", server.ProfileUrls().Single().url);
+        await client.CallAsync("setAutoSaml", true);
+        await client.WaitForStateAsync(s => Login(s) is not null);
+        await server.DisposeAsync();
+
+        await client.CallAsync("ready");
+        await client.WaitForStateAsync(s => Error(s) is not null && Login(s) is { } a && !a.GetProperty("autoLoginOngoing").GetBoolean() &&
+                                            !a.GetProperty("authenticating").GetBoolean());
+        Directory.Delete(folder, true);
     }
 
     [Fact]

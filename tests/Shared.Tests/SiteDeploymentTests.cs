@@ -102,6 +102,30 @@ public class SiteDeploymentTests(GatewayStandInFixture standIn) : IClassFixture<
         Assert.Equal("", tables.DnsRewriterServers);
     }
 
+    [Fact]
+    public async Task ADeploymentEndsWithoutSitesAndWhenUndeployedBeforeASiteConnects()
+    {
+        using var client = await standIn.SignInAsync();
+        using var deployment = new Deployment();
+        SiteConfig Config(List<EntitlementToken> sites) => SiteConfig.Create(sites, client.Certificates.GetSpa, [], [],
+            client.Certificates.VpnCertificate, client.Certificates.CaCertificate);
+
+        await deployment.Deploy(Config([])).WaitAsync(TimeSpan.FromSeconds(10));
+
+        standIn.Gateway.Dispose();
+        try
+        {
+            var deploying = deployment.Deploy(Config(client.Tokens.AuthorizationData.Tokens));
+            deployment.WaitUntil(() => deployment.Monitor.Sites.Statuses.Count == 2);
+            deployment.Driver.UnDeploy();
+            await deploying.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            standIn.RestartGateway();
+        }
+    }
+
     /// <summary>
     /// A proxy VPN driver with its control channel transport and site monitor; Pass runs while waiting.
     /// </summary>

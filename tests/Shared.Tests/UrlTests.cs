@@ -35,6 +35,7 @@ public class UrlTests
     [InlineData("evsatix://host/abc#frag", false)]
     [InlineData("evsatix://host/a%2Fb", false)]
     [InlineData("evsatix://host/a%5Cb", false)]
+    [InlineData("evsatix://host/abc/%2E%2E%2F", false)]
     [InlineData("evsatix://host/<script>", false)]
     [InlineData("evsatix://host/abc?x=%22", false)]
     [InlineData("evsatix://host/a\tb", false)]

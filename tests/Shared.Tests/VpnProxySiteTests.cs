@@ -88,13 +88,12 @@ public class VpnProxySiteTests
     }
 
     /// <summary>
-    /// A fragment as the parser reads it: inner subtype, compression, bytes still to come (big-endian), then the data
-    /// followed by 4 bytes the parser leaves out (it takes length field - 10 data bytes).
+    /// A fragment as SendTo writes it: inner subtype, compression, bytes still to come (big-endian), then the data.
     /// </summary>
     private static byte[] FragmentPacket(byte[] data, uint remaining)
     {
         var body = new byte[] { JsonRpc, 0, (byte)(remaining >> 24), (byte)(remaining >> 16), (byte)(remaining >> 8), (byte)remaining }
-            .Concat(data).Concat(new byte[4]).ToArray();
+            .Concat(data).ToArray();
         return Packet(Fragment, body);
     }
 
@@ -109,12 +108,14 @@ public class VpnProxySiteTests
             .Concat(Route("192.168.1.0", 0))
             .Concat(Route("fd00:1::", 64))
             .Concat(Route("fe80::", 64))
+            .Concat(Route("2001:4860::", 32))
+            .Concat(Route("2001::", 32))
             .Concat(Route("10.1.0.0", 16))
             .ToArray();
 
         Feed(site, Packet(Routes, payload));
 
-        Assert.Equal(new[] { "10.1.0.0/16", "fd00:1::/64" }, site.DynamicRoutes);
+        Assert.Equal(new[] { "10.1.0.0/16", "fd00:1::/64", "2001:4860::/32" }, site.DynamicRoutes);
     }
 
     [Fact]

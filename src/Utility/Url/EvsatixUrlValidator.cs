@@ -87,7 +87,7 @@ public static class EvsatixUrlValidator
             if (candidate.Length == 0)
                 continue;
 
-            if (!SafeToken.IsMatch(candidate))
+            if (candidate == ".." || !SafeToken.IsMatch(candidate))
                 return false;
         }
 

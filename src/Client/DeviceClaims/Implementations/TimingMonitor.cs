@@ -98,7 +98,11 @@ public class TimingMonitor : IDisposable
     {
         var thread = _monitoringThread;
         if (thread == null || !thread.IsAlive)
+        {
+            // A thread that ended by itself is forgotten too, so Start works again.
+            _monitoringThread = null;
             return;
+        }
 
         // The thread sees the flag only after its current sleep, so a join of twice the interval
         // normally suffices.

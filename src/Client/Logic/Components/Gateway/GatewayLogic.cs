@@ -163,7 +163,7 @@ namespace Shared.Client.Logic.Components.Gateway
 
         private void HandleDeviceClaimsTokenUpdated(DeviceClaimsToken deviceClaimsToken)
         {
-            if (deviceClaimsToken == null || _tokenProvider.EntitlementTokensValidity is TokenValidity.ReadyToUse or TokenValidity.ExpiringSoon)
+            if (deviceClaimsToken == null || _tokenProvider.EntitlementTokensValidity == TokenValidity.Expired)
             {
                 Log.Debug(_debugName.CreateCallerLog("Not updating device claims because tokens are not valid yet."));
                 return;

@@ -219,7 +219,7 @@ public class StatusProvider : IActionCenterConsumer
 
         if (SessionDetailsHandler != null)
         {
-            SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+            SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
         }
 
         // With no incoming session, the old handlers are already detached and nothing new is
@@ -230,7 +230,7 @@ public class StatusProvider : IActionCenterConsumer
             return;
         }
 
-        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
         // Fired once right away so the UI picks up the new session's web status without waiting
         // for its first update.
         OnWebStatusUpdated?.Invoke();
@@ -547,6 +547,11 @@ public class StatusProvider : IActionCenterConsumer
         {
             OnSendSamlLink?.Invoke(url, instance);
         }
+    }
+
+    private void NotifyOnWebStatusUpdated()
+    {
+        OnWebStatusUpdated?.Invoke();
     }
 
     private void NotifyOnSendWeblink(string url)

@@ -4,7 +4,7 @@ namespace Shared.Client.Logic.Components.Gateway.Types
 {
     /// <summary>
     /// A broker as read from or written to JSON. The properties are get-only and filled by the
-    /// constructor.
+    /// constructor, which the serializer also reads through.
     /// </summary>
     public readonly struct ConnectionBroker
     {
@@ -14,6 +14,7 @@ namespace Shared.Client.Logic.Components.Gateway.Types
         [JsonPropertyName("address")]
         public string Address { get; }
 
+        [JsonConstructor]
         public ConnectionBroker(string id, string address)
         {
             Id = id;

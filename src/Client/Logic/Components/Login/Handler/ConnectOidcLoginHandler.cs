@@ -134,8 +134,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
 
             // Switching user drops the stored refresh token and username so the earlier account is
-            // not reused. The flag is kept for Retry and RenewToken and reset on the action so it
-            // is consumed once.
+            // not reused. The flag is kept for Retry and RenewToken until the provider handler is
+            // cleaned up, and reset on the action so it is consumed once.
             if (action.SwitchUser)
             {
                 _client.RefreshToken = null;
@@ -273,6 +273,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             _providerHandler?.CleanUp();
             _providerHandler = null;
+            _switchUser = false;
         }
 
         /// <summary>

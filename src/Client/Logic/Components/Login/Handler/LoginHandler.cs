@@ -56,9 +56,16 @@ namespace Shared.Client.Logic.Components.Login.Handler
             DefaultActionData(_consumerLoginAction);
             _consumerLoginAction.SetAutoLoginOngoingIfApplicable(true);
             RequestNewInput(_consumerLoginAction, true);
-            await HandleInputAsync(_consumerLoginAction);
-            AutoLoginOngoing = false;
-            _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
+            try
+            {
+                await HandleInputAsync(_consumerLoginAction);
+            }
+            finally
+            {
+                // Also when the input pass throws, so later input requests reach the UI again.
+                AutoLoginOngoing = false;
+                _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
+            }
             if (!_taskSource.Task.IsCompleted)
             {
                 Log.Debug("Task could not complete on autologin");
