@@ -97,7 +97,7 @@ public class SessionTests
 
         Assert.Same(fallback, factory.SessionCollection.CurrentSessionLogic);
         Assert.True(factory.StatusProvider.IsSessionFallback());
-        Assert.Equal(preferred.UnavailableAt, factory.StatusProvider.GetFirstUnavailableAtAtInGroup());
+        Assert.Equal(preferred.UnavailableAt, factory.StatusProvider.GetFirstUnavailableAtInGroup());
     }
 
     [Fact]

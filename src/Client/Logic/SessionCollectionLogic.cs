@@ -90,7 +90,7 @@ public class SessionCollectionLogic : IDisposable
     /// Requires a current session. Gives the earliest UnavailableAt in the profile's group, or
     /// MinValue when the collection has no entry for that profile.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         var profile = CurrentSessionLogic.Profile;
         return _sessionCollection.TryGetSessionLogics(profile, out var sessionLogics) ? sessionLogics.Min(s => s.UnavailableAt) : DateTimeOffset.MinValue;

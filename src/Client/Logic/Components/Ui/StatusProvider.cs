@@ -113,9 +113,9 @@ public class StatusProvider : IActionCenterConsumer
         return _sessionCollectionLogic.IsFallbackSession();
     }
 
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
-        return _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+        return _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
     }
 
     private ISessionLogic CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;

@@ -17,13 +17,13 @@ namespace Shared.Client.Logic.Components.Login.Handler
     {
         protected readonly IActionCenter ActionCenter;
 
-        private readonly T _consumerLoginAction;
+        private readonly T _loginAction;
         private TaskCompletionSource<LoginHandlerResult> _taskSource;
 
         protected LoginHandler(IActionCenter actionCenter)
         {
             ActionCenter = actionCenter;
-            _consumerLoginAction = new T();
+            _loginAction = new T();
             _taskSource = new TaskCompletionSource<LoginHandlerResult>();
         }
 
@@ -53,23 +53,23 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
 
             AutoLoginOngoing = true;
-            DefaultActionData(_consumerLoginAction);
-            _consumerLoginAction.SetAutoLoginOngoingIfApplicable(true);
-            RequestNewInput(_consumerLoginAction, true);
+            DefaultActionData(_loginAction);
+            _loginAction.SetAutoLoginOngoingIfApplicable(true);
+            RequestNewInput(_loginAction, true);
             try
             {
-                await HandleInputAsync(_consumerLoginAction);
+                await HandleInputAsync(_loginAction);
             }
             finally
             {
                 // Also when the input pass throws, so later input requests reach the UI again.
                 AutoLoginOngoing = false;
-                _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
+                _loginAction.SetAutoLoginOngoingIfApplicable(false);
             }
             if (!_taskSource.Task.IsCompleted)
             {
                 Log.Debug("Task could not complete on autologin");
-                loginResult = new LoginHandlerResult(LoginState.Login, _consumerLoginAction.ErrorMessage);
+                loginResult = new LoginHandlerResult(LoginState.Login, _loginAction.ErrorMessage);
                 return (false, loginResult);
             }
 
@@ -87,21 +87,21 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         public Task<LoginHandlerResult> StartAsync()
         {
-            DefaultActionData(_consumerLoginAction);
-            _consumerLoginAction.OnUserInput += HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel += HandleCancelLoginLoginAction;
+            DefaultActionData(_loginAction);
+            _loginAction.OnUserInput += HandleLoginActionInput;
+            _loginAction.OnCancel += HandleLoginActionCancel;
             // The logout message is cleared only after the request is raised, so it is present for
             // this request and not for later ones.
-            RequestNewInput(_consumerLoginAction);
-            _consumerLoginAction.LogoutErrorMessage = null;
+            RequestNewInput(_loginAction);
+            _loginAction.LogoutErrorMessage = null;
             return _taskSource.Task;
         }
 
         public Task<LoginHandlerResult> StartAsync(ErrorMessage errorMessage, ErrorMessage logoutErrorMessage = null)
         {
             Log.Info($"User input required for '{GetType().Name}'.");
-            _consumerLoginAction.ErrorMessage = errorMessage;
-            _consumerLoginAction.LogoutErrorMessage = logoutErrorMessage;
+            _loginAction.ErrorMessage = errorMessage;
+            _loginAction.LogoutErrorMessage = logoutErrorMessage;
             return StartAsync();
         }
 
@@ -111,15 +111,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// </summary>
         public async Task<LoginHandlerResult> ProcessAsync()
         {
-            RemoveErrorMessagesInternal(_consumerLoginAction);
+            RemoveErrorMessagesInternal(_loginAction);
             _taskSource = new TaskCompletionSource<LoginHandlerResult>();
-            await HandleInputAsync(_consumerLoginAction);
+            await HandleInputAsync(_loginAction);
             return await _taskSource.Task;
         }
 
-        private void HandleInputLoginLoginAction()
+        private void HandleLoginActionInput()
         {
-            if (_consumerLoginAction.GoToLogin)
+            if (_loginAction.GoToLogin)
             {
                 Finish(LoginState.Login);
                 return;
@@ -127,7 +127,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
             Log.Debug($"Process new action data");
 
-            RequestNewInput(_consumerLoginAction, true);
+            RequestNewInput(_loginAction, true);
             RequireProcessing();
         }
 
@@ -139,11 +139,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
         }
 
-        private void HandleCancelLoginLoginAction()
+        private void HandleLoginActionCancel()
         {
             Log.Debug($"Process cancel for action");
-            RequestNewInput(_consumerLoginAction, true);
-            HandleCancel(_consumerLoginAction);
+            RequestNewInput(_loginAction, true);
+            HandleCancel(_loginAction);
         }
 
         public virtual void Dispose()
@@ -163,10 +163,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
         protected void Finish(LoginHandlerResult result)
         {
             Log.Debug($"Finish handler with new state '{result.LoginState}'");
-            _consumerLoginAction.OnUserInput -= HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel -= HandleCancelLoginLoginAction;
-            CleanUp(_consumerLoginAction);
-            ActionCenter.RemoveRequest(_consumerLoginAction, true);
+            _loginAction.OnUserInput -= HandleLoginActionInput;
+            _loginAction.OnCancel -= HandleLoginActionCancel;
+            CleanUp(_loginAction);
+            ActionCenter.RemoveRequest(_loginAction, true);
             _taskSource.TrySetResult(result);
         }
 

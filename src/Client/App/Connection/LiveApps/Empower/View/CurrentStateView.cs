@@ -53,7 +53,7 @@ public class CurrentStateView
     {
         var status = statusProvider.ConnectionStatus.ToString();
         var isFallback = statusProvider.IsSessionFallback();
-        var unavailableSince = isFallback ? statusProvider.GetFirstUnavailableAtAtInGroup() : DateTimeOffset.MaxValue;
+        var unavailableSince = isFallback ? statusProvider.GetFirstUnavailableAtInGroup() : DateTimeOffset.MaxValue;
         return new CurrentStateView
         {
             ConnectionStatus = char.ToLowerInvariant(status[0]) + status[1..],
