@@ -176,7 +176,7 @@ public class ProxyVpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelC
     {
     }
 
-    public void GatewayDisconnected(List<DisconnectedGateway> disconnectedSites)
+    public void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways)
     {
         
     }

@@ -13,8 +13,8 @@ namespace Shared.Client.App;
 /// fail.
 /// </summary>
 [PublicAPI]
-public class App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory) :
-    ApplicationContext(logicConfig)
+public class App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory) :
+    ApplicationContext(logicFactory)
 {
     private const bool _isDebug = false;
     public const bool DefaultQuitOnConnectionLost = true;
@@ -95,7 +95,7 @@ public class App(LogicFactory logicConfig, IServiceListenerFactory serviceListen
         {
             // Same detach-before-dispose order as in Dispose.
             _serviceListener.OnShutdown -= ShutdownBusinessLogic;
-            _serviceListener!.Dispose();
+            _serviceListener.Dispose();
         }
 
         _serviceListener = _serviceListenerFactory.CreateServiceListener();

@@ -35,7 +35,7 @@ public class CertificateProvider : IdentityProvider
         SignedData = signedData;
     }
 
-    public override void DiscardToken(bool flag)
+    public override void DiscardToken(bool includeRefreshToken)
     {
         SignedData = null;
     }

@@ -26,7 +26,7 @@ public class CredentialsProvider : IdentityProvider
         Password = password?.Clone();
     }
 
-    public override void DiscardToken(bool flag)
+    public override void DiscardToken(bool includeRefreshToken)
     {
         Password?.Dispose();
         Password = null;

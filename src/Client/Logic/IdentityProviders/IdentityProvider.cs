@@ -25,9 +25,9 @@ public abstract class IdentityProvider
     public virtual bool RequireUiAction => true;
 
     /// <summary>
-    /// Forgets the secret used to sign in (flag: also what was entered in this session).
+    /// Forgets the secret used to sign in (includeRefreshToken: also a refresh token kept for later sign-ins).
     /// </summary>
-    public virtual void DiscardToken(bool flag)
+    public virtual void DiscardToken(bool includeRefreshToken)
     {
     }
 

@@ -48,12 +48,12 @@ public class OidcProvider : IdentityProvider
     }
 
     /// <summary>
-    /// Drops the ID token (it is spent); flag: also the refresh token held in memory.
+    /// Drops the ID token (it is spent); includeRefreshToken: also the refresh token held in memory.
     /// </summary>
-    public override void DiscardToken(bool flag)
+    public override void DiscardToken(bool includeRefreshToken)
     {
         IdToken = null;
-        if (flag)
+        if (includeRefreshToken)
         {
             RefreshToken = null;
         }

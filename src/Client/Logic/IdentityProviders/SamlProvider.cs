@@ -26,7 +26,7 @@ public class SamlProvider : IdentityProvider
         Token = string.IsNullOrEmpty(samlResponse) ? null : samlResponse;
     }
 
-    public override void DiscardToken(bool flag)
+    public override void DiscardToken(bool includeRefreshToken)
     {
         Token = null;
     }

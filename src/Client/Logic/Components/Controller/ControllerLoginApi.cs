@@ -89,7 +89,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// provider is required as well. Both failures throw InvalidOperationException without a
         /// message.
         /// </summary>
-        private void IsOperationValid(bool checkAll = false)
+        private void EnsureOperationValid(bool checkAll = false)
         {
             if (_controllerUrl == null)
             {
@@ -221,7 +221,7 @@ namespace Shared.Client.Logic.Components.Controller
         private void SetNewController(ControllerUrl controllerUrl, out string newCertificate)
         {
             // The URL is stored before any request. If retrieval throws, it still points at the
-            // new controller, and IsOperationValid() without checkAll passes.
+            // new controller, and EnsureOperationValid() without checkAll passes.
             _controllerUrl = controllerUrl;
             Log.Debug($"HostInfo '{controllerUrl}'");
 
@@ -314,9 +314,7 @@ namespace Shared.Client.Logic.Components.Controller
                     throw new ErrorMessageException(InvalidIdentityProvider);
                 }
 
-                var providerFromContract = IdentityProvider.CreateDefaultProviderFromContract(res);
-
-                return providerFromContract;
+                return IdentityProvider.CreateDefaultProviderFromContract(res);
             }
             catch (HttpException e)
             {
@@ -354,7 +352,7 @@ namespace Shared.Client.Logic.Components.Controller
             // Only the URL is required here. The provider from the login data then replaces any
             // provider set by InitializeController, and it must be non-null because its Name is
             // read next.
-            IsOperationValid();
+            EnsureOperationValid();
             _identityProvider = loginData.IdentityProvider;
             Log.Info("Logging in using '" + _identityProvider.Name + "'.");
             try
@@ -425,7 +423,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // Unlike LoginAsync, this needs both the URL and the provider. The provider comes from
             // the field set by the earlier LoginAsync, not from loginData.
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 var response = await controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, loginData.OnBoardingOtpSeed, otp, isCanceled).ConfigureAwait(false);
@@ -654,7 +652,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private void RetrieveEntitlementToken(LoginData loginData)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Log.Info("Getting entitlement tokens for the first time.");
@@ -723,7 +721,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private void UpdateVpnToken()
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Log.Info("Updating vpn certificate.");

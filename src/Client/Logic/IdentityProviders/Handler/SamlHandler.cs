@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Web;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
@@ -64,7 +65,7 @@ public class SamlHandler(SamlProvider provider, Action<string, Guid?> sendSamlLi
     /// True for an evsatix:// URL that carries a SAML sign-in result.
     /// </summary>
     public static bool IsSignInResult(string url) =>
-        Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.Scheme == "evsatix" && uri.AbsolutePath.Trim('/') == ResultPath;
+        Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.Scheme == Profile.Scheme && uri.AbsolutePath.Trim('/') == ResultPath;
 
     /// <summary>
     /// Hands a sign-in result to the handler that waits for its RelayState.

@@ -56,16 +56,16 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
                 _vpnCommunicationFactory,
                 _remedyConsumer, _siteStatusProvider, _tokenProvider, clientAppSource, _logPackageHandler);
 
-            // New timers on every call, so retry and watchdog state is never shared between
+            // New timers on every call, so retry and unreachable-site state is never shared between
             // gateways.
-            var timeBetweenConnectionRetriesTimer = new RetryTimerIncreasing((TimePassed)1, (TimePassed)30);
-            var watchdogNoTokenTimeoutTimer = new RetryTimerIncreasing((TimePassed)3, (TimePassed)10);
+            var timeBetweenConnectionRetriesTimer = new RetryTimerIncreasing(1, 30);
+            var unreachableSiteTimer = new RetryTimerIncreasing(3, 10);
 
             Log.Info(debugName.CreateCallerLog($"Connected to '{gatewayName}'"));
 
             return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory
                 , _tokenProvider, _deviceTokenConsumer,
-                timeBetweenConnectionRetriesTimer, watchdogNoTokenTimeoutTimer);
+                timeBetweenConnectionRetriesTimer, unreachableSiteTimer);
         }
 
         /// <summary>

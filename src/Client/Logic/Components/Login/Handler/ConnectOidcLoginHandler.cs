@@ -25,7 +25,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
     {
         private readonly ISecureStorage _secureStorage;
         private readonly ProviderHandlerFactory _factory;
-        private readonly OidcProvider _client;
+        private readonly OidcProvider _provider;
 
         private ProviderHandler _providerHandler;
         private bool _tryProviderLogin;
@@ -38,7 +38,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             _secureStorage = secureStorage;
             _factory = factory;
-            _client = loginData.IdentityProvider as OidcProvider ?? throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
+            _provider = loginData.IdentityProvider as OidcProvider ?? throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
         }
 
         /// <summary>
@@ -64,10 +64,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 // A malformed stored entry throws here, before any assignment, so the action and
                 // client keep their earlier username and refresh token.
-                var refreshToken = OidcRefreshToken.CreateFromJson(_secureStorage.FetchOidcRefreshToken(_client.Name));
+                var refreshToken = OidcRefreshToken.CreateFromJson(_secureStorage.FetchOidcRefreshToken(_provider.Name));
                 action.Username = refreshToken?.Username;
-                action.Provider = _client.Name;
-                _client.RefreshToken = refreshToken?.RefreshToken;
+                action.Provider = _provider.Name;
+                _provider.RefreshToken = refreshToken?.RefreshToken;
             }
             catch (FormatException)
             {
@@ -104,10 +104,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 // Provider details are fetched only when no tokens are held. Outside auto-login,
                 // an IO failure leaves its error on the action and processing continues.
-                if (!_client.HasTokens)
+                if (!_provider.HasTokens)
                 {
                     var providerNameObject = FetchProviderDetails();
-                    _client.UpdateDetails(providerNameObject);
+                    _provider.UpdateDetails(providerNameObject);
                 }
             }
             catch (IOErrorMessageException e)
@@ -138,9 +138,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
             // cleaned up, and reset on the action so it is consumed once.
             if (action.SwitchUser)
             {
-                _client.RefreshToken = null;
+                _provider.RefreshToken = null;
                 action.Username = null;
-                _secureStorage.RemoveOidcRefreshToken(_client.Name);
+                _secureStorage.RemoveOidcRefreshToken(_provider.Name);
                 _switchUser = action.SwitchUser;
                 action.SwitchUser = false;
             }
@@ -183,7 +183,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 }
 
                 action.LoginInProgress = true;
-                _providerHandler = _factory.CreateProviderHandler(_client, false);
+                _providerHandler = _factory.CreateProviderHandler(_provider, false);
 
                 try
                 {
@@ -208,7 +208,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                         .ContinueWith(_ => _blockRetry = false, TaskScheduler.Default);
 
                     // A username is kept only together with a refresh token.
-                    if (string.IsNullOrEmpty(_client.RefreshToken))
+                    if (string.IsNullOrEmpty(_provider.RefreshToken))
                     {
                         action.Username = null;
                     }
@@ -250,7 +250,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 }
 
                 CleanProviderHandler();
-                _client.DiscardToken(false);
+                _provider.DiscardToken(false);
                 RequestNewInput(action);
             }
         }
@@ -282,7 +282,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// </summary>
         private async Task<bool> ValidateLoginAsync(ExternalLoginAction action)
         {
-            if (!_client.HasTokens)
+            if (!_provider.HasTokens)
             {
                 Log.Debug("OIDC tokens missing, don't try logging in yet.");
                 return false;
@@ -300,11 +300,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 try
                 {
                     // Onboarding may report a username the ID token lacked. Login is tried again
-                    // with it, and recursion stops once _client.Username holds a value.
-                    if (!string.IsNullOrEmpty(e.Username) && string.IsNullOrEmpty(_client.Username))
+                    // with it, and recursion stops once _provider.Username holds a value.
+                    if (!string.IsNullOrEmpty(e.Username) && string.IsNullOrEmpty(_provider.Username))
                     {
                         Log.Info($"Couldn't get the username from the  IdToken. Will retry the on-boarding cookie for the username from the Controller");
-                        _client.Username = e.Username;
+                        _provider.Username = e.Username;
                         return await ValidateLoginAsync(action);
                     }
 

@@ -22,7 +22,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
     public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
     {
         private readonly ProviderHandlerFactory _factory;
-        private readonly SamlProvider _client;
+        private readonly SamlProvider _provider;
         private ProviderHandler _providerHandler;
         private bool _tryProviderLogin;
 
@@ -31,7 +31,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             : base(actionCenter, appSettings, loginData, controllerLoginApi)
         {
             _factory = factory;
-            _client = loginData.IdentityProvider as SamlProvider ?? throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
+            _provider = loginData.IdentityProvider as SamlProvider ?? throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
         }
 
         protected override void HandleCancel(ExternalLoginAction action)
@@ -47,7 +47,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             RequestNewInput(action);
         }
 
-        protected override void DefaultActionData(ExternalLoginAction action) => action.Provider = _client.Name;
+        protected override void DefaultActionData(ExternalLoginAction action) => action.Provider = _provider.Name;
 
         protected override void CleanUp(ExternalLoginAction action)
         {
@@ -73,10 +73,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
             try
             {
                 // The redirect URL is needed only when no token is held.
-                if (string.IsNullOrEmpty(_client.Token))
+                if (string.IsNullOrEmpty(_provider.Token))
                 {
                     var providerNameObject = FetchProviderDetails();
-                    _client.RedirectUrl = providerNameObject.RedirectUrl;
+                    _provider.RedirectUrl = providerNameObject.RedirectUrl;
                 }
             }
             catch (IOErrorMessageException e)
@@ -110,7 +110,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                 try
                 {
-                    ((SamlHandler)_providerHandler).Retry(_client, action.LiveAppInstance);
+                    ((SamlHandler)_providerHandler).Retry(_provider, action.LiveAppInstance);
                 }
                 catch (ErrorMessageException e)
                 {
@@ -136,7 +136,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 }
 
                 action.LoginInProgress = true;
-                _providerHandler = _factory.CreateProviderHandler(_client, false);
+                _providerHandler = _factory.CreateProviderHandler(_provider, false);
                 try
                 {
                     // The return value is ignored. The token arrives through later input handled
@@ -177,7 +177,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 }
 
                 CleanProviderHandler();
-                _client.DiscardToken(false);
+                _provider.DiscardToken(false);
                 RequestNewInput(action);
             }
         }
@@ -219,11 +219,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 try
                 {
                     // Login is tried again with the username from onboarding, and recursion stops
-                    // once _client.Username holds a value.
-                    if (!string.IsNullOrEmpty(e.Username) && string.IsNullOrEmpty(_client.Username))
+                    // once _provider.Username holds a value.
+                    if (!string.IsNullOrEmpty(e.Username) && string.IsNullOrEmpty(_provider.Username))
                     {
                         Log.Info($"Couldn't get the username from the SAML Token. Will retry the on-boarding cookie for the username from the Controller");
-                        _client.Username = e.Username;
+                        _provider.Username = e.Username;
                         return await ValidateLoginAsync(action);
                     }
 

@@ -39,5 +39,5 @@ public interface IVpnDriver : IDisposable
 
     void SetLogLevel(LogLevel logLevel);
 
-    void GatewayDisconnected(List<DisconnectedGateway> disconnectedSites);
+    void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways);
 }
