@@ -61,8 +61,8 @@ namespace Shared.Proxy
 
             SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
             SdpProxyWrapper.sdp_proxy_set_pac_listen_host(_proxyPtr, listenHost);
-            SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, (sbyte)maxListenPorts);
-            SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, (sbyte)maxListenPorts);
+            SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, maxListenPorts);
+            SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int)Log.Level);
             SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, (IntPtr)_proxyHandle);
             SdpProxyWrapper.sdp_proxy_set_paccallback(_proxyPtr, proxyPacCallback);
@@ -162,17 +162,17 @@ namespace Shared.Proxy
             if (param != IntPtr.Zero)
             {
                 var target = GCHandle.FromIntPtr(param);
-                var tunnel = (ProxyVpnDevice)target.Target;
+                var device = (ProxyVpnDevice)target.Target;
 
-                var site = tunnel.GetProxySiteByVpnId(id);
+                var site = device.GetProxySiteByVpnId(id);
                 // No reconnect happens during a redeploy, since Redeploy rebuilds every gateway
                 // itself. No reconnect happens either when the id is no longer registered, e.g.
                 // after Logout cleared the map.
-                if (!tunnel.IsRedeploying && site is not null)
+                if (!device.IsRedeploying && site is not null)
                 {
                     Log.Info("Vpn Site '" + site.Name + "' closed. Reconnecting.");
-                    tunnel.SetSiteStatus(site.Name, "", "", "", VpnSiteStatus.Down, VpnErrorCode.None);
-                    tunnel.ReconnectSite(site);
+                    device.SetSiteStatus(site.Name, "", "", "", VpnSiteStatus.Down, VpnErrorCode.None);
+                    device.ReconnectSite(site);
                 }
             }
         }
@@ -270,11 +270,9 @@ namespace Shared.Proxy
 
             lock (_sites)
             {
-                foreach (var newSite in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode))
+                foreach (var entry in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode))
                 {
-                    var key = newSite.Key;
-                    var newStatus = newSite.Value;
-                    _sites.Statuses[key] = newStatus;
+                    _sites.Statuses[entry.Key] = entry.Value;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
             }
@@ -332,17 +330,17 @@ namespace Shared.Proxy
         {
             // Tokens are masked only in the logged copy, e.g. "claimsToken":"abc" becomes
             // "claimsToken":"*". The message sent is unmasked.
-            string s = Regex.Replace(contract.ToJson(), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
-            bool ret = false;
+            string maskedJson = Regex.Replace(contract.ToJson(), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
+            bool sent = false;
             lock (_vpnProxySites)
             {
                 // The indexer throws KeyNotFoundException when the site is not registered.
                 var site = _vpnProxySites[contract.SiteId];
-                Log.Debug("SendToServer / " + site.Name + " : " + s);
-                ret = site.SendTo(contract.Message.ToJson());
+                Log.Debug("SendToServer / " + site.Name + " : " + maskedJson);
+                sent = site.SendTo(contract.Message.ToJson());
             }
             // A failed send is reported through the error event, not thrown.
-            if (!ret)
+            if (!sent)
             {
                 OnControlChannelErrorReceived?.Invoke(contract.SiteId);
             }
@@ -474,7 +472,7 @@ namespace Shared.Proxy
                 {
                     status.Value.Host = null;
                     status.Value.Ip = null;
-                    status.Value.Status = "disconnected";
+                    status.Value.Status = SiteStatus.Disconnected;
                     status.Value.VpnErrorCode = VpnErrorCode.None;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
@@ -662,10 +660,10 @@ namespace Shared.Proxy
             }
 
             var allDnsServers = string.Join(",", dnsServers);
-            var internalDnsSearchDomains = string.Join(",", internalDNSSearchDomains);
+            var allInternalDnsSearchDomains = string.Join(",", internalDNSSearchDomains);
             if (has_dns_name)
             {
-                SdpProxyWrapper.sdp_proxy_setup_dns_rewriter(_proxyPtr, allDnsServers, internalDnsSearchDomains);
+                SdpProxyWrapper.sdp_proxy_setup_dns_rewriter(_proxyPtr, allDnsServers, allInternalDnsSearchDomains);
             }
 
             // Config is done. Generate the PAC file and update System's only if PAC url is not configured from configuration.
@@ -744,18 +742,18 @@ namespace Shared.Proxy
                     break;
                 }
                 var err = site.Connect(_p12, _ca);
-                if (err == 0)
+                if (err == VpnErrorCode.None)
                 {
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
 
                     // These handles become the callback parameters read back in
                     // VpnProxySiteHandlerControlPacket and VpnProxySiteClose. The site's handle is
                     // weak: the site map keeps a registered site alive, and a dropped one is not rooted.
-                    var ctrlDataGH = GCHandle.Alloc(site, GCHandleType.Weak);
+                    var siteHandle = GCHandle.Alloc(site, GCHandleType.Weak);
                     site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "",
                                                                              site.Ip4 ?? "", site.Ip6 ?? "",
                                                                              site.Tunnel,
-                                                                             vpnCtrlCallback, (IntPtr)ctrlDataGH,
+                                                                             vpnCtrlCallback, (IntPtr)siteHandle,
                                                                              vpnCloseCallback, (IntPtr)_proxyHandle);
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
                     lock (_vpnProxySites)
@@ -819,42 +817,42 @@ namespace Shared.Proxy
         /// Routes must be "address/prefix". A route without '/' throws IndexOutOfRangeException on
         /// routeSplit[1].
         /// </summary>
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var routeSplit = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var routeSplit = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, routeSplit[0], routeSplit[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var routeSplit = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var routeSplit = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, routeSplit[0], routeSplit[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var routeSplit = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var routeSplit = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, routeSplit[0], routeSplit[1], siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var routeSplit = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var routeSplit = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, routeSplit[0], routeSplit[1], siteId);
             }
         }

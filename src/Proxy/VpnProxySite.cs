@@ -19,7 +19,7 @@ namespace Shared.Proxy
 {
     public class VpnProxySite
     {
-        private ProxyVpnDevice oc;
+        private ProxyVpnDevice _device;
 
         private const string _debugName = "VPN Proxy Site";
 
@@ -103,7 +103,7 @@ namespace Shared.Proxy
 
         public VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
         {
-            oc = vpn;
+            _device = vpn;
             _dynamicRoutes = new List<string>();
             _dynamicExcludedRoutes = new List<string>();
             Name = site.Name;
@@ -167,17 +167,17 @@ namespace Shared.Proxy
 
         private VpnGateway PickGateway()
         {
-            // Despite its name, this is the lowest unhealthy-app count over all gateways. It
+            // This is the lowest unhealthy-app count over all gateways. It
             // throws InvalidOperationException when Gateways is empty. Only gateways at this
             // minimum are eligible.
-            var maxUnhealthy = Gateways.Min(gw => gw.AppsUnhealthy);
+            var minUnhealthy = Gateways.Min(gw => gw.AppsUnhealthy);
             var weightSum = 0;
             foreach (var gw in Gateways)
             {
                 // A gateway is skipped for 30 seconds after it fails. DeadAt of MinValue means it
                 // never failed, which always passes.
                 if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds >= 30 &&
-                    gw.AppsUnhealthy <= maxUnhealthy)
+                    gw.AppsUnhealthy <= minUnhealthy)
                     weightSum += gw.Weight;
             }
 
@@ -192,7 +192,7 @@ namespace Shared.Proxy
                 foreach (var gw in Gateways)
                 {
                     if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds >= 30 &&
-                        gw.AppsUnhealthy <= maxUnhealthy)
+                        gw.AppsUnhealthy <= minUnhealthy)
                     {
                         weightSum += gw.Weight;
 
@@ -213,7 +213,7 @@ namespace Shared.Proxy
             VpnGateway minGw;
             // Otherwise, with all apps healthy, take the gateway that failed longest ago. Failing
             // that, take the one with the fewest unhealthy apps.
-            if (maxUnhealthy == 0)
+            if (minUnhealthy == 0)
                 minGw = Gateways.Aggregate(null, (VpnGateway best, VpnGateway next) => best == null || best.DeadAt > next.DeadAt ? next : best, best => best);
             else
                 minGw = Gateways.Aggregate(null, (VpnGateway best, VpnGateway next) => best == null || best.AppsUnhealthy > next.AppsUnhealthy ? next : best, best => best);
@@ -260,7 +260,7 @@ namespace Shared.Proxy
             {
                 // Marking the gateway dead keeps PickGateway away from it for the next 30 seconds.
                 _currentVpnGateway.DeadAt = DateTime.Now;
-                oc.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, err.VpnErrorCode);
+                _device.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, err.VpnErrorCode);
                 Log.Info(_debugName.CreateCallerLog($"Connection to {_currentHost} ({_currentIP}) failed: {err.ToLogString()}"));
                 // A handle can come back together with an error, so it is released here.
                 if (_tunnel != 0)
@@ -271,7 +271,7 @@ namespace Shared.Proxy
             }
             else
             {
-                oc.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
+                _device.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
                 Log.Info(_debugName.CreateCallerLog($"Connection opened with {_currentHost} ({_currentIP})"));
             }
 
@@ -291,7 +291,7 @@ namespace Shared.Proxy
             if (deploymentWillEnd)
             {
                 // Down is reported even when no tunnel is open.
-                oc.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
+                _device.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
             }
 
             _tunnelRulesReady = false;
@@ -383,7 +383,7 @@ namespace Shared.Proxy
 
         public void HandleControlPacket(byte[] packet, int len, bool checkHeader = false)
         {
-            if (len < 4)
+            if (len < CTRL_MSG_HDR_SIZE)
             {
                 return;
             }
@@ -394,7 +394,7 @@ namespace Shared.Proxy
                 // The length field is big-endian in bytes 2 and 3 and counts everything after the
                 // 4-byte header. A mismatch with len drops the packet.
                 datalen = packet[2]*256+packet[3];
-                if (4+datalen != len)
+                if (CTRL_MSG_HDR_SIZE + datalen != len)
                 {
                     Log.Info(_debugName.CreateCallerLog("Invalid control packet."));
                     return;
@@ -404,7 +404,7 @@ namespace Shared.Proxy
             {
                 // Unchecked callers, such as reassembled fragments, have a zeroed length field, so
                 // the size comes from len.
-                datalen = len-4;
+                datalen = len - CTRL_MSG_HDR_SIZE;
             }
 
             byte subtype = packet[1];
@@ -414,7 +414,7 @@ namespace Shared.Proxy
             case VpnSubTypeReady:
                 Log.Debug(_debugName.CreateCallerLog("READY"));
                 /* Connection is up and working (used for detecting passthrough proxies) */
-                oc.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
+                _device.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
                 break;
             case VpnSubTypePing:
                 Log.Debug(_debugName.CreateCallerLog("PING"));
@@ -450,7 +450,7 @@ namespace Shared.Proxy
                 Log.Debug(_debugName.CreateCallerLog($"Compression '{compression}'"));
                 byte[] buf = packet;
                 // The payload starts after the 4-byte header and the 1-byte compression field.
-                int of = 5;
+                int offset = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
                 datalen -= CTRL_COMPRESSION_HDR_SIZE;
                 if (compression == Uncompressed)
                 {
@@ -461,11 +461,11 @@ namespace Shared.Proxy
                     Log.Debug(_debugName.CreateCallerLog("Got compressed SendTo"));
                     // Decompressed output is capped at 64 times the compressed size. A negative
                     // result from shim_unpack is treated as failure.
-                    byte[] deflated_buf = new byte[datalen*64];
+                    byte[] inflatedBuf = new byte[datalen*64];
                     datalen = SslWrapper.shim_unpack(
                         compression,
-                        buf, of, datalen,
-                        deflated_buf, deflated_buf.Length
+                        buf, offset, datalen,
+                        inflatedBuf, inflatedBuf.Length
                     );
 
                     if (datalen < 0)
@@ -474,7 +474,7 @@ namespace Shared.Proxy
                         break;
                     }
 
-                    buf = deflated_buf; of = 0;
+                    buf = inflatedBuf; offset = 0;
                 }
                 else
                 {
@@ -482,7 +482,7 @@ namespace Shared.Proxy
                     break;
                 }
 
-                oc.SendTo(Name, ASCIIEncoding.UTF8.GetString(buf, of, datalen));
+                _device.SendTo(Name, Encoding.UTF8.GetString(buf, offset, datalen));
                 break;
             }
             case VpnSubTypeRoutes:
@@ -500,7 +500,7 @@ namespace Shared.Proxy
                 Log.Debug(_debugName.CreateCallerLog($"Compression '{compression}'"));
 
                 byte[] buf = packet;
-                int of = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
+                int offset = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
                 var routesLength = datalen > 0 ? datalen - CTRL_COMPRESSION_HDR_SIZE : 0;
                 if (compression == Uncompressed)
                 {
@@ -510,11 +510,11 @@ namespace Shared.Proxy
                 {
                     Log.Debug(_debugName.CreateCallerLog("Got compressed routes"));
 
-                    byte[] deflated_buf = new byte[routesLength * 64];
+                    byte[] inflatedBuf = new byte[routesLength * 64];
                     routesLength = SslWrapper.shim_unpack(
                         compression,
-                        buf, of, routesLength,
-                        deflated_buf, deflated_buf.Length
+                        buf, offset, routesLength,
+                        inflatedBuf, inflatedBuf.Length
                     );
 
                     if (routesLength < 0)
@@ -523,7 +523,7 @@ namespace Shared.Proxy
                         break;
                     }
 
-                    buf = deflated_buf; of = 0;
+                    buf = inflatedBuf; offset = 0;
                 }
                 else
                 {
@@ -532,31 +532,31 @@ namespace Shared.Proxy
                 }
 
                 var newRoutes = new List<string>();
-                var end = routesLength + of;
-                while (of < end)
+                var end = routesLength + offset;
+                while (offset < end)
                 {
                     /* Route message must include at least 1 byte of address family, 1 byte of prefix length
                      * and smallest address variant is IPv4 (4 bytes) */
-                    if (of + 2 > end)
+                    if (offset + 2 > end)
                     {
-                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {of}/{end}"));
+                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {offset}/{end}"));
                         break;
                     }
 
-                    byte family = buf[of++];
-                    int prefixLen = buf[of++];
+                    byte family = buf[offset++];
+                    int prefixLen = buf[offset++];
 
                     string newroute = null;
                     if (family == IpRouteInet4 && prefixLen < 33)
                     {
-                        if (of + 4 > end)
+                        if (offset + 4 > end)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {of}/{end}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {offset}/{end}"));
                             break;
                         }
 
                         byte[] a = new byte[4];
-                        Array.Copy(buf, of, a, 0, 4);
+                        Array.Copy(buf, offset, a, 0, 4);
 
                         // Prefix 0 is never installed. IPv4 routes are taken only when the site
                         // has Ip4 set, and only for routable addresses.
@@ -564,25 +564,25 @@ namespace Shared.Proxy
                         {
                             newroute = new IPAddress(a)?.ToString() + "/" + prefixLen.ToString();
                         }
-                        of += 4;
+                        offset += 4;
                     }
                     else if (family == IpRouteInet6 && prefixLen < 129)
                     {
-                        if (of + 16 > end)
+                        if (offset + 16 > end)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {of}/{end}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {offset}/{end}"));
                             break;
                         }
 
                         byte[] a = new byte[16];
-                        Array.Copy(buf, of, a, 0, 16);
+                        Array.Copy(buf, offset, a, 0, 16);
 
                         // IPv6 routes are taken only when the site has Ip6 set.
                         if (Ip6 != null && prefixLen > 0 && IsIP6Routeable(a))
                         {
                             newroute = new IPAddress(a)?.ToString() + "/" + prefixLen.ToString();
                         }
-                        of += 16;
+                        offset += 16;
                     }
                     else
                     {
@@ -639,7 +639,7 @@ namespace Shared.Proxy
                     fragmentSubtype = packet[4];
                     fragmentCompression = packet[5];
                     fragmentTotalLength = fragmentPos + fragmentLength;
-                    fragmentPacket = new byte[4+1+fragmentLength];
+                    fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + fragmentLength];
                 } else if (packet[4] != fragmentSubtype || packet[5] != fragmentCompression || fragmentTotalLength - fragmentPacketPos != fragmentPos + fragmentLength) {
                     Log.Debug(_debugName.CreateCallerLog("Out of order fragment"));
                     fragmentPacketPos = 0;
@@ -698,7 +698,7 @@ namespace Shared.Proxy
 
                         if (!CheckAppHealth())
                         {
-                            oc.ReconnectSite(this);
+                            _device.ReconnectSite(this);
                         }
                     }
                     else
@@ -732,7 +732,7 @@ namespace Shared.Proxy
                 }
             }
 
-            // If there are more healthy gateways than the current one and it hasn't been 2 minutes
+            // If there are more healthy gateways than the current one and it has been over 2 minutes
             // since last death, signal the need for a reconnect
             foreach (var gw in Gateways)
             {
@@ -768,11 +768,11 @@ namespace Shared.Proxy
                     Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was removed, removing from SdpProxy"));
                     if (excluded)
                     {
-                        oc.RemoveSiteExcludedRoute(ProxySiteId, route);
+                        _device.RemoveSiteExcludedRoute(ProxySiteId, route);
                     }
                     else
                     {
-                        oc.RemoveSiteRoute(ProxySiteId, route);
+                        _device.RemoveSiteRoute(ProxySiteId, route);
                     }
                 }
             }
@@ -786,11 +786,11 @@ namespace Shared.Proxy
                     Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was added, updating in SdpProxy"));
                     if (excluded)
                     {
-                        oc.AddSiteExcludedRoute(ProxySiteId, route);
+                        _device.AddSiteExcludedRoute(ProxySiteId, route);
                     }
                     else
                     {
-                        oc.AddSiteRoute(ProxySiteId, route);
+                        _device.AddSiteRoute(ProxySiteId, route);
                     }
                 }
             }
@@ -808,7 +808,7 @@ namespace Shared.Proxy
 
         public bool SendTo(string msg)
         {
-            var pkt= ASCIIEncoding.UTF8.GetBytes(msg);
+            var pkt= Encoding.UTF8.GetBytes(msg);
             int len = pkt.Length;
 
             byte[] newpkt = new byte[CTRL_MSG_HDR_SIZE+CTRL_COMPRESSION_HDR_SIZE+len];
@@ -834,7 +834,7 @@ namespace Shared.Proxy
             len += CTRL_COMPRESSION_HDR_SIZE;
 
             // Over DTLS, a message whose header and payload exceed 16 KiB is refused.
-            if (len + CTRL_MSG_HDR_SIZE > 16 * 1024 && _currentVpnGateway.Protocol.Equals("dtls"))
+            if (len + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
             {
                 Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {len+CTRL_MSG_HDR_SIZE}"));
                 return false;
@@ -844,7 +844,7 @@ namespace Shared.Proxy
 
             // A payload that cannot fit the 16-bit length field is split. The fragment header
             // replaces the compression byte, so it is taken back out of len.
-            if (len > 65535)
+            if (len > ushort.MaxValue)
             {
                 result = true;
                 uint pos = 0;
@@ -858,11 +858,11 @@ namespace Shared.Proxy
                     fragPacket[1] = VpnSubTypeFragment;
                     // For 70000 payload bytes, the fragments carry 65529 and then 4471 bytes, with
                     // remaining fields of 4471 and then 0.
-                    int fragment_size = (int)len - (int)pos;
+                    int fragment_size = len - (int)pos;
                     if (fragment_size > MAX_FRAGMENT_DATA_LEN)
                         fragment_size = MAX_FRAGMENT_DATA_LEN;
-                    fragPacket[2] = (byte)((fragment_size+6)/256);
-                    fragPacket[3] = (byte)((fragment_size+6)%256);
+                    fragPacket[2] = (byte)((fragment_size + CTRL_FRAGMENT_HDR_SIZE)/256);
+                    fragPacket[3] = (byte)((fragment_size + CTRL_FRAGMENT_HDR_SIZE)%256);
                     fragPacket[4] = VpnSubTypeJsonRpc;
                     fragPacket[5] = ZlibCompression; // We only compress the json-rpc packet and the SDP-gw already knows this
                     uint remaining = (uint)len - pos - (uint)fragment_size;
@@ -889,7 +889,7 @@ namespace Shared.Proxy
                 newpkt[3] = (byte)(len%256);
 
                 // Success means every byte was written, header included.
-                result = SslWrapper.shim_write(_tunnel, newpkt, CTRL_MSG_HDR_SIZE + len, 0) == 4 + len;
+                result = SslWrapper.shim_write(_tunnel, newpkt, CTRL_MSG_HDR_SIZE + len, 0) == CTRL_MSG_HDR_SIZE + len;
             }
 
             return result;

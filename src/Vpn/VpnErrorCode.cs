@@ -1,7 +1,7 @@
 namespace Shared.Vpn;
 
 /// <summary>
-/// Why a tunnel could not be opened. None must stay 0 (callers compare with 0). The certificate and CRL errors end the
+/// Why a tunnel could not be opened. None must stay 0. The certificate and CRL errors end the
 /// retries for a site; ConnectionFailed (gateway unreachable, handshake broken off, time-out) is retried.
 /// </summary>
 public enum VpnErrorCode
