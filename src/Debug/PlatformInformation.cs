@@ -26,7 +26,7 @@ public static class PlatformInformation
     }
 
     /// <summary>
-    /// The OS name and version, e.g. "Linux 6.1.0".
+    /// The OS name, version and architecture, e.g. "Linux 6.1.0 (X64)".
     /// </summary>
     public static string PrintOs()
     {

@@ -108,7 +108,7 @@ public class DeviceClaimsTokenConsumer(ISystemInformationProvider systemInformat
         var saved = Task.CompletedTask;
         if (toDownload.Count > 0 && DownloadScripts != null)
         {
-            saved = scriptHandler.SaveScriptsAsync(Task.Run(() => (List<DeviceScriptFileContract>?)DownloadScripts(toDownload.Keys)));
+            saved = scriptHandler.SaveScriptsAsync(Task.Run(() => DownloadScripts(toDownload.Keys)));
             foreach (var (name, path) in toDownload)
             {
                 paths[name] = path;

@@ -289,7 +289,7 @@ public class ControllerFetcher : IControllerFetcher
             }
         }
 
-        AuthenticationData authenticationData = new AuthenticationData(
+        return new AuthenticationData(
             token,
             onDemandClaims,
             scriptChecksums,
@@ -301,7 +301,6 @@ public class ControllerFetcher : IControllerFetcher
             response.PasswordWarning,
             response.InactivityTimeoutMinutes,
             response.NetworkInactivityTimeoutEnabled);
-        return authenticationData;
     }
 
     public IOtpSeed InitializeOtpSeed(ClaimsToken claimsToken, Guid providerId, string password)
@@ -371,8 +370,7 @@ public class ControllerFetcher : IControllerFetcher
         AuthorizationHeader header = CreateAuthorizationHeader(claimsToken);
         // GET sends no body; AuthTokenContract only fills the generic input type.
         AuthenticationResponseContract response = Request<AuthenticationResponseContract, AuthTokenContract>($"GET:{UriAuthenticationRefresh}", null, header);
-        ClaimsToken token = TokenParser.ParseClaimsToken(response.ClaimsToken);
-        return token;
+        return TokenParser.ParseClaimsToken(response.ClaimsToken);
     }
 
     public AuthorizationData Authorize(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken)
@@ -454,8 +452,7 @@ public class ControllerFetcher : IControllerFetcher
         }
 
         AuthenticationResponseContract response = Request<AuthenticationResponseContract, OtpContract>($"POST:{UriOtpAuthentication}", contract, header, info.Timeout);
-        ClaimsToken token = TokenParser.ParseClaimsToken(response.ClaimsToken);
-        return token;
+        return TokenParser.ParseClaimsToken(response.ClaimsToken);
     }
 
     public ClaimsToken GetEnterPasswordClaimsToken(ClaimsToken claimsToken, EnterPasswordInfo info)

@@ -19,7 +19,7 @@ namespace Shared.Client.Logic.Components.Controller;
 
 public partial class ControllerLogic
 {
-    private readonly Controller.Types.ControllerUrl _controllerUrl;
+    private readonly ControllerUrl _controllerUrl;
     private readonly IdentityProvider _identityProvider;
     private ProviderHandler _providerHandler;
     private TokenUpdateStatus _tokenUpdateStatus;
@@ -37,7 +37,7 @@ public partial class ControllerLogic
     public event Action OnCollectiveFailoverTriggered;
 
     public ControllerLogic(
-        Controller.Types.ControllerUrl controllerUrl,
+        ControllerUrl controllerUrl,
         IdentityProvider identityProvider,
         ControllerApi controllerApi,
         UserActionLifeCycleLogic userActionLifeCycleLogic,

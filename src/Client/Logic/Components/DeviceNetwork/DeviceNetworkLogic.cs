@@ -46,7 +46,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
             _tokenProvider = tokenProvider;
             _siteStatusProvider = siteStatusProvider;
             _systemInformationProvider = systemInformationProvider;
-            _checkDeviceNetworkRetryTimer = new((TimePassed)NetworkCheckFrequency, RetryTimer.Behavior.Inactive);
+            _checkDeviceNetworkRetryTimer = new(NetworkCheckFrequency, RetryTimer.Behavior.Inactive);
         }
 
         public event Suspend? OnSuspend;
@@ -228,7 +228,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
         private void ResetTimer()
         {
             _checkDeviceNetworkRetryTimer.Reset();
-            _checkDeviceNetworkRetryTimer.AddTimeoutBuffer((TimePassed)3);
+            _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(3);
         }
 
         /// <summary>

@@ -446,7 +446,7 @@ namespace Shared.Client.Logic.Components.Gateway
                 {
                     // The first report after the timer was reset only starts the timer. The list
                     // is sent on a later pass.
-                    if (_unreachableSiteTimer.TimeoutBehavior == default(RetryTimer.Behavior))
+                    if (_unreachableSiteTimer.TimeoutBehavior == RetryTimer.Behavior.Inactive)
                     {
                         _unreachableSiteTimer.RestartTimer(currentTime);
                         return ProcessResult.Success;

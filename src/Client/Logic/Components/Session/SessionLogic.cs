@@ -344,8 +344,7 @@ public class SessionLogic : ISessionLogic
         {
             case LoginState.NeedsProcessing:
                 // The handler signs in off the loop; its task completes at its next state.
-                var loginHandler = _loginHandler;
-                _loginTask = Task.Run(loginHandler.ProcessAsync);
+                _loginTask = Task.Run(_loginHandler.ProcessAsync);
                 SendCurrentState();
                 break;
             case LoginState.LoggingIn:
